@@ -1,0 +1,111 @@
+using StringExtensions.PaymentTransaction;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace FiscalPlugin.Fiscals.Emulator
+{
+    public class Emulator : AbstractFiscal, IFixedAlreadyProgrammedPrice, IGroupPaymentCheque
+    {
+        string serialNum = "ПМ200200200";
+
+        public Emulator(FiscalCashRegisterSettings settings) : base(settings)
+        {
+            serialNumber = serialNum;
+            pathToFiscalDb = Path.Combine(FiscalPlugin.newPathToPluginData, serialNumber + ".db");
+        }
+        public Resto.Front.Api.Data.Device.Results.CashRegisterResult GenerateCashRegisterResult()
+        {
+            var res = new Resto.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, serialNum, null, null, null, DateTime.Now.ToString());
+            res.Message = "Всьо добре";
+            return res;
+        }
+        public override string name => "Емулятор";
+
+        public override FiscalType fiscalType => FiscalType.Emulator;
+
+        public bool allowChangeProgrammedArticlePrice => true;
+
+        public bool NeedArticleProgramming { get => false; set { } }
+
+        public override Resto.Front.Api.Data.Device.Results.CashRegisterResult DoOpenShift(string cashierName, Resto.Front.Api.UI.IViewManager viewManager)
+        {
+            return GenerateCashRegisterResult();
+        }
+
+        public override Resto.Front.Api.Data.Device.Results.CashRegisterResult DoXReport(string cashier, Resto.Front.Api.UI.IViewManager viewManager)
+        {
+            return GenerateCashRegisterResult();
+        }
+
+        public override Resto.Front.Api.Data.Device.Results.CashRegisterResult DoZReport(string cashierName, Resto.Front.Api.UI.IViewManager viewManager)
+        {
+            programArticleHandler.ClearProgramArticles();
+            return GenerateCashRegisterResult();
+        }
+
+        public override void StartFiscal(FiscalConfig config)
+        {
+            pathToFiscalDb = Path.Combine(FiscalPlugin.newPathToPluginData, serialNumber + ".db");
+            sqlConnector.Initilize(serialNumber);
+            this.BeforeSaleItemOperations += ((EmulatorCommandHandler)commandHandler).SetTaxSchemeBeforeSale;
+            this.BeforeSaleItemOperations += ((EmulatorCommandHandler)commandHandler).SetExciseStamp;
+            this.BeforeOpenChequeOperations += delegate (Resto.Front.Api.Data.Device.Tasks.ChequeTask x)
+            {
+                ((EmulatorCommandHandler)commandHandler).TryCancelOpenedCheque();
+                return null;
+            };
+            this.BeforeOpenChequeOperations += ((EmulatorCommandHandler)commandHandler).ChequeSumsRoundSet;
+            this.BeforeCloseCheque += ((EmulatorCommandHandler)commandHandler).ChequeSumsRoundActivate;
+        }
+
+        public override Resto.Front.Api.Data.Device.Results.CashRegisterStatus GetCashRegisterStatus(IReadOnlyCollection<Resto.Front.Api.Data.Device.Tasks.CashRegisterStatusField> statusFields)
+        {
+            return new Resto.Front.Api.Data.Device.Results.CashRegisterStatus();
+        }
+
+        public override Resto.Front.Api.Data.Device.Results.CashRegisterResult GetCashRegisterResult()
+        {
+            return GenerateCashRegisterResult();
+        }
+
+        public void Disconnect()
+        {
+        }
+        public override string GetSerialNumber()
+        {
+            return serialNum;
+        }
+
+        public PacketInfo.ISimplePacket PayCheque(Resto.Front.Api.Data.Device.Tasks.ChequeTask cheque)
+        {
+            // Если внесенная оплата - значит нужно добавлять данные транзакции
+            if(!(string.IsNullOrEmpty(cheque.TextAfterCheque)))
+            {
+                if(PaymentDataStringExtension.ContainRRN(cheque.TextAfterCheque))
+                {
+                    commandHandler.SendRequest(((Maria.MariaCommandCreator)commandCreator).SetTranzactionData(cheque));
+                }
+            }
+            commandHandler.SendRequest(((Maria.MariaCommandCreator)commandCreator).GroupPay(cheque));
+
+            if (PaymentDataStringExtension.ContainRRN(cheque.TextAfterCheque))
+            {
+                PaymentDataStringExtension.GetRRN(cheque.TextAfterCheque);
+                PaymentDataStringExtension.ConfirmationCode(cheque.TextAfterCheque);
+                PaymentDataStringExtension.CreditCardNUmber(cheque.TextAfterCheque);
+                PaymentDataStringExtension.PaymentTerminalId(cheque.TextAfterCheque);
+                PaymentDataStringExtension.PaymentSystemName(cheque.TextAfterCheque);
+                PaymentDataStringExtension.BankId(cheque.TextAfterCheque);
+
+            }
+            string in_chequejson = MG.MGJsonCreator.GetChequeJson(cheque);
+            Resto.Front.Api.PluginContext.Log.Info(in_chequejson);
+            var res = ((EmulatorCommandCreator)commandCreator).GroupPay(cheque);
+            Logger.GetLogger().Info(Encoding.GetEncoding(1251).GetString(res.GetBytes()));
+            return res;
+        }
+
+    }
+}

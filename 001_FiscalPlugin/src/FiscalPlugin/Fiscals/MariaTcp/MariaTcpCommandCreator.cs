@@ -1,0 +1,10 @@
+namespace FiscalPlugin.Fiscals.MariaTcp
+{
+    public class MariaTcpCommandCreator : Maria.MariaCommandCreator
+    {
+        public MariaTcpCommandCreator() : base()
+        {
+        }
+    }
+
+}

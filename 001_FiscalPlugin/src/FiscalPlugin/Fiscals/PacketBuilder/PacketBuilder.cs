@@ -1,0 +1,6 @@
+namespace FiscalPlugin
+{
+    public class PacketBulder<T>
+    {
+    }
+}

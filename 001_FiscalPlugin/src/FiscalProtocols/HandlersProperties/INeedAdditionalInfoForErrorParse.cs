@@ -1,0 +1,9 @@
+using FiscalPlugin.PacketInfo;
+
+namespace FiscalPlugin.HandlersProperties
+{
+    internal interface INeedAdditionalInfoForErrorParse
+    {
+        bool ParseError(ISimplePacket packet);
+    }
+}

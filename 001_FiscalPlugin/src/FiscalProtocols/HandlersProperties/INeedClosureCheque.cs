@@ -1,0 +1,9 @@
+using Resto.Front.Api.Data.Device.Tasks;
+
+namespace FiscalPlugin.HandlersProperties
+{
+    public interface INeedClosureCheque
+    {
+        void CloseCheque();
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalPlugin.HandlersProperties
+{
+    public interface IPacketSequencer
+    {
+        bool OrderIsCorrect(byte order);
+        bool OrderIsCorrect(byte[] data);
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalPlugin.HandlersProperties
+{
+    internal interface ISequenable
+    {
+        void SetSequencer(IPacketSequencer sequencer);
+    }
+}

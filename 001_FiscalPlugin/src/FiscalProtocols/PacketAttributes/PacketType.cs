@@ -1,0 +1,11 @@
+namespace FiscalPlugin.PacketAttributes
+{
+    public enum PacketType
+    {
+        CriticalError,
+        OperationInProgress,
+        Done,
+        Ready,
+        Info
+    }
+}

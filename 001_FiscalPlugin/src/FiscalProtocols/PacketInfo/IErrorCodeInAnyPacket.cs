@@ -1,0 +1,9 @@
+namespace FiscalPlugin.PacketInfo
+{
+    public interface IErrorCodeInAnyPacket
+    {
+        bool IsErrorPacket();
+
+        string GetErrorCode();
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalPlugin.PacketInfo
+{
+    public interface IErrorDescriptionInAnyPacket
+    {
+        bool IsErrorPacket();
+
+        string GetErrorDescription(ISimplePacket simplePacket);
+    }
+}

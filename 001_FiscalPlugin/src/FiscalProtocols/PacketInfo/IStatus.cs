@@ -1,0 +1,7 @@
+namespace FiscalPlugin.PacketInfo
+{
+    public interface IStatus
+    {
+        void LogBits();
+    }
+}

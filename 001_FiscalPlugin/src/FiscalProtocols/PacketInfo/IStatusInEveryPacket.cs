@@ -1,0 +1,7 @@
+namespace FiscalPlugin.PacketInfo
+{
+    public interface IStatusInEveryPacket
+    {
+        IStatus GetStatus();
+    }
+}

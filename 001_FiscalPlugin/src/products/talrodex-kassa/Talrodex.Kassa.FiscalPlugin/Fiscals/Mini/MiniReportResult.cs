@@ -1,0 +1,13 @@
+namespace FiscalPlugin.Fiscals.Mini
+{
+    /// <summary>
+    /// CRC не провевряю
+    /// </summary>
+    public class MiniReportResult
+    {
+        public MiniReportResult(byte[] data)
+        {
+
+        }
+    }
+}
