@@ -6,6 +6,7 @@ using System.Linq;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Editors;
 using Resto.Front.Api.Editors.Stubs;
+using Resto.Front.Api.Data.JournalEvents;
 using System.Collections.Generic;
 
 namespace FiscalPlugin

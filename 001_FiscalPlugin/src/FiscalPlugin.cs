@@ -10,7 +10,6 @@ using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Settings;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Data.Printing;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.Exceptions;

@@ -1,11 +1,10 @@
 namespace FiscalPlugin
 {
-    using FiscalPlugin.Fiscals;
-    using FiscalPlugin.HandlersProperties;
-    using FiscalPlugin.PacketInfo;
+    using global::FiscalPlugin.Fiscals;
+    using global::FiscalPlugin.HandlersProperties;
+    using global::FiscalPlugin.PacketInfo;
 
     using Resto.Front.Api;
-    using Resto.Front.Api.Data.Config;
     using Resto.Front.Api.Data.Device;
     using Resto.Front.Api.Data.Device.Results;
     using Resto.Front.Api.Data.Device.Tasks;

@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Text;
 using FiscalPlugin.PacketInfo;
 using FiscalPlugin.Fiscals.Exellio;
-using FiscalPlugin.Fiscals.Maria.ErrorAnalise;
 
 namespace FiscalPlugin.Fiscals.Emulator
 {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using FiscalPlugin.PacketInfo;
 
 namespace FiscalPlugin.Fiscals.Exellio
 {
@@ -409,7 +410,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
             // Ошибка программирования артикула
 
-            if (Command == (byte)ExellioCmdPacketIdentifier.programmingArticleMessUp && Data[0] == (byte)0x46)
+            if (Command == (byte)ExellioCmdPacketIdentifier.programArticle && Data[0] == (byte)0x46)
                 sb.AppendLine("Помилка програмування артикула.");
 
             // Ошибка внесения/извлечения

@@ -1,4 +1,5 @@
 using System;
+using FiscalPlugin.Fiscals.Mini;
 namespace FiscalPlugin.Fiscals
 {
     public class Crc16

@@ -1,4 +1,3 @@
-using Resto.Front.Api.Data.Common;
 using System;
 using System.Linq;
 
@@ -18,7 +17,7 @@ namespace FiscalPlugin
                 baudRate = Convert.ToInt32(settings.BaudRate.Values.First(i => i.IsDefault).Name);
                 return;
             }
-            if ( settings.ConnectionType.Values.First(x => x.IsDefault).Name == "IP" && choosedFiscal.Label == FiscalPlugin.Fiscals.MG.MG.fiscalName)
+            if ( settings.ConnectionType.Values.First(x => x.IsDefault).Name == "IP" && choosedFiscal.Label == global::FiscalPlugin.Fiscals.MG.MG.fiscalName)
             {
                 connectionType = ConnectionType.HTTP;
                 ipAddress =  settings.ipAddress.Value;

@@ -2,7 +2,6 @@ using FiscalPlugin.Fiscals.Maria;
 using FiscalPlugin.PacketInfo;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;
-using FiscalPlugin.Fiscals.Maria.ErrorAnalise;
 
 namespace FiscalPlugin.Fiscals
 {
@@ -28,6 +27,13 @@ namespace FiscalPlugin.Fiscals
         bool CanAddStampToFractionalItem { get; set; }
         int MaximumItemCountWithStamp { get; set; }
         bool ForAnyItemNeedSeparateStamp { get; set; }
+    }
+
+    /// <summary>
+    /// Страви з нульовою ціною не передаються у фіскал.
+    /// </summary>
+    internal interface IIgnoreZeroPriceProduct
+    {
     }
 
     public interface IFixedAlreadyProgrammedPrice

@@ -21,7 +21,7 @@ namespace FiscalPlugin.Fiscals.Krypton
 
         public override PacketInfo.ISimplePacket AddPluSimple(ChequeSale sale)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.addPLU, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.programArticle, sequencer.Sequence);
 
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sale.Code));
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sale.Name));
@@ -45,7 +45,7 @@ namespace FiscalPlugin.Fiscals.Krypton
         }
         public override PacketInfo.ISimplePacket ChangeCashierName(string cashierName)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.setOperName, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.setCashierParams, sequencer.Sequence);
             ushort serNo = 0;
             packet.AddDataArguments(BitConverter.GetBytes(serNo));
             var operPas = new byte[] { (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0' };
@@ -62,7 +62,7 @@ namespace FiscalPlugin.Fiscals.Krypton
         }
         public override PacketInfo.ISimplePacket GetPeriodReport(DateTime from, DateTime to, bool simple)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.getReportsByDates, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.periodReport, sequencer.Sequence);
 
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(from.ToString("ddMMyy")));
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(to.ToString("ddMMyy")));
@@ -70,8 +70,8 @@ namespace FiscalPlugin.Fiscals.Krypton
 
             return packet;
         }
-        public override PacketInfo.ISimplePacket GetRTC() => new KryptonSimplePacket(KryptonCmdPacketIdentifier.getDateTime, sequencer.Sequence);
-        public override PacketInfo.ISimplePacket GetSerialNumber() => new KryptonSimplePacket(KryptonCmdPacketIdentifier.getFiscalNumber, sequencer.Sequence);
+        public override PacketInfo.ISimplePacket GetRTC() => new KryptonSimplePacket(KryptonCmdPacketIdentifier.getTime, sequencer.Sequence);
+        public override PacketInfo.ISimplePacket GetSerialNumber() => new KryptonSimplePacket(KryptonCmdPacketIdentifier.getSerial, sequencer.Sequence);
 
         public override PacketInfo.ISimplePacket GetStatus() => new KryptonSimplePacket(KryptonCmdPacketIdentifier.getStatus, sequencer.Sequence);
         public PacketInfo.ISimplePacket GetVersion() => new KryptonSimplePacket(KryptonCmdPacketIdentifier.getVersion, sequencer.Sequence);
@@ -101,7 +101,7 @@ namespace FiscalPlugin.Fiscals.Krypton
         }
         public override PacketInfo.ISimplePacket PayIO(decimal sum)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.payIO, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.payInOut, sequencer.Sequence);
             packet.AddDataArgument((byte)'1');
             var formSum = Math.Round(sum + 0.00M, 2).ToString(CultureInfo.GetCultureInfo("en-US"));
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(formSum));
@@ -141,13 +141,13 @@ namespace FiscalPlugin.Fiscals.Krypton
         }
         public PacketInfo.ISimplePacket CloseCheque(bool nonFiscal = false)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.closeReceipt, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.closeFiscalReceipt, sequencer.Sequence);
             packet.AddDataArgument(nonFiscal == true ? (byte)'0' : (byte)'1');
             return packet;
         }
         public override PacketInfo.ISimplePacket PrintArticulReport(bool likeZreport = false)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.ArticulReport, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.articleReport, sequencer.Sequence);
             packet.AddDataArgument((byte)'0'); //0 - по кодам, 1 - по коду, 2 - по артикулу
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes("999999"));
             return packet;
@@ -158,7 +158,7 @@ namespace FiscalPlugin.Fiscals.Krypton
             {
                 throw new DeviceException(string.Format("Задовгий коментар: \"{0}\" для фіскального чеку", comment));
             }
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.AddFiscalText, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.printComment, sequencer.Sequence);
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(comment));
             return packet;
         }
@@ -173,16 +173,16 @@ namespace FiscalPlugin.Fiscals.Krypton
                 if (sale.Amount.Value % 1 == 0 && sale.Amount <= 6)
                 {
                     isBeer = true;
-                    packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.paySaleBeverage, sequencer.Sequence);
+                    packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.saleProductAlcohol, sequencer.Sequence);
                 }
                 else
                 {
-                    packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.paySale, sequencer.Sequence);
+                    packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.saleProduct, sequencer.Sequence);
                 }
             }
             else
             {
-                packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.paySale, sequencer.Sequence);
+                packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.saleProduct, sequencer.Sequence);
             }            
 
             var code = Encoding.GetEncoding(1251).GetBytes(sale.Code);
@@ -212,19 +212,19 @@ namespace FiscalPlugin.Fiscals.Krypton
         }
         public override PacketInfo.ISimplePacket TryCancelOpenedCheque()
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.cancelFiscalReceipt, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.cancellationOpenedReceipt, sequencer.Sequence);
             packet.AddDataArgument((byte)'0');
             return packet;
         }
         public override PacketInfo.ISimplePacket Xreport(string cashier)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.printReport, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.dayReports, sequencer.Sequence);
             packet.AddDataArgument((byte)'1');
             return packet;
         }
         public override PacketInfo.ISimplePacket ZReport()
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.printReport, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.dayReports, sequencer.Sequence);
             packet.AddDataArgument((byte)'0');
             return packet;
         }
@@ -234,7 +234,7 @@ namespace FiscalPlugin.Fiscals.Krypton
         #region Only Krypton
         public PacketInfo.ISimplePacket GetSumInMemory()
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.getPayer, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.getCurrentSums, sequencer.Sequence);
             packet.AddDataArgument((byte)'3');  // blockSumWo
             packet.AddDataArgument((byte)'0');  // plu code
             packet.AddDataArgument((byte)'0');  // payment code
@@ -242,7 +242,7 @@ namespace FiscalPlugin.Fiscals.Krypton
         }
         public PacketInfo.ISimplePacket GetBankSumInMemory(int numberPayment)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.getPayer, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.getCurrentSums, sequencer.Sequence);
             packet.AddDataArgument((byte)'2');  // blockSumPay
             packet.AddDataArgument(Encoding.GetEncoding(1251).GetBytes(BitConverter.GetBytes(numberPayment)[0].ToString())[0]);  // payment code
             packet.AddDataArgument((byte)'0');  // zero
@@ -250,20 +250,55 @@ namespace FiscalPlugin.Fiscals.Krypton
         }
         public PacketInfo.ISimplePacket GetZReportNumber()
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.getZReportCount, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.dayInfoCounters, sequencer.Sequence);
             packet.AddDataArgument((byte)'0');  // report count
             return packet;
         }
 
-        public PacketInfo.ISimplePacket OpenTextDocument() => new KryptonSimplePacket(KryptonCmdPacketIdentifier.openTextDoccoment, sequencer.Sequence); // без параметров;
+        public PacketInfo.ISimplePacket OpenTextDocument() => new KryptonSimplePacket(KryptonCmdPacketIdentifier.openTextDocument, sequencer.Sequence); // без параметров;
         public PacketInfo.ISimplePacket ZReportCopy(int number)
         {
-            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.repPrint, sequencer.Sequence);
+            var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.zReportCopy, sequencer.Sequence);
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(number.ToString()));
             packet.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(number.ToString()));
             packet.AddDataArgument((byte)'0');
             return packet;
         }
         #endregion
+
+        public override PacketInfo.ISimplePacket CutPaper()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override PacketInfo.ISimplePacket GetReport()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override PacketInfo.ISimplePacket OpenCashbox()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override PacketInfo.ISimplePacket RegistrationCashier()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override PacketInfo.ISimplePacket SetExciseStamp(string mark)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override PacketInfo.ISimplePacket TrySendDataAndPersonalize(bool personalize = false)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override PacketInfo.ISimplePacket getDefaultSum()
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -289,5 +289,10 @@ namespace FiscalPlugin.Fiscals.Krypton
             return true;
         }
         #endregion
+
+        public override bool TrySendDataAndUnlockFiscal()
+        {
+            throw new NotSupportedException();
+        }
     }
 }

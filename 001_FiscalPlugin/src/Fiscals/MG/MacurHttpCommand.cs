@@ -1,10 +1,8 @@
 using System;
-using FiscalPlugin.Exceptions;
 using FiscalPlugin.PacketInfo;
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;
-using FiscalPlugin.Fiscals.MG.MGAnswerInfo;
 using static System.String;
 
 namespace FiscalPlugin.Fiscals.MG

@@ -33,7 +33,7 @@ namespace FiscalPlugin
                 new DeviceCustomEnumSettingValue() { Label = "Екселіо", Name = "Exellio", IsDefault = false },
                 new DeviceCustomEnumSettingValue() { Label = "Марія", Name = "Maria", IsDefault = false },
                 new DeviceCustomEnumSettingValue() { Label = "Марія TCP/IP", Name = "MariaTcp", IsDefault = false },
-                new DeviceCustomEnumSettingValue() { Label = FiscalPlugin.Fiscals.MG.MG.fiscalName, Name = "MG", IsDefault = false },
+                new DeviceCustomEnumSettingValue() { Label = global::FiscalPlugin.Fiscals.MG.MG.fiscalName, Name = "MG", IsDefault = false },
             }
         };
         #endregion

@@ -1,7 +1,6 @@
 using System;
 using FiscalPlugin.Fiscals.Exellio;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Data.Device;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;

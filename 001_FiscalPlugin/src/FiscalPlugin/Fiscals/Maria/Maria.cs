@@ -1,17 +1,13 @@
 using System.IO;
 using System.Threading;
 using FiscalPlugin.Fiscals;
-using FiscalPlugin.Fiscals.MG.Responses;
 using Resto.Front.Api;
-using Resto.Front.Api.Attributes.JetBrains;
-using Resto.Front.Api.Data.Cash;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 using System;
 using FiscalPlugin.PacketInfo;
-using StringExtensions.AnswerDataExtensions;
 using StringExtensions.PaymentTransaction;
 using System.Text;
 

@@ -1,9 +1,9 @@
 namespace FiscalPlugin.Fiscals.Maria
 {
-    using FiscalPlugin.Fiscals;
-    using FiscalPlugin.Fiscals.Maria.Answer;
-    using FiscalPlugin.Fiscals.Mini;
-    using FiscalPlugin.PacketInfo;
+    using global::FiscalPlugin.Fiscals;
+    using global::FiscalPlugin.Fiscals.Maria.Answer;
+    using global::FiscalPlugin.Fiscals.Mini;
+    using global::FiscalPlugin.PacketInfo;
     using Resto.Front.Api.Data.Device.Tasks;
     using Resto.Front.Api.Exceptions;
     using StringExtensions.PaymentTransaction;
@@ -438,6 +438,41 @@ namespace FiscalPlugin.Fiscals.Maria
             {
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(row));
             }
+        }
+
+        public override ISimplePacket CutPaper()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket DiscountSimple(decimal sum)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket IncreaseSimple(decimal sum)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket GetRTC()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket PaySimple(ChequePayment payment, bool isCash)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket TrySendDataAndPersonalize(bool personalize = false)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket getDefaultSum()
+        {
+            throw new NotSupportedException();
         }
     }
 }

@@ -1,4 +1,3 @@
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Exceptions;
 using System.IO;
 using System.Text;
@@ -32,10 +31,10 @@ namespace FiscalPlugin.Fiscals.MariaTcp
             var getFiscalDocumentsNumbersAndArticleMode = (commandHandler as MariaTcpCommandHandler).GetFiscalDocumentsNumbersAndArticleMode();
 
 
-            GLCN getFiscalDocumentsNumbersAndArticleModeResult = new GLCN(Encoding.GetEncoding(866).GetString(getFiscalDocumentsNumbersAndArticleMode.Data));
+            GLCN getFiscalDocumentsNumbersAndArticleModeResult = new GLCN(Encoding.GetEncoding(866).GetString(((MariaSimplePacket)getFiscalDocumentsNumbersAndArticleMode).Data));
 
             Logger.GetLogger().Info($"Номер чеку: {getFiscalDocumentsNumbersAndArticleModeResult.LastChequeNumber}, документу {getFiscalDocumentsNumbersAndArticleModeResult.LastDocumentNumber}, закритого {getFiscalDocumentsNumbersAndArticleModeResult.LastClosedDocumentNumber}, Z-звіт {getFiscalDocumentsNumbersAndArticleModeResult.FiscalReportNumber}. Режим артикульної таблиці {getFiscalDocumentsNumbersAndArticleModeResult.ArticleTableMode}");
-            if (getFiscalDocumentsNumbersAndArticleModeResult.ArticleTableMode != MariaArticleMode.Read)
+            if (getFiscalDocumentsNumbersAndArticleModeResult.ArticleTableMode != MariaArticleMode.RegistrationNew)
             {
                 (commandHandler as MariaTcpCommandHandler).SetArticleMode(MariaArticleMode.RegistrationNew);
             }

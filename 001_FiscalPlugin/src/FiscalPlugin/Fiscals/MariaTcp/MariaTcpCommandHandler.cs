@@ -134,7 +134,7 @@ namespace FiscalPlugin.Fiscals.MariaTcp
                     {
                         if (temp.Command.GetType().GetMember(temp.Command.ToString()) != null && temp.Command.GetType().GetMember(temp.Command.ToString()).Length > 0)
                         {
-                            if (((PacketTypeAttribute)Attribute.GetCustomAttribute(temp.Command.GetType().GetMember(temp.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.Error)
+                            if (((PacketTypeAttribute)Attribute.GetCustomAttribute(temp.Command.GetType().GetMember(temp.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.CriticalError)
                             {
                                 var errorDescription = ((ErrorDescriptionAttribute)Attribute.GetCustomAttribute(temp.Command.GetType().GetMember(temp.Command.ToString())[0], typeof(ErrorDescriptionAttribute))).Description;
                                 ReadStream(connPort.tcpClient);

@@ -8,7 +8,6 @@ using Resto.Front.Api;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.IO;
-using Resto.Front.Api.Data.Device;
 using TcpConnectWrap;
 using TcpConnectWrap.Models;
 using Resto.Front.Api.Data.Organization;

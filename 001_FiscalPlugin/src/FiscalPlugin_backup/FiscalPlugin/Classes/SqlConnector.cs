@@ -2,7 +2,7 @@ using System;
 using System.Data.SQLite;
 using Resto.Front.Api;
 using System.IO;
-using Resto.Front.Api.Data.Device;
+using System.Linq;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.SqlClient;
 using Resto.Front.Api.Data.Device.Tasks;

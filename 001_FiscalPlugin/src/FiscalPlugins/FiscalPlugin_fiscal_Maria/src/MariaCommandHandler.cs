@@ -191,7 +191,7 @@ namespace FiscalPlugin.Fiscals.Maria
                             MariaSimplePacket mariaSimplePacket = list.FirstOrDefault((MariaSimplePacket p) => p.Command != MariaCmdPacketIdentifier.READY && p.Command != MariaCmdPacketIdentifier.DONE && p.Command != MariaCmdPacketIdentifier.WAIT && p.Command != MariaCmdPacketIdentifier.PRN && p.Command != MariaCmdPacketIdentifier.WRK);
                             if (mariaSimplePacket != null)
                             {
-                                if (typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString()) != null && typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString()).Length != 0 && ((PacketTypeAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.Error)
+                                if (typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString()) != null && typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString()).Length != 0 && ((PacketTypeAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.CriticalError)
                                 {
                                     string description = ((ErrorDescriptionAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString())[0], typeof(ErrorDescriptionAttribute))).Description;
                                     portMariaF.DiscardInBuffer();
@@ -328,7 +328,7 @@ namespace FiscalPlugin.Fiscals.Maria
                             }
                             else
                             {
-                                if (typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString()) != null && typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString()).Length != 0 && ((PacketTypeAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.Error)
+                                if (typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString()) != null && typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString()).Length != 0 && ((PacketTypeAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.CriticalError)
                                 {
                                     string description = ((ErrorDescriptionAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString())[0], typeof(ErrorDescriptionAttribute))).Description;
                                     portMariaF.DiscardInBuffer();
@@ -455,6 +455,16 @@ namespace FiscalPlugin.Fiscals.Maria
                 Logger.GetLogger().Info(string.Format("Return CashRegisterResult with cash sum {0} and round -{1}", value, chequeTask.RoundSum.Value));
             }
             return new CashRegisterResult(value, ccas.IncomeSum - ccas.OutcomeSum + ccas.NonCashPayments - ccas.NonCashRefounds, gLCN.FiscalReportNumber, serialNumber, gLCN.LastClosedDocumentNumber, gLCN.LastChequeNumber, null, GetDateTime().ToString());
+        }
+
+        public override bool ParseError(byte[] data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool TrySendDataAndUnlockFiscal()
+        {
+            throw new NotSupportedException();
         }
     }
 }

@@ -123,5 +123,10 @@ namespace FiscalPlugin.Fiscals.Maria
             if (data == null) data = new List<byte>();
             data.AddRange(args);
         }
+
+        public override T ReadStruct<T>(int commandNumber, int size)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -3,6 +3,8 @@ using FiscalPlugin.PacketInfo;
 
 namespace FiscalPlugin.Fiscals.Maria
 {
+    using FiscalPlugin = global::FiscalPlugin;
+
     public enum MariaCmdPacketIdentifier
     {
         NONE,
@@ -36,6 +38,10 @@ namespace FiscalPlugin.Fiscals.Maria
         FIRP,
         [PacketType(FiscalPlugin.PacketAttributes.PacketType.Info)]
         PREP,
+        [PacketType(FiscalPlugin.PacketAttributes.PacketType.Info)]
+        DOSZ,
+        [PacketType(FiscalPlugin.PacketAttributes.PacketType.Info)]
+        DOPZ,
         [PacketType(FiscalPlugin.PacketAttributes.PacketType.Info)]
         CANC,
         [PacketType(FiscalPlugin.PacketAttributes.PacketType.Info)]

@@ -39,6 +39,9 @@ namespace FiscalPlugin.Fiscals.Krypton
         openTextDocument = (byte)'`',
         zReportCopy = (byte)'ï',
         printComment = (byte)'a',
+        binary = 0x01,
+        nak = 0x15,
+        syn = 0x16,
 
     }
 }

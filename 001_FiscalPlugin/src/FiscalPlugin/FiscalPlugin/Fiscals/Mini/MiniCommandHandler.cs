@@ -12,14 +12,13 @@ using System.Threading;
 using FiscalPlugin.HandlersProperties;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;
-using Resto.Front.Api.Data.Device;
 
 /// <summary>
 /// Содержит методы и свойства для работы с mini-фискалом
 /// </summary>
 namespace FiscalPlugin.Fiscals.Mini
 {
-    public class MiniCommandHandler : API4.CommandHandler, INeedRequestSetExciseStamp
+    public class MiniCommandHandler : CommandHandler, INeedRequestSetExciseStamp
     {
         #region Свойства
 

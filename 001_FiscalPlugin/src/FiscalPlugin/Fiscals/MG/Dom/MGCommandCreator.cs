@@ -3,10 +3,8 @@ using System;
 using System.Linq;
 using FiscalPlugin.Fiscals.MG.MGJsonModels.Request;
 using FiscalPlugin.PacketInfo;
-using FiscalPlugin.Dto;
 using FiscalPlugin.Fiscals.MG.MGJsonModels.Response;
 using Newtonsoft.Json;
-using Resto.Front.Api.Data.Device;
 using Resto.Front.Api.Exceptions;
 
 namespace FiscalPlugin.Fiscals.MG
@@ -145,6 +143,26 @@ namespace FiscalPlugin.Fiscals.MG
             MGPacket packet = new MGPacket(PacketType.DoZReportCopy);
             packet.uriPath = string.Format(packet.uriPath, number);
             return packet;
+        }
+
+        public override ISimplePacket GetRTC()
+        {
+            return null;
+        }
+
+        public override ISimplePacket GetReport()
+        {
+            return null;
+        }
+
+        public override ISimplePacket OpenCashbox()
+        {
+            return null;
+        }
+
+        public override ISimplePacket getDefaultSum()
+        {
+            return null;
         }
     }
 }

@@ -9,7 +9,6 @@ using System.Net.Http;
 using FiscalPlugin.Fiscals.MG.MGJsonModels.Response;
 using Newtonsoft.Json;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Data.Device;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Net.Configuration;
@@ -223,6 +222,21 @@ namespace FiscalPlugin.Fiscals.MG
                 Logger.GetLogger().Info("No assembly SettingsSection");
             Logger.GetLogger().Info("Fail UseUnsafeHeaderParsing");
             return false;
+        }
+
+        public override bool ParseError(byte[] data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool TryCancelOpenedCheque()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool TrySendDataAndUnlockFiscal()
+        {
+            throw new NotSupportedException();
         }
     }
 }

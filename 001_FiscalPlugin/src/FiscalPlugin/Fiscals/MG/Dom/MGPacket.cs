@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using FiscalPlugin.PacketInfo;
-using Resto.Front.Api.Data.Device;
 using System.Net.Http;
 using Newtonsoft.Json;
 
@@ -42,6 +41,16 @@ namespace FiscalPlugin.Fiscals.MG
             packetType = sendedPacket.packetType;
             httpRequestType=sendedPacket.httpRequestType;
             uriPath=sendedPacket.uriPath;
+        }
+
+        public override byte[] GetBytes()
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override T ReadStruct<T>(int commandNumber, int size)
+        {
+            throw new System.NotSupportedException();
         }
     }
 }

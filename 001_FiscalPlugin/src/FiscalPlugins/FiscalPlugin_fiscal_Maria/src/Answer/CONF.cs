@@ -1,6 +1,6 @@
 namespace FiscalPlugin.Fiscals.Maria.Answer
 {
-    [FiscalPlugin.PacketAttributes.FullRawClassLength((148))]
+    [global::FiscalPlugin.PacketAttributes.FullRawClassLength((148))]
     public class CONF : MariaBaseDataPiece
     {
         [PacketAttributes.ParameterRawLength(10)]

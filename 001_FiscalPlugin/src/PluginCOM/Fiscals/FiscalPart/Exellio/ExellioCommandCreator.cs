@@ -31,7 +31,7 @@ namespace FiscalPlugin.Fiscals.Exellio
         {
             if (((string) sale.CommodityMark).IsExciseStamp() && (sale.Amount.Value % decimal.One != decimal.Zero || sale.Amount.Value > 6M))
                 throw new DeviceException("Дана модель РРО має такі обмеження для позицій з доданою акцизною маркою:\r\n- дозволено тільки цілу кількість одиниць\r\n- в одному рядку не більше 6 одиниць");
-            ExellioSimplePacket sendData = new ExellioSimplePacket(ExellioCmdPacketIdentifier.discountSimpleSale, sequencer.Sequence);
+            ExellioSimplePacket sendData = new ExellioSimplePacket(ExellioCmdPacketIdentifier.programArticle, sequencer.Sequence);
             sendData.AddDataArgument(80);
             sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(ExellioCommandCreator.taxes[Convert.ToInt32(sale.TaxId)]));
             sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sale.Code));
@@ -63,7 +63,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public override ISimplePacket ChangeCashierName(string cashierName)
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.ChangeCashierName, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.setCashierName, sequencer.Sequence);
             exellioSimplePacket.AddDataArgument(49);
             exellioSimplePacket.AddDataArgument(44);
             exellioSimplePacket.AddDataArguments(new byte[4] { 48, 48, 48, 48 });
@@ -73,7 +73,7 @@ namespace FiscalPlugin.Fiscals.Exellio
         }
 
         public override ISimplePacket CutPaper() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.CutPaper, sequencer.Sequence);
+            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.cutPaper, sequencer.Sequence);
 
         public override ISimplePacket GetPeriodReport(DateTime from, DateTime to, bool simple = false)
         {
@@ -87,20 +87,20 @@ namespace FiscalPlugin.Fiscals.Exellio
         }
 
         public override ISimplePacket GetRTC() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.GetRTC, sequencer.Sequence);
+            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.getTime, sequencer.Sequence);
 
         public override ISimplePacket GetSerialNumber()
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.PCDataRequest, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.getSerial, sequencer.Sequence);
             exellioSimplePacket.AddDataArgument(48);
             return (ISimplePacket) exellioSimplePacket;
         }
 
         public override ISimplePacket GetStatus() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.GetStatus, sequencer.Sequence);
+            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.getStatus, sequencer.Sequence);
 
         public ISimplePacket GetVersion() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.PCDataRequest, sequencer.Sequence);
+            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.getVersion, sequencer.Sequence);
 
         public override ISimplePacket OpenReceipt(bool refund = false)
         {
@@ -131,7 +131,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public override ISimplePacket PayIO(Decimal sum)
         {
-            ExellioSimplePacket data = new ExellioSimplePacket(ExellioCmdPacketIdentifier.PayIO, sequencer.Sequence);
+            ExellioSimplePacket data = new ExellioSimplePacket(ExellioCmdPacketIdentifier.payInOut, sequencer.Sequence);
             if (sum != Decimal.Zero)
             {
                 string str = Math.Round(sum + 0.00M, 2).ToString((IFormatProvider)CultureInfo.GetCultureInfo("en-US"));
@@ -142,7 +142,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public override ISimplePacket PaySimple(ChequePayment payment, bool isCash)
         {
-            ExellioSimplePacket data = new ExellioSimplePacket(ExellioCmdPacketIdentifier.PayTypeSimpleSale, this.sequencer.Sequence);
+            ExellioSimplePacket data = new ExellioSimplePacket(ExellioCmdPacketIdentifier.subTotal, this.sequencer.Sequence);
             data.AddDataArgument(9);
             data.AddDataArgument(isCash ? (byte)80 : (byte)68);
             if (isCash && payment.Sum % 0.1M > Decimal.Zero)
@@ -153,11 +153,11 @@ namespace FiscalPlugin.Fiscals.Exellio
         }
 
         public ISimplePacket CloseCheque(bool nonFiscal = false) => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.CloseCheque, sequencer.Sequence);
+            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.closeFiscalReceipt, sequencer.Sequence);
 
         public override ISimplePacket PrintArticulReport(bool likeZreport = false)
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.ArticleReport, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.articleReport, sequencer.Sequence);
             exellioSimplePacket.AddDataArguments(new byte[6] { 48, 48, 48, 48, 48, 48 });
             exellioSimplePacket.AddDataArgument(83);
             exellioSimplePacket.AddDataArguments(new byte[9]
@@ -177,7 +177,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public override ISimplePacket PrintComment(string comment)
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.Title, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.printTextLine, sequencer.Sequence);
             if (comment.Length >= 42)
                 throw new DeviceException("Задовгий коментар: \"" + comment + "\" для фіскального чеку");
             exellioSimplePacket.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(comment));
@@ -186,7 +186,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public override ISimplePacket SalePluSimple(ChequeSale sale)
         {
-            ExellioSimplePacket data = new ExellioSimplePacket(ExellioCmdPacketIdentifier.PluSimpleSale, sequencer.Sequence);
+            ExellioSimplePacket data = new ExellioSimplePacket(ExellioCmdPacketIdentifier.saleProduct, sequencer.Sequence);
             data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sale.Code));
             var value = Math.Round(Convert.ToDecimal(sale.Amount.GetValueOrDefault(Decimal.One) + 0.000M), 3);
             if(value != decimal.One)
@@ -219,18 +219,18 @@ namespace FiscalPlugin.Fiscals.Exellio
         }
 
         public override ISimplePacket TryCancelOpenedCheque() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.CancelCheque, sequencer.Sequence);
+            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.cancellationOpenedReceipt, sequencer.Sequence);
 
         public override ISimplePacket TrySendDataAndPersonalize(bool personalize = false)
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.UnlockFiscal, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.taxExchange, sequencer.Sequence);
             exellioSimplePacket.AddDataArguments(new byte[2] {78, 44 });
             return (ISimplePacket) exellioSimplePacket;
         }
 
         public override ISimplePacket Xreport(string cashier)
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.XRepot, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.dayReports, sequencer.Sequence);
             exellioSimplePacket.AddDataArguments(new byte[4] { 48, 48, 48, 48 });
             exellioSimplePacket.AddDataArgument(44);
             exellioSimplePacket.AddDataArgument(50);
@@ -239,7 +239,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public override ISimplePacket ZReport()
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.XRepot, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.dayReports, sequencer.Sequence);
             exellioSimplePacket.AddDataArguments(new byte[4] { 48, 48, 48, 48 });
             exellioSimplePacket.AddDataArgument(44);
             exellioSimplePacket.AddDataArgument(48);
@@ -247,14 +247,14 @@ namespace FiscalPlugin.Fiscals.Exellio
         }
 
         public ISimplePacket GetSumInMemory() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.sumInMemoryRequest, sequencer.Sequence);
+            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.getCurrentSums, sequencer.Sequence);
 
         public ISimplePacket OpenTextDocument() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.openUnfiscalReceipt, sequencer.Sequence);
+            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.openTextDocument, sequencer.Sequence);
 
         public ISimplePacket PlayMelody(int freq = 2000, int period = 300)
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.Melody, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.playMelody, sequencer.Sequence);
             exellioSimplePacket.AddDataArguments(BitConverter.GetBytes(freq));
             exellioSimplePacket.AddDataArgument(44);
             exellioSimplePacket.AddDataArguments(BitConverter.GetBytes(period));
@@ -263,7 +263,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public ISimplePacket ClearAllArticle()
         {
-            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.AddPluSimple, sequencer.Sequence);
+            ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.programArticle, sequencer.Sequence);
             exellioSimplePacket.AddDataArguments(new byte[7]
             {
         68,
@@ -275,6 +275,41 @@ namespace FiscalPlugin.Fiscals.Exellio
         48
             });
             return (ISimplePacket) exellioSimplePacket;
+        }
+
+        public override ISimplePacket DiscountSimple(decimal sum)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket GetReport()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket IncreaseSimple(decimal sum)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket OpenCashbox()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket RegistrationCashier()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket SetExciseStamp(string mark)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket getDefaultSum()
+        {
+            throw new NotSupportedException();
         }
     }
 }

@@ -105,7 +105,7 @@ namespace FiscalPlugin.Fiscals.Exellio
             string codeUkTzed;
             string withoutCodeUKTzed = sale.GetNameWithoutCodeUKTZED(out codeUkTzed);
             sale.Name = withoutCodeUKTzed;
-            if (codeUkTzed == null || !((string) sale.TaricCode).IsNullOrEmpty())
+            if (codeUkTzed == null || !string.IsNullOrEmpty(sale.TaricCode))
                 return;
             sale.TaricCode = codeUkTzed;
         }
@@ -224,5 +224,10 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public ISimplePacket ManualClearArticles() => 
             SendRequest(commandCreator.ClearAllArticle());
+
+        public override bool TrySendDataAndUnlockFiscal()
+        {
+            throw new NotSupportedException();
+        }
     }
 }

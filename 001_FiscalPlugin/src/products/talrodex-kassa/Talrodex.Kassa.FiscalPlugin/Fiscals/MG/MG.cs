@@ -2,11 +2,7 @@ using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api;
 using FiscalPlugin.PacketInfo;
 using Resto.Front.Api.Data.Device.Results;
-using FiscalPlugin.TCPClient;
 using Resto.Front.Api.Exceptions;
-using Talrodex.Kassa.FiscalPlugin.Logging;
-using static Talrodex.Kassa.FiscalPlugin.Logging.LoggingConfiguration;
-using FiscalPlugin.ModelView;
 
 
 namespace FiscalPlugin.Fiscals.MG

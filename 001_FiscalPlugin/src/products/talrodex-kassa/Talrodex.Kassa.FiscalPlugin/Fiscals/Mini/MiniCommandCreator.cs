@@ -1,16 +1,12 @@
 using FiscalPlugin.PacketInfo;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.PaymentTransaction;
 using StringExtensions.PaymentTransaction;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
-using Resto.Front.Api.PluginContext;
-using Talrodex.Kassa.FiscalPlugin;
-using static Talrodex.Kassa.FiscalPlugin.Logging.LoggingConfiguration;
 using StringExtensions;
 
 namespace FiscalPlugin.Fiscals.Mini
@@ -308,6 +304,26 @@ namespace FiscalPlugin.Fiscals.Mini
             simplePacket.data.AddRange(BitConverter.GetBytes(number)); //с номера сессии
             simplePacket.data.AddRange(BitConverter.GetBytes(number)); //по номер сессии
             return simplePacket;
+        }
+
+        public override ISimplePacket ChangeCashierName(string cashierName)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket CutPaper()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket OpenCashbox()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ISimplePacket getDefaultSum()
+        {
+            throw new NotSupportedException();
         }
     }
 }

@@ -53,5 +53,10 @@ namespace FiscalPlugin.Fiscals.Mini
             dataBytes.AddRange(MiniCommandCreator.hashCalculator.ComputeChecksumBytes(dataBytes.ToArray()));
             return dataBytes.ToArray();
         }
+
+        public override T ReadStruct<T>(int commandNumber, int size)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

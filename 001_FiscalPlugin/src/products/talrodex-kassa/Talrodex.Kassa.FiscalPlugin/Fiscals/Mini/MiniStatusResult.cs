@@ -42,7 +42,7 @@ namespace FiscalPlugin.Fiscals.Mini
 
         public MiniStatusResult(byte[] data)
         {
-            if (!new byte[] { data[3], data[4] }.SequenceEqual(FiscalPlugin.Fiscals.Mini.Commmand.RP))
+            if (!new byte[] { data[3], data[4] }.SequenceEqual(Mini.Commmand.RP))
             {
                 throw new Exception("Command is not getReport");
             }
