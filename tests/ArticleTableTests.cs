@@ -15,6 +15,8 @@ namespace FiscalPlugin.Tests
         readonly ProgrammingArticleHandler articles = new ProgrammingArticleHandler();
         readonly AbstractFiscal fiscal = new Mini(new FiscalCashRegisterSettings(new CashRegisterSettings()));
 
+        readonly string[] pluginFolders = { FiscalPlugin.newPathToPluginData, FiscalPlugin.oldPathToPluginData };
+
         public ArticleTableTests()
         {
             FiscalPlugin.newPathToPluginData = folder;
@@ -23,7 +25,12 @@ namespace FiscalPlugin.Tests
             articles.SetSqlContext(sql);
         }
 
-        public void Dispose() => Directory.Delete(folder, true);
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+            FiscalPlugin.newPathToPluginData = pluginFolders[0];
+            FiscalPlugin.oldPathToPluginData = pluginFolders[1];
+        }
 
         static ChequeSale Dish(string tax, string barcode = null) =>
             new ChequeSale { ProductId = Guid.NewGuid(), Name = "Борщ", TaxId = tax, CommodityCode = barcode, Amount = 1, Price = 85 };

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using FiscalPlugin.GlobalConfig;
@@ -47,6 +49,15 @@ namespace FiscalPlugin
 
 		public FiscalPlugin()
 		{
+			newPathToPluginData = PluginContext.Integration.GetDataStorageDirectoryPath();
+			oldPathToPluginData = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+			fullPathToDbStumps = Path.Combine(newPathToPluginData, "ExciseStumps.db");
+			oldFullPathToDbStumps = Path.Combine(oldPathToPluginData, "ExciseStumps.db");
+			Version.TryParse(PluginContext.Integration.GetApplicationVersion(), out currentFrontVersion);
+			versionFromPrepaymentChange = new Version(7, 5);
+			versionCanAddManyCountProductWithCode = new Version(7, 0);
+			versionFromRoundNewScheme = new Version(7, 5);
+			exciseStampPrefix = BarcodeScanHandler.exciseStampPrefix;
 			var cashRegisterFactory = new FiskalCashRegisterFactory();
 			PluginContext.Log.Info($"Start initilize SQL for stump {fullPathToDbStumps}");
 			SqlConnector.InitilizeStampBd(fullPathToDbStumps);

@@ -24,9 +24,9 @@ namespace FiscalPlugin
 
         public void Initilize(string fiscalName)
         {
-            dbFullPath = FiscalPlugin.newPathToPluginData + $"\\{fiscalName}.db";
-            oldDbFullPath = FiscalPlugin.oldPathToPluginData + $"\\{fiscalName}.db";
-            backupDbFullPath = FiscalPlugin.oldPathToPluginData + $"\\{fiscalName}{backupSufix}";
+            dbFullPath = Path.Combine(FiscalPlugin.newPathToPluginData, $"{fiscalName}.db");
+            oldDbFullPath = Path.Combine(FiscalPlugin.oldPathToPluginData, $"{fiscalName}.db");
+            backupDbFullPath = Path.Combine(FiscalPlugin.oldPathToPluginData, $"{fiscalName}{backupSufix}");
 
             if (!Directory.Exists(FiscalPlugin.newPathToPluginData)) //Если папка не сущ-т, создать
             {

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Device.Settings;
+using Resto.Front.Api.Data.Device.Tasks;
+using Resto.Front.Api.Devices;
+using Resto.Front.Api.UI;
+
+namespace FiscalPlugin.Tests
+{
+    /// <summary>The host's side for device tests. iikoFront starts a plug-in once per process, so one
+    /// in-memory host with one plug-in and its data folder serve the whole run.</summary>
+    public class DeviceHarness : IDisposable
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "fiscal-" + Guid.NewGuid().ToString("N"));
+        public static readonly InMemoryHost Host = new InMemoryHost { DataFolder = Folder };
+        public static readonly FiscalPlugin Plugin;
+        public static readonly ICashRegisterFactory Factory;
+        public readonly StringWriter DeviceLog = new StringWriter();
+        /// <summary>A serial number of this test's own, so that its device database starts empty.</summary>
+        public readonly string Serial = "MR" + new Random().Next(10000000, 99999999);
+
+        static DeviceHarness()
+        {
+            Directory.CreateDirectory(Folder);
+            Host.Install();
+            Plugin = new FiscalPlugin();
+            Factory = Host.CashRegisterFactories.Single();
+        }
+
+        /// <summary>The registered factory's default settings with the model and connection chosen, as the cashier sets them.</summary>
+        public CashRegisterSettings Settings(string model, string connection, string address = "127.0.0.1", int port = 0, int com = 1)
+        {
+            var settings = (CashRegisterSettings)Factory.DefaultDeviceSettings;
+            Choose(settings, "FiscalType", model);
+            Choose(settings, "ConnectionType", connection);
+            Choose(settings, "BaudRate", "115200");
+            Setting<DeviceStringSetting>(settings, "ipAddress").Value = address;
+            Setting<DeviceNumberSetting>(settings, "ipPort").Value = port;
+            Setting<DeviceNumberSetting>(settings, "COM").Value = com;
+            Setting<DeviceNumberSetting>(settings, "DefaultTax").Value = null;
+            return settings;
+        }
+
+        public static T Setting<T>(CashRegisterSettings settings, string name) where T : DeviceSetting =>
+            (T)settings.Settings.Single(s => s.Name == name);
+
+        static void Choose(CashRegisterSettings settings, string name, string value)
+        {
+            foreach (var v in Setting<DeviceCustomEnumSetting>(settings, name).Values)
+                v.IsDefault = v.Name == value;
+        }
+
+        /// <summary>The fiscal model built and started from settings, as the cash register does in Start.</summary>
+        public AbstractFiscal StartFiscal(CashRegisterSettings settings)
+        {
+            var all = new FiscalCashRegisterSettings(settings);
+            var fiscal = new FiscalBuilder().CreateFiscal(all);
+            fiscal.StartFiscal(new FiscalConfig(all));
+            return fiscal;
+        }
+
+        public string[] DeviceCommands(string prefix) =>
+            DeviceLog.ToString().Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
+
+        public void Dispose()
+        {
+            foreach (var db in Directory.GetFiles(Folder, Serial + "*"))
+                File.Delete(db);
+        }
+
+        /// <summary>Two dishes of different taxes, one discounted, paid part cash and part card with slip data.</summary>
+        public static ChequeTask TwoDishCheque(bool refund = false) => new ChequeTask
+        {
+            OrderId = Guid.NewGuid(),
+            OrderNumber = 17,
+            IsRefund = refund,
+            ResultSum = 205.50m,
+            CashPayment = 100m,
+            CashPayments = { new ChequePayment { Sum = 100m } },
+            CardPayments = { new ChequePayment { Sum = 105.50m } },
+            TextAfterCheque = "ПРИВАТБАНК\nТЕРМІНАЛ: S1A2B3C4\nЕПЗ: 5168XXXXXXXX1234\nПЛАТІЖНА СИСТЕМА: MASTERCARD\nКОД АВТ.: 123456\nRRN: 123456789012",
+            Sales =
+            {
+                new ChequeSale { ProductId = Guid.NewGuid(), Name = "Борщ з пампушками", TaxId = "1", Amount = 2, Price = 85m, DiscountSum = 10m, Sum = 160m },
+                new ChequeSale { ProductId = Guid.NewGuid(), Name = "Кава", TaxId = "2", Amount = 1, Price = 45.50m, Sum = 45.50m },
+            }
+        };
+    }
+
+    /// <summary>The cashier's answers: every yes/no popup gets Answer; what was shown is kept.</summary>
+    public class Cashier : IViewManager
+    {
+        public bool Answer = true;
+        public int Choice = -1;
+        public string Typed;
+        public readonly List<string> Shown = new List<string>();
+
+        public void ShowOkPopup(string title, string message) => Shown.Add(message);
+        public void ShowClosePopup(string title, string message) => Shown.Add(title + " " + message);
+        public void ShowErrorPopup(string message) => Shown.Add(message);
+        public bool ShowYesNoPopup(string title, string message) { Shown.Add(message); return Answer; }
+        public int ShowChooserPopup(string title, IReadOnlyList<string> items, int selectedIndex, ButtonWidth buttonWidth) { Shown.Add(title); return Choice; }
+        public string ShowKeyboard(string title, string initialText, bool isMultiline, int maxLength, bool capitalize, bool isPassword) { Shown.Add(title); return Typed; }
+    }
+}
