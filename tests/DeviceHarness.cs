@@ -26,31 +26,16 @@ namespace FiscalPlugin.Tests
         {
             Directory.CreateDirectory(Folder);
             Host.Install();
-            Plugin = new FiscalPlugin();
+            Plugin = (FiscalPlugin)Example.Program.LoadPlugin(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FiscalPlugin.dll"));
             Factory = Host.CashRegisterFactories.Single();
         }
 
-        /// <summary>The registered factory's default settings with the model and connection chosen, as the cashier sets them.</summary>
-        public CashRegisterSettings Settings(string model, string connection, string address = "127.0.0.1", int port = 0, int com = 1)
+        /// <summary>The registered factory's default settings with the model and connection chosen, as the example sets them.</summary>
+        public CashRegisterSettings Settings(string model, string connection, string address = "127.0.0.1", int port = 0, int com = 1, int? defaultTax = null)
         {
-            var settings = (CashRegisterSettings)Factory.DefaultDeviceSettings;
-            Choose(settings, "FiscalType", model);
-            Choose(settings, "ConnectionType", connection);
-            Choose(settings, "BaudRate", "115200");
-            Setting<DeviceStringSetting>(settings, "ipAddress").Value = address;
-            Setting<DeviceNumberSetting>(settings, "ipPort").Value = port;
-            Setting<DeviceNumberSetting>(settings, "COM").Value = com;
-            Setting<DeviceNumberSetting>(settings, "DefaultTax").Value = null;
+            var settings = Example.Program.DeviceSettings(Factory, model, connection, address, port, com);
+            Example.Program.Setting<DeviceNumberSetting>(settings, "DefaultTax").Value = defaultTax;
             return settings;
-        }
-
-        public static T Setting<T>(CashRegisterSettings settings, string name) where T : DeviceSetting =>
-            (T)settings.Settings.Single(s => s.Name == name);
-
-        static void Choose(CashRegisterSettings settings, string name, string value)
-        {
-            foreach (var v in Setting<DeviceCustomEnumSetting>(settings, name).Values)
-                v.IsDefault = v.Name == value;
         }
 
         /// <summary>The fiscal model built and started from settings, as the cash register does in Start.</summary>

@@ -87,7 +87,7 @@ namespace FiscalPlugin.Tests
             Assert.Equal("Не задано податок для страви Кава", error.Message);
             Assert.Empty(harness.DeviceCommands("MARIA <- COMP"));
 
-            var withDefault = harness.StartFiscal(SettingsWithDefaultTax(3));
+            var withDefault = harness.StartFiscal(harness.Settings("MariaTcp", "IP", port: ((IPEndPoint)device.LocalEndpoint).Port, defaultTax: 3));
             cashier.Answer = false;
             Assert.Throws<DeviceException>(() => withDefault.DoCheque(cheque, cashier));
             cashier.Answer = true;
@@ -96,13 +96,6 @@ namespace FiscalPlugin.Tests
 
             Assert.StartsWith("MARIA <- FISC 'Кава' 1 x 45.50 = 45.50, tax В 0.00%", harness.DeviceCommands("MARIA <- FISC").Last());
             Assert.Single(harness.DeviceCommands("MARIA <- COMP"));
-        }
-
-        Resto.Front.Api.Data.Device.Settings.CashRegisterSettings SettingsWithDefaultTax(int tax)
-        {
-            var settings = harness.Settings("MariaTcp", "IP", port: ((IPEndPoint)device.LocalEndpoint).Port);
-            DeviceHarness.Setting<Resto.Front.Api.Data.Device.Settings.DeviceNumberSetting>(settings, "DefaultTax").Value = tax;
-            return settings;
         }
 
         [Fact]

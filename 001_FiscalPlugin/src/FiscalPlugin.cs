@@ -152,6 +152,7 @@ namespace FiscalPlugin
 			allSettings = new FiscalCashRegisterSettings(settings);
 			fiscalBuilder = new FiscalBuilder();
 			this.settings = settings;
+			this.deviceId = deviceId;
 		}
 
 		public Guid DeviceId
