@@ -69,8 +69,8 @@ namespace FiscalPlugin.Tests
             TextAfterCheque = "ПРИВАТБАНК\nТЕРМІНАЛ: S1A2B3C4\nЕПЗ: 5168XXXXXXXX1234\nПЛАТІЖНА СИСТЕМА: MASTERCARD\nКОД АВТ.: 123456\nRRN: 123456789012",
             Sales =
             {
-                new ChequeSale { ProductId = Guid.NewGuid(), Name = "Борщ з пампушками", TaxId = "1", Amount = 2, Price = 85m, DiscountSum = 10m, Sum = 160m },
-                new ChequeSale { ProductId = Guid.NewGuid(), Name = "Кава", TaxId = "2", Amount = 1, Price = 45.50m, Sum = 45.50m },
+                new ChequeSale { ProductId = Guid.NewGuid(), Name = "Борщ з пампушками", TaxId = "1", Amount = 2, Price = 85m, DiscountSum = 10m, IncreaseSum = 0m, Sum = 160m },
+                new ChequeSale { ProductId = Guid.NewGuid(), Name = "Кава", TaxId = "2", Amount = 1, Price = 45.50m, DiscountSum = 0m, IncreaseSum = 0m, Sum = 45.50m },
             }
         };
     }
@@ -89,5 +89,19 @@ namespace FiscalPlugin.Tests
         public bool ShowYesNoPopup(string title, string message) { Shown.Add(message); return Answer; }
         public int ShowChooserPopup(string title, IReadOnlyList<string> items, int selectedIndex, ButtonWidth buttonWidth) { Shown.Add(title); return Choice; }
         public string ShowKeyboard(string title, string initialText, bool isMultiline, int maxLength, bool capitalize, bool isPassword) { Shown.Add(title); return Typed; }
+    }
+}
+
+namespace FiscalPlugin.Tests
+{
+    /// <summary>Keeps what the plug-in logs, for the models that print their packets to the log.</summary>
+    public class RecordingLog : Resto.Front.Api.ILog
+    {
+        public readonly List<string> Lines = new List<string>();
+        public void Info(string message) => Lines.Add(message);
+        public void InfoFormat(string format, params object[] args) => Lines.Add(string.Format(format, args));
+        public void Warn(string message) => Lines.Add(message);
+        public void WarnFormat(string format, params object[] args) => Lines.Add(string.Format(format, args));
+        public void Error(string message) => Lines.Add(message);
     }
 }

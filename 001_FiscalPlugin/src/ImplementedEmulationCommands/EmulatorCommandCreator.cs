@@ -126,9 +126,9 @@ namespace FiscalPlugin.Fiscals.Emulator
             byte taxIndex2 = 0;
 
             if (sale.TaxId.Length > 1)
-                taxIndex1 = Convert.ToByte(sale.TaxId[1]);
+                taxIndex1 = Convert.ToByte(sale.TaxId[1].ToString());
 
-            taxIndex2 = Convert.ToByte(sale.TaxId[0]);
+            taxIndex2 = Convert.ToByte(sale.TaxId[0].ToString());
 
             for (byte i = 1; i <= 8; i++)
             {
@@ -136,7 +136,7 @@ namespace FiscalPlugin.Fiscals.Emulator
                 {
                     simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(taxesLettersToIdList[i])); // буква налоговой ставки
                     simplePacket.AddDataArgument(Convert.ToByte('0')); //0 - выбор ставки, 1 - установление размера ставки
-                    simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(mariaTaxes.taxRecords[i].taxFeePercent.DecimalToFixedLengthStringWithoutPoint(4))); // процент налоговой ставки
+                    simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(mariaTaxes.taxRecords[i - 1].taxFeePercent.DecimalToFixedLengthStringWithoutPoint(4))); // процент налоговой ставки
                     continue;
                 }
                 simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes("000000")); //Параметры остальных налоговых ставок, если они должны быть неизменными
@@ -207,9 +207,9 @@ namespace FiscalPlugin.Fiscals.Emulator
             byte taxIndex2 = 0;
 
             if (sale.TaxId.Length > 1)
-                taxIndex1 = Convert.ToByte(sale.TaxId[1]);
+                taxIndex1 = Convert.ToByte(sale.TaxId[1].ToString());
 
-            taxIndex2 = Convert.ToByte(sale.TaxId[0]);
+            taxIndex2 = Convert.ToByte(sale.TaxId[0].ToString());
 
             for (byte i = 1; i <= 8; i++)
             {
@@ -217,7 +217,7 @@ namespace FiscalPlugin.Fiscals.Emulator
                 {
                     simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(taxesLettersToIdList[i])); // буква налоговой ставки
                     simplePacket.AddDataArgument(Convert.ToByte('0')); //0 - выбор ставки, 1 - установление размера ставки
-                    simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(mariaTaxes.taxRecords[i].taxFeePercent.DecimalToFixedLengthStringWithoutPoint(4))); // процент налоговой ставки
+                    simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(mariaTaxes.taxRecords[i - 1].taxFeePercent.DecimalToFixedLengthStringWithoutPoint(4))); // процент налоговой ставки
                     continue;
                 }
                 simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes("000000")); //Параметры остальных налоговых ставок, если они должны быть неизменными
