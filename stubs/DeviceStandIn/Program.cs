@@ -13,7 +13,8 @@ namespace DeviceStandIn
     {
         const string Usage =
             "usage: DeviceStandIn.exe maria-tcp <port>      Maria TCP/IP on 127.0.0.1:<port>\n" +
-            "       DeviceStandIn.exe maria-com <device>    Maria 304T on the device end of a pseudo-terminal pair";
+            "       DeviceStandIn.exe maria-com <device>    Maria 304T on the device end of a pseudo-terminal pair\n" +
+            "       DeviceStandIn.exe mg-http <port>        MG N707TS, HTTP on 127.0.0.1:<port>";
 
         public static int Main(string[] args)
         {
@@ -32,6 +33,10 @@ namespace DeviceStandIn
                 case "maria-com":
                     Console.WriteLine($"Maria 304T stand-in on {args[1]}");
                     ServeTty(args[1], (input, output) => new MariaDevice().Serve(input, output, true));
+                    break;
+                case "mg-http":
+                    new MgDevice().Listen(int.Parse(args[1]));
+                    Console.WriteLine($"MG N707TS stand-in listening on http://127.0.0.1:{args[1]}/");
                     break;
                 default:
                     Console.Error.WriteLine(Usage);
