@@ -11,6 +11,7 @@ using Resto.Front.Api;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Settings;
 using Resto.Front.Api.Data.Device.Tasks;
+using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.UI;
@@ -26,7 +27,11 @@ namespace Example
 
         const string Commands =
             "commands: open | cheque <json file> | payin <sum> | payout <sum> | x | z | data | status |\n" +
-            "          io <command> <parameters...> | info | driver | query | stop | start | quit";
+            "          io <command> <parameters...> | info | driver | query | stop | start |\n" +
+            "          scan <barcode> | stamp | order | quit";
+
+        static InMemoryHost host;
+        static Order order;
 
         public static int Main(string[] args)
         {
@@ -40,8 +45,10 @@ namespace Example
             }
 
             Directory.CreateDirectory(data);
-            var host = new InMemoryHost { DataFolder = data, ApplicationVersion = version };
+            host = new InMemoryHost { DataFolder = data, ApplicationVersion = version };
             host.Install();
+            order = LoadOrder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "order.json"));
+            host.AddOrder(order);
             var plugin = LoadPlugin(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FiscalPlugin.dll"));
             var factory = host.CashRegisterFactories.Single();
             Console.WriteLine($"Factory registered: {factory.CodeName}");
@@ -155,6 +162,20 @@ namespace Example
                 case "query":
                     return string.Join("\n", device.GetQueryInfo().SupportedCommands.Select(c =>
                         $"{c.Name} ({c.Label}) " + string.Join(" ", c.Parameters.Select(p => $"<{p.Name}:{p.Type}>"))));
+                case "scan":
+                    return host.ScanBarcode(words[1], order, viewManager) ? "Scan handled by the plug-in" : "Scan left to the host";
+                case "stamp":
+                    var button = host.OrderEditButtons.FirstOrDefault();
+                    if (button.callback == null)
+                        return "No order-screen button (StampsButtonInOrderIsEnable is off in fiscal_config.json)";
+                    button.callback((order, host, viewManager));
+                    return "Button " + button.caption + " done";
+                case "order":
+                    return $"Order {order.Number}:\n" + string.Join("\n", order.Items.Select((item, i) =>
+                    {
+                        var product = item as IOrderProductItem ?? ((IOrderCompoundItem)item).PrimaryComponent;
+                        return $"{i + 1}. {product.Amount} x {product.ProductCustomName ?? product.Product.Name} [{product.Status}] {product.Comment}";
+                    }));
                 case "stop":
                     device.Stop();
                     return "Stopped";
@@ -167,6 +188,24 @@ namespace Example
         }
 
         static string Print(CashRegisterResult result) => result.ToString();
+
+        /// <summary>The order the cashier edits: its number and items (name, amount, printed, compound).</summary>
+        static Order LoadOrder(string path)
+        {
+            var file = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
+            var loaded = new Order { Number = Convert.ToInt32(file["Number"]) };
+            foreach (Dictionary<string, object> line in (System.Collections.ArrayList)file["Items"])
+            {
+                var item = new OrderProductItem
+                {
+                    Product = new Product { Name = (string)line["Name"] },
+                    Amount = Convert.ToDecimal(line["Amount"]),
+                    Status = line.ContainsKey("Printed") && (bool)line["Printed"] ? OrderItemStatus.PrintedNotCooking : OrderItemStatus.Added,
+                };
+                loaded.RootItems.Add(line.ContainsKey("Compound") && (bool)line["Compound"] ? new OrderCompoundItem { PrimaryComponent = item } : (IOrderRootItem)item);
+            }
+            return loaded;
+        }
 
         class User : IUser
         {

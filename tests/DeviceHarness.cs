@@ -11,7 +11,8 @@ using Resto.Front.Api.UI;
 namespace FiscalPlugin.Tests
 {
     /// <summary>The host's side for device tests. iikoFront starts a plug-in once per process, so one
-    /// in-memory host with one plug-in and its data folder serve the whole run.</summary>
+    /// in-memory host with one plug-in and its data folder serve the whole run; its configuration
+    /// turns the excise-stamp scanning and the order-screen button on.</summary>
     public class DeviceHarness : IDisposable
     {
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "fiscal-" + Guid.NewGuid().ToString("N"));
@@ -25,6 +26,7 @@ namespace FiscalPlugin.Tests
         static DeviceHarness()
         {
             Directory.CreateDirectory(Folder);
+            File.WriteAllText(Path.Combine(Folder, "fiscal_config.json"), "{\"StampScanningIsEnable\": true, \"StampsButtonInOrderIsEnable\": true}");
             Host.Install();
             Plugin = (FiscalPlugin)Example.Program.LoadPlugin(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FiscalPlugin.dll"));
             Factory = Host.CashRegisterFactories.Single();

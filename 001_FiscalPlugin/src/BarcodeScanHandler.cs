@@ -191,7 +191,7 @@ namespace FiscalPlugin
                 editSession.CreateJournalEvent("Плагін РРО", Severity.Info,
                     $"Сканування акцизної марки {barcode.FindExciseStamp()} до страви {orderProductItem.Product.Name} у замовленні {order.Number}");
 
-                os.SubmitChanges(os.AuthenticateByPin("PIN_PLACEHOLDER"), editSession);
+                os.SubmitChanges(os.AuthenticateByPin(FiscalPlugin.authPin), editSession);
 
                 if (wasPrintedBefore)
                 {
@@ -199,7 +199,7 @@ namespace FiscalPlugin
 
                     var lastItem = orderN.Items.OfType<IOrderCookingItem>().Last();
 
-                    os.PrintOrderItems(os.AuthenticateByPin("PIN_PLACEHOLDER"), orderN, new IOrderCookingItem[] { lastItem });
+                    os.PrintOrderItems(os.AuthenticateByPin(FiscalPlugin.authPin), orderN, new IOrderCookingItem[] { lastItem });
                 }
 
                 Logger.GetLogger().Info("Save excise stamp " + barcode + " to item " + orderProductItem.Product.Name);

@@ -42,7 +42,7 @@ namespace FiscalPlugin
 		
 		public static int? crmid;
 
-		public static string authPin;
+		public static string authPin = "PIN_PLACEHOLDER";
 		
 		private readonly List<IDisposable> CF_registrations = new List<IDisposable>();
 		private Updater updater = new Updater();

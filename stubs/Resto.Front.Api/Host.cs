@@ -36,6 +36,8 @@ namespace Resto.Front.Api
         public Dictionary<Guid, IProduct> Products { get; } = new Dictionary<Guid, IProduct>();
         public Dictionary<Guid, IOrder> Orders { get; } = new Dictionary<Guid, IOrder>();
         public List<string> NotificationMessages { get; } = new List<string>();
+        public List<string> Journal { get; } = new List<string>();
+        public List<IRemovalType> RemovalTypes { get; } = new List<IRemovalType> { new RemovalType { Name = "Без списання", WriteoffType = WriteoffType.None } };
         readonly BarcodeScanEvent barcodeScanned = new BarcodeScanEvent();
 
         /// <summary>Makes this host the one PluginContext hands to the plug-in.</summary>
@@ -87,11 +89,37 @@ namespace Resto.Front.Api
         public bool ScanBarcode(string barcode, IOrder order, IViewManager vm) =>
             barcodeScanned.Raise((barcode, order, this, vm));
 
-        public ICredentials AuthenticateByPin(string pin) => throw new NotImplementedException();
-        public IEditSession CreateEditSession() => throw new NotImplementedException();
-        public void SubmitChanges(ICredentials credentials, IEditSession editSession) => throw new NotImplementedException();
-        public IReadOnlyList<IRemovalType> GetActiveRemovalTypes() => throw new NotImplementedException();
-        public void PrintOrderItems(ICredentials credentials, IOrder order, IReadOnlyList<IOrderCookingItem> items) => throw new NotImplementedException();
+        public ICredentials AuthenticateByPin(string pin) => new Credentials { Pin = pin };
+        public IEditSession CreateEditSession() => new EditSession();
+        public IReadOnlyList<IRemovalType> GetActiveRemovalTypes() => RemovalTypes;
+
+        public void SubmitChanges(ICredentials credentials, IEditSession editSession)
+        {
+            foreach (var change in ((EditSession)editSession).Changes)
+                change(this);
+        }
+
+        /// <summary>Sends items to the kitchen printer: they are printed from then on.</summary>
+        public void PrintOrderItems(ICredentials credentials, IOrder order, IReadOnlyList<IOrderCookingItem> items)
+        {
+            foreach (var item in items.OfType<OrderProductItem>())
+            {
+                item.Status = OrderItemStatus.PrintedNotCooking;
+                PluginContext.Log.Info($"Kitchen print, order {order.Number}: {item.Amount} x {item.ProductCustomName ?? item.Product.Name} {item.Comment}");
+            }
+        }
+
+        /// <summary>Keeps an order, and its products for look-up.</summary>
+        public void AddOrder(Order order)
+        {
+            Orders[order.Id] = order;
+            foreach (var item in order.RootItems)
+            {
+                var product = (item as IOrderProductItem ?? (item as IOrderCompoundItem)?.PrimaryComponent)?.Product;
+                if (product != null)
+                    Products[product.Id] = product;
+            }
+        }
 
         class BarcodeScanEvent : IHandledEvent<(string barcode, IOrder order, IOperationService os, IViewManager vm)>
         {
