@@ -107,3 +107,31 @@ namespace FiscalPlugin.Tests
         public void Error(string message) => Lines.Add(message);
     }
 }
+
+namespace FiscalPlugin.Tests
+{
+    /// <summary>A COM port on a pseudo-terminal pair (socat): the plug-in opens COM&lt;n&gt; in the working folder, the stand-in serves DEV&lt;n&gt;.</summary>
+    public class PseudoTerminal : IDisposable
+    {
+        readonly int com;
+        readonly System.Diagnostics.Process socat;
+
+        public PseudoTerminal(int com, Action<Stream, Stream> serve)
+        {
+            this.com = com;
+            Dispose();
+            socat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("socat", $"pty,rawer,link=COM{com} pty,rawer,link=DEV{com}") { UseShellExecute = false });
+            for (var i = 0; i < 50 && !File.Exists("DEV" + com); i++)
+                System.Threading.Thread.Sleep(100);
+            DeviceStandIn.Program.ServeTty("DEV" + com, serve);
+        }
+
+        public void Dispose()
+        {
+            if (socat != null && !socat.HasExited)
+                socat.Kill();
+            File.Delete("COM" + com);
+            File.Delete("DEV" + com);
+        }
+    }
+}

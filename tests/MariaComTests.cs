@@ -1,7 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
 using DeviceStandIn;
 using Xunit;
 
@@ -12,24 +9,17 @@ namespace FiscalPlugin.Tests
     {
         const int Com = 41;
         readonly DeviceHarness harness = new DeviceHarness();
-        readonly Process socat;
+        readonly PseudoTerminal port;
 
         public MariaComTests()
         {
-            File.Delete("COM" + Com);
-            File.Delete("DEV" + Com);
-            socat = Process.Start(new ProcessStartInfo("socat", $"pty,rawer,link=COM{Com} pty,rawer,link=DEV{Com}") { UseShellExecute = false });
-            for (var i = 0; i < 50 && !File.Exists("DEV" + Com); i++)
-                Thread.Sleep(100);
             var maria = new MariaDevice { Log = harness.DeviceLog, SerialNumber = harness.Serial };
-            Program.ServeTty("DEV" + Com, (input, output) => maria.Serve(input, output, true));
+            port = new PseudoTerminal(Com, (input, output) => maria.Serve(input, output, true));
         }
 
         public void Dispose()
         {
-            socat.Kill();
-            File.Delete("COM" + Com);
-            File.Delete("DEV" + Com);
+            port.Dispose();
             harness.Dispose();
         }
 

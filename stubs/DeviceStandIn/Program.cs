@@ -14,7 +14,8 @@ namespace DeviceStandIn
         const string Usage =
             "usage: DeviceStandIn.exe maria-tcp <port>      Maria TCP/IP on 127.0.0.1:<port>\n" +
             "       DeviceStandIn.exe maria-com <device>    Maria 304T on the device end of a pseudo-terminal pair\n" +
-            "       DeviceStandIn.exe mg-http <port>        MG N707TS, HTTP on 127.0.0.1:<port>";
+            "       DeviceStandIn.exe mg-http <port>        MG N707TS, HTTP on 127.0.0.1:<port>\n" +
+            "       DeviceStandIn.exe mini-com <device>     Mini on the device end of a pseudo-terminal pair";
 
         public static int Main(string[] args)
         {
@@ -33,6 +34,11 @@ namespace DeviceStandIn
                 case "maria-com":
                     Console.WriteLine($"Maria 304T stand-in on {args[1]}");
                     ServeTty(args[1], (input, output) => new MariaDevice().Serve(input, output, true));
+                    break;
+                case "mini-com":
+                    Console.WriteLine($"Mini stand-in on {args[1]}");
+                    var mini = new MiniDevice();
+                    ServeTty(args[1], (input, output) => mini.Serve(input, output));
                     break;
                 case "mg-http":
                     new MgDevice().Listen(int.Parse(args[1]));
