@@ -15,7 +15,8 @@ namespace DeviceStandIn
             "usage: DeviceStandIn.exe maria-tcp <port>      Maria TCP/IP on 127.0.0.1:<port>\n" +
             "       DeviceStandIn.exe maria-com <device>    Maria 304T on the device end of a pseudo-terminal pair\n" +
             "       DeviceStandIn.exe mg-http <port>        MG N707TS, HTTP on 127.0.0.1:<port>\n" +
-            "       DeviceStandIn.exe mini-com <device>     Mini on the device end of a pseudo-terminal pair";
+            "       DeviceStandIn.exe mini-com <device>     Mini on the device end of a pseudo-terminal pair\n" +
+            "       DeviceStandIn.exe krypton-com <device>  Krypton on the device end of a pseudo-terminal pair";
 
         public static int Main(string[] args)
         {
@@ -39,6 +40,11 @@ namespace DeviceStandIn
                     Console.WriteLine($"Mini stand-in on {args[1]}");
                     var mini = new MiniDevice();
                     ServeTty(args[1], (input, output) => mini.Serve(input, output));
+                    break;
+                case "krypton-com":
+                    Console.WriteLine($"Krypton stand-in on {args[1]}");
+                    var krypton = new KryptonDevice();
+                    ServeTty(args[1], (input, output) => krypton.Serve(input, output));
                     break;
                 case "mg-http":
                     new MgDevice().Listen(int.Parse(args[1]));
