@@ -16,7 +16,8 @@ namespace DeviceStandIn
             "       DeviceStandIn.exe maria-com <device>    Maria 304T on the device end of a pseudo-terminal pair\n" +
             "       DeviceStandIn.exe mg-http <port>        MG N707TS, HTTP on 127.0.0.1:<port>\n" +
             "       DeviceStandIn.exe mini-com <device>     Mini on the device end of a pseudo-terminal pair\n" +
-            "       DeviceStandIn.exe krypton-com <device>  Krypton on the device end of a pseudo-terminal pair";
+            "       DeviceStandIn.exe krypton-com <device>  Krypton on the device end of a pseudo-terminal pair\n" +
+            "       DeviceStandIn.exe exellio-com <device>  Exellio on the device end of a pseudo-terminal pair";
 
         public static int Main(string[] args)
         {
@@ -45,6 +46,11 @@ namespace DeviceStandIn
                     Console.WriteLine($"Krypton stand-in on {args[1]}");
                     var krypton = new KryptonDevice();
                     ServeTty(args[1], (input, output) => krypton.Serve(input, output));
+                    break;
+                case "exellio-com":
+                    Console.WriteLine($"Exellio stand-in on {args[1]}");
+                    var exellio = new ExellioDevice();
+                    ServeTty(args[1], (input, output) => exellio.Serve(input, output));
                     break;
                 case "mg-http":
                     new MgDevice().Listen(int.Parse(args[1]));
