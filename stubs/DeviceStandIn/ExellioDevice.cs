@@ -24,24 +24,8 @@ namespace DeviceStandIn
         bool shiftOpen, receiptOpen, refund, commandError;
         decimal receiptTotal, receiptPaid, receiptNonCash;
 
-        public void Serve(Stream input, Stream output)
-        {
-            var frame = new List<byte>();
-            int b;
-            while ((b = input.ReadByte()) != -1)
-            {
-                if (frame.Count == 0 && b != 0x01)
-                    continue;
-                frame.Add((byte)b);
-                if (b != 0x03 || frame.Count < 4 || frame.Count != frame[1] - 0x20 + 6)
-                    continue;
-                var request = frame.ToArray();
-                frame.Clear();
-                var answer = Answer(request[2], request[3], Cp1251.GetString(request, 4, request.Length - 10));
-                output.Write(answer, 0, answer.Length);
-                output.Flush();
-            }
-        }
+        public void Serve(Stream input, Stream output) => KryptonDevice.ServeFrames(input, output, request =>
+            Answer(request[2], request[3], Cp1251.GetString(request, 4, request.Length - 10)));
 
         byte[] Answer(byte sequence, byte command, string data)
         {
@@ -56,7 +40,7 @@ namespace DeviceStandIn
             body.AddRange(new byte[] { 0x80, 0x80, (byte)(0x80 | (receiptOpen ? 0x08 : 0)), 0x80, 0x80, 0x80 });
             body.Add(0x05);
             body[0] = (byte)(body.Count + 0x20);
-            body.AddRange(CheckDigits(body));
+            body.AddRange(KryptonDevice.CheckDigits(body));
             body.Add(0x03);
             body.Insert(0, 0x01);
             return body.ToArray();
@@ -140,13 +124,6 @@ namespace DeviceStandIn
             var fields = data.Substring(2, data.IndexOf(",0000,") - 2).Split(',');
             var name = data.Substring(data.IndexOf(",0000,") + 6).Replace("\t", "");
             return (fields[0], (name, Number(fields.Last()), data[1]));
-        }
-
-        /// <summary>Sum of the bytes after SOH, its low 16 bits as four hexadecimal digits offset from '0'.</summary>
-        static byte[] CheckDigits(List<byte> bytes)
-        {
-            var sum = (ushort)bytes.Sum(b => b);
-            return Enumerable.Range(0, 4).Select(i => (byte)(((sum >> (12 - 4 * i)) & 0xF) + 0x30)).ToArray();
         }
 
         string Describe(char command, string data)

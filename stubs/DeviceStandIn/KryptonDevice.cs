@@ -28,7 +28,15 @@ namespace DeviceStandIn
         /// <summary>Leaves a receipt open, as a device does when the till stopped in the middle of one.</summary>
         public void LeaveReceiptOpen() => receiptOpen = true;
 
-        public void Serve(Stream input, Stream output)
+        public void Serve(Stream input, Stream output) => ServeFrames(input, output, request =>
+        {
+            var fields = Cp1251.GetString(request, 11, request.Length - 17).Split(';').ToList();
+            fields.RemoveAt(fields.Count - 1);
+            return Answer(request[2], request[3], fields);
+        });
+
+        /// <summary>Answers each SOH ... ETX frame (its length byte is 0x20 more than the bytes from it to ENQ); Exellio frames the same way.</summary>
+        internal static void ServeFrames(Stream input, Stream output, Func<byte[], byte[]> answer)
         {
             var frame = new List<byte>();
             int b;
@@ -39,12 +47,9 @@ namespace DeviceStandIn
                 frame.Add((byte)b);
                 if (b != 0x03 || frame.Count < 4 || frame.Count != frame[1] - 0x20 + 6)
                     continue;
-                var request = frame.ToArray();
+                var reply = answer(frame.ToArray());
                 frame.Clear();
-                var fields = Cp1251.GetString(request, 11, request.Length - 17).Split(';').ToList();
-                fields.RemoveAt(fields.Count - 1);
-                var answer = Answer(request[2], request[3], fields);
-                output.Write(answer, 0, answer.Length);
+                output.Write(reply, 0, reply.Length);
                 output.Flush();
             }
         }
@@ -157,7 +162,7 @@ namespace DeviceStandIn
         }
 
         /// <summary>Sum of the bytes after SOH, its low 16 bits as four hexadecimal digits offset from '0'.</summary>
-        static byte[] CheckDigits(List<byte> bytes)
+        internal static byte[] CheckDigits(List<byte> bytes)
         {
             var sum = (ushort)bytes.Sum(b => b);
             return Enumerable.Range(0, 4).Select(i => (byte)(((sum >> (12 - 4 * i)) & 0xF) + 0x30)).ToArray();
