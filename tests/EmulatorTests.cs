@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Resto.Front.Api;
+using Resto.Front.Api.Devices;
 using Xunit;
 
 namespace FiscalPlugin.Tests
@@ -33,6 +34,19 @@ namespace FiscalPlugin.Tests
             Assert.Contains("0000210" + "000000Б00500000000000000000000000000Ж00500000000", borshch);
             var coffee = log.Lines.Single(l => l.StartsWith("Кава        000004550000004550000011"));
             Assert.Contains("0000110" + "000000Б00500000000000000000000000000000000000000", coffee);
+        }
+
+        [Fact]
+        public void DeviceStopsWithNoPortToClose()
+        {
+            var device = DeviceHarness.Factory.Create(Guid.NewGuid(), harness.Settings("Emulator", "COM"));
+            device.Start();
+            for (var i = 0; i < 300 && device.GetDeviceInfo().State != State.Failed; i++)
+                System.Threading.Thread.Sleep(100);
+
+            device.Stop();
+
+            Assert.Equal("Зупинено", device.GetDeviceInfo().Comment);
         }
     }
 }

@@ -127,6 +127,7 @@ namespace FiscalPlugin
 				}
 			}
 
+			updater.DeleteTimer();
 			updater.StartUpdateProcess();
 		}
 	}

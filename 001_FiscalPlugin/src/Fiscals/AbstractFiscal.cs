@@ -169,7 +169,7 @@ namespace FiscalPlugin
         /// <summary>
         /// Закриваємо з'єднання з РРО.
         /// </summary>
-        public void Disconnect()
+        public virtual void Disconnect()
         {
             connPort.Close();
         }

@@ -70,7 +70,7 @@ namespace FiscalPlugin.Fiscals.Emulator
             return GenerateCashRegisterResult();
         }
 
-        public void Disconnect()
+        public override void Disconnect()
         {
         }
         public override string GetSerialNumber()
