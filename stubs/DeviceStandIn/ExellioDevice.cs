@@ -24,7 +24,7 @@ namespace DeviceStandIn
         bool shiftOpen, receiptOpen, refund, commandError;
         decimal receiptTotal, receiptPaid, receiptNonCash;
 
-        public void Serve(Stream input, Stream output) => KryptonDevice.ServeFrames(input, output, request =>
+        public void Serve(Stream input, Stream output) => Program.ServeFrames(input, output, 0x01, KryptonDevice.FrameEnds, request =>
             Answer(request[2], request[3], Cp1251.GetString(request, 4, request.Length - 10)));
 
         byte[] Answer(byte sequence, byte command, string data)

@@ -22,37 +22,22 @@ namespace DeviceStandIn
         readonly Dictionary<string, (string name, int tax)> articles = new Dictionary<string, (string, int)>();
         decimal cash, bank;
         int zNumber;
-        bool receiptOpen, refund, textDocument;
+        bool receiptOpen, refund;
         decimal receiptTotal, receiptPaid, receiptBank;
 
         /// <summary>Leaves a receipt open, as a device does when the till stopped in the middle of one.</summary>
         public void LeaveReceiptOpen() => receiptOpen = true;
 
-        public void Serve(Stream input, Stream output) => ServeFrames(input, output, request =>
+        public void Serve(Stream input, Stream output) => Program.ServeFrames(input, output, 0x01, FrameEnds, request =>
         {
             var fields = Cp1251.GetString(request, 11, request.Length - 17).Split(';').ToList();
             fields.RemoveAt(fields.Count - 1);
             return Answer(request[2], request[3], fields);
         });
 
-        /// <summary>Answers each SOH ... ETX frame (its length byte is 0x20 more than the bytes from it to ENQ); Exellio frames the same way.</summary>
-        internal static void ServeFrames(Stream input, Stream output, Func<byte[], byte[]> answer)
-        {
-            var frame = new List<byte>();
-            int b;
-            while ((b = input.ReadByte()) != -1)
-            {
-                if (frame.Count == 0 && b != 0x01)
-                    continue;
-                frame.Add((byte)b);
-                if (b != 0x03 || frame.Count < 4 || frame.Count != frame[1] - 0x20 + 6)
-                    continue;
-                var reply = answer(frame.ToArray());
-                frame.Clear();
-                output.Write(reply, 0, reply.Length);
-                output.Flush();
-            }
-        }
+        /// <summary>An SOH ... ETX frame ends at the ETX its length byte (0x20 more than the bytes from it to ENQ) points to; Exellio frames the same way.</summary>
+        internal static bool FrameEnds(List<byte> frame) =>
+            frame[frame.Count - 1] == 0x03 && frame.Count >= 4 && frame.Count == frame[1] - 0x20 + 6;
 
         byte[] Answer(byte sequence, byte command, List<string> fields)
         {
@@ -135,13 +120,11 @@ namespace DeviceStandIn
                         Log.WriteLine($"KRYPTON    receipt closed: {(refund ? "refund" : "sale")} {receiptTotal:0.00}, cash {cashPart:0.00}, card {receiptBank:0.00}");
                         receiptOpen = false;
                     }
-                    textDocument = false;
                     return new byte[0];
                 case 'k':
                     receiptOpen = false;
                     return new byte[0];
                 case '`':
-                    textDocument = true;
                     return new byte[0];
                 case 'n':
                     var sum = Number(fields[1]);

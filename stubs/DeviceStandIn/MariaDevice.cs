@@ -26,7 +26,6 @@ namespace DeviceStandIn
         char articleMode = '1';
 
         // The receipt being printed.
-        bool receiptOpen;
         decimal receiptTotal;
 
         decimal EndSum => startSum + payIn - payOut + income - outcome;
@@ -110,11 +109,9 @@ namespace DeviceStandIn
                     articleMode = data[0];
                     return null;
                 case "PREP":
-                    receiptOpen = true;
                     receiptTotal = 0;
                     return null;
                 case "CANC":
-                    receiptOpen = false;
                     return null;
                 case "FISC":
                 case "BFIS":
@@ -136,7 +133,6 @@ namespace DeviceStandIn
                         outcome += refund - card;
                         nonCashRefund += card;
                     }
-                    receiptOpen = false;
                     lastCheque++;
                     Document();
                     return null;

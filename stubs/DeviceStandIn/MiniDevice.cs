@@ -29,26 +29,11 @@ namespace DeviceStandIn
         /// <summary>Leaves a receipt open, as a device does when the till stopped in the middle of one.</summary>
         public void LeaveReceiptOpen() => receiptOpen = cashierRegistered = true;
 
-        public void Serve(Stream input, Stream output)
-        {
-            var frame = new List<byte>();
-            int b;
-            while ((b = input.ReadByte()) != -1)
-            {
-                if (frame.Count == 0 && b != 27)
-                    continue;
-                frame.Add((byte)b);
-                if (frame.Count < 3 || frame.Count < BitConverter.ToUInt16(frame.ToArray(), 1) + 5)
-                    continue;
-                var request = frame.ToArray();
-                frame.Clear();
-                var answer = Crc(request.Take(request.Length - 2).ToArray()).SequenceEqual(request.Skip(request.Length - 2))
-                    ? Answer(Encoding.ASCII.GetString(request, 3, 2), request.Skip(5).Take(request.Length - 7).ToArray())
-                    : Frame(21, "00", new byte[] { 1, 0 });
-                output.Write(answer, 0, answer.Length);
-                output.Flush();
-            }
-        }
+        public void Serve(Stream input, Stream output) => Program.ServeFrames(input, output, 27,
+            frame => frame.Count >= 3 && frame.Count >= BitConverter.ToUInt16(frame.ToArray(), 1) + 5,
+            request => Crc(request.Take(request.Length - 2).ToArray()).SequenceEqual(request.Skip(request.Length - 2))
+                ? Answer(Encoding.ASCII.GetString(request, 3, 2), request.Skip(5).Take(request.Length - 7).ToArray())
+                : Frame(21, "00", new byte[] { 1, 0 }));
 
         byte[] Answer(string command, byte[] data)
         {

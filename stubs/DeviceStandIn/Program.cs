@@ -2,6 +2,7 @@
 // model's protocol as the plug-in's own code reads it, keeps the little state its answers need and
 // prints every command it gets. It is not a device and fiscalises nothing.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -39,18 +40,15 @@ namespace DeviceStandIn
                     break;
                 case "mini-com":
                     Console.WriteLine($"Mini stand-in on {args[1]}");
-                    var mini = new MiniDevice();
-                    ServeTty(args[1], (input, output) => mini.Serve(input, output));
+                    ServeTty(args[1], new MiniDevice().Serve);
                     break;
                 case "krypton-com":
                     Console.WriteLine($"Krypton stand-in on {args[1]}");
-                    var krypton = new KryptonDevice();
-                    ServeTty(args[1], (input, output) => krypton.Serve(input, output));
+                    ServeTty(args[1], new KryptonDevice().Serve);
                     break;
                 case "exellio-com":
                     Console.WriteLine($"Exellio stand-in on {args[1]}");
-                    var exellio = new ExellioDevice();
-                    ServeTty(args[1], (input, output) => exellio.Serve(input, output));
+                    ServeTty(args[1], new ExellioDevice().Serve);
                     break;
                 case "mg-http":
                     new MgDevice().Listen(int.Parse(args[1]));
@@ -87,6 +85,25 @@ namespace DeviceStandIn
                 }
             }) { IsBackground = true }.Start();
             return listener;
+        }
+
+        /// <summary>Reads frames that begin with the start byte and end where frameEnds says, and writes back what answer makes of each.</summary>
+        public static void ServeFrames(Stream input, Stream output, byte start, Func<List<byte>, bool> frameEnds, Func<byte[], byte[]> answer)
+        {
+            var frame = new List<byte>();
+            int b;
+            while ((b = input.ReadByte()) != -1)
+            {
+                if (frame.Count == 0 && b != start)
+                    continue;
+                frame.Add((byte)b);
+                if (!frameEnds(frame))
+                    continue;
+                var reply = answer(frame.ToArray());
+                frame.Clear();
+                output.Write(reply, 0, reply.Length);
+                output.Flush();
+            }
         }
 
         /// <summary>Serves the device end of a pseudo-terminal, read and written through separate unbuffered streams.</summary>
