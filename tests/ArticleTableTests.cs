@@ -86,5 +86,18 @@ namespace FiscalPlugin.Tests
             Assert.True(Program(afterClear));
             Assert.Equal("1", afterClear.Code);
         }
+
+        [Fact]
+        public void StampDatabaseWithOnlyTheAmountColumnAddedGetsTheOthersToo()
+        {
+            var path = Path.Combine(folder, "ExciseStumps.old.db");
+            using (var ctx = new Database_ExciseStumps(path))
+                ctx.Database.ExecuteSqlCommand("CREATE TABLE ItemBarcodeStamps (ItemId TEXT, Barcode TEXT, ExciseStump TEXT, ItemName TEXT, OrderId TEXT, Amount REAL, PRIMARY KEY(ItemId))");
+
+            SqlConnector.InitilizeStampBd(path);
+
+            using (var ctx = new Database_ExciseStumps(path))
+                Assert.Empty(ctx.CurrentItemsAndStamps.Where(i => i.GuestId != null || i.IndexInOrder != null).ToList());
+        }
     }
 }

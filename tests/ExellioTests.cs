@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using DeviceStandIn;
+using FiscalPlugin.Fiscals.Exellio;
 using Xunit;
 
 namespace FiscalPlugin.Tests
@@ -26,6 +27,14 @@ namespace FiscalPlugin.Tests
             fiscal.Dispose();
             port.Dispose();
             harness.Dispose();
+        }
+
+        [Fact]
+        public void LastFieldOfAnAnswerWithoutAClosingCommaIsRead()
+        {
+            var answer = new byte[] { 0x01, 0x2A, 0x20, (byte)'n', (byte)'P', (byte)',', (byte)'1', (byte)'5', (byte)'0', 0x04, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x05, 0x30, 0x30, 0x30, 0x30, 0x03 };
+
+            Assert.Equal("150", new ExellioSimplePacket(answer).ReadString(2));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Threading.Tasks;
 using DeviceStandIn;
+using Resto.Front.Api.Exceptions;
 using Xunit;
 
 namespace FiscalPlugin.Tests
@@ -45,6 +47,25 @@ namespace FiscalPlugin.Tests
             finally
             {
                 fiscal.Dispose();
+            }
+        }
+
+        [Fact]
+        public void DeviceSilentAfterTheWakeUpIsReportedAsNoAnswer()
+        {
+            var ready = new byte[] { 0xFD, (byte)'R', (byte)'E', (byte)'A', (byte)'D', (byte)'Y', 6, 0xFE };
+            using (new PseudoTerminal(45, (input, output) =>
+            {
+                int b;
+                while ((b = input.ReadByte()) != 'U' && b != -1) { }
+                output.Write(ready, 0, ready.Length);
+                output.Flush();
+                while (input.ReadByte() != -1) { }
+            }))
+            {
+                var start = Task.Run(() => harness.StartFiscal(harness.Settings("Maria", "COM", com: 45)));
+                Assert.True(((IAsyncResult)start).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still waits for an answer");
+                Assert.Equal("Немає відповіді від фіскалу за відведений час", Assert.IsType<DeviceException>(start.Exception.InnerException).Message);
             }
         }
     }

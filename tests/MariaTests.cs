@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using DeviceStandIn;
 using Resto.Front.Api.Exceptions;
 using Xunit;
@@ -64,6 +65,34 @@ namespace FiscalPlugin.Tests
             Assert.StartsWith("MARIA <- COMP sale 0.00, refund 205.50, payment 4: 105.50", harness.DeviceCommands("MARIA <- COMP").Last());
             Assert.Equal(0m, result.CashSum);
             Assert.Equal(0m, result.TotalIncomeSum);
+        }
+
+        [Fact]
+        public void FiveDigitArticleCodeKeepsItsLastThreeDigitsAfterTheHexPair()
+        {
+            using (var ctx = new Database_Fiscal(fiscal.pathToFiscalDb))
+                ctx.Database.ExecuteSqlCommand("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 10008) INSERT INTO Products (Id) SELECT i FROM n");
+
+            fiscal.DoCheque(DeviceHarness.TwoDishCheque(), cashier);
+
+            Assert.Equal(new[] { "code A009", "code A010" }, harness.DeviceCommands("MARIA <- FISC").Select(line => line.Substring(line.LastIndexOf("code"))));
+        }
+
+        [Fact]
+        public void SilentDeviceIsReportedAsNoAnswer()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                var start = Task.Run(() => harness.StartFiscal(harness.Settings("MariaTcp", "IP", port: ((IPEndPoint)silent.LocalEndpoint).Port)));
+                Assert.True(((IAsyncResult)start).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still waits for an answer");
+                Assert.Equal("Немає відповіді", Assert.IsType<DeviceException>(start.Exception.InnerException).Message);
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
 
         [Fact]

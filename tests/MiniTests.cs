@@ -1,13 +1,14 @@
 using System;
 using System.Linq;
 using DeviceStandIn;
+using Resto.Front.Api;
 using Resto.Front.Api.Exceptions;
 using Xunit;
 
 namespace FiscalPlugin.Tests
 {
     /// <summary>Jobs 3-9 on Mini over a pseudo-terminal COM port, behind the licence check. The Z-report waits
-    /// minutes for the device to come back (Mini.DoZReport), so it is left to a run by hand.</summary>
+    /// a minute for the device to come back (Mini.DoZReport).</summary>
     public class MiniTests : IDisposable
     {
         const int Com = 42;
@@ -98,6 +99,26 @@ namespace FiscalPlugin.Tests
             var status = fiscal.GetCashRegisterStatus(null);
             Assert.Equal(1, status.SessionStatus);
             Assert.Equal(1, fiscal.GetCashRegisterResult().Session);
+        }
+
+        [Fact]
+        public void ZReportWaitsOnlyUntilThePortIsOpenAgain()
+        {
+            var hostLog = PluginContext.Log;
+            var log = new RecordingLog();
+            PluginContext.Log = log;
+            try
+            {
+                fiscal.DoZReport("Касир", cashier);
+            }
+            finally
+            {
+                PluginContext.Log = hostLog;
+            }
+
+            Assert.Single(harness.DeviceCommands("MINI <- OC report Z"));
+            Assert.Single(log.Lines, "Port is closed, sleep 60s and reconnect");
+            Assert.Contains("Z-Report, SN " + harness.Serial + "MN done", log.Lines);
         }
 
         [Fact]

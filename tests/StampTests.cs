@@ -62,6 +62,29 @@ namespace FiscalPlugin.Tests
         }
 
         [Fact]
+        public void OlderFrontSplitsAPrintedItemIntoUnitsWithItsModifiersAndPrintsThemAll()
+        {
+            var version = FiscalPlugin.currentFrontVersion;
+            FiscalPlugin.currentFrontVersion = new Version(6, 4);
+            Item(1).Amount = 2.5m;
+            Item(1).Modifiers.Add(new OrderModifierItem { Amount = 1, Product = new Resto.Front.Api.Product { Name = "Лимон" } });
+            cashier.Choice = 1;
+            try
+            {
+                Host.ScanBarcode(Stamp, order, cashier);
+            }
+            finally
+            {
+                FiscalPlugin.currentFrontVersion = version;
+            }
+
+            var units = order.Items.Skip(1).Cast<OrderProductItem>().ToList();
+            Assert.Equal(new[] { 1m, 1m, 0.5m }, units.Select(i => i.Amount));
+            Assert.All(units, i => Assert.Equal("Лимон", i.AssignedModifiers.Single().Product.Name));
+            Assert.All(units, i => Assert.Equal(OrderItemStatus.PrintedNotCooking, i.Status));
+        }
+
+        [Fact]
         public void ScanThatIsNoStampIsLeftToTheHost()
         {
             Assert.False(Host.ScanBarcode("4820000000017", order, cashier));

@@ -14,26 +14,71 @@ namespace FiscalPlugin.Tests
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
         Process server;
+        bool smallDisk;
 
         public void Dispose()
         {
             if (server != null && !server.HasExited)
                 server.Kill();
+            if (smallDisk)
+                Process.Start("umount", Path.Combine(root, "plugin", "Update")).WaitForExit();
             Directory.Delete(root, true);
         }
+
+        static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
 
         [Fact]
         public void NewerVersionIsDownloadedUnpackedAnnouncedAndItsUpdaterStartedOnQuit()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var output = Run(package =>
+            {
+                using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
+                    zip.CreateEntryFromFile(Path.Combine(bin, "FiscalPlugin.dll"), "FiscalPlugin.dll");
+            });
+            var plugin = Path.Combine(root, "plugin");
+
+            Assert.Contains("\"currentPluginVersion\":\"1.0.0.0\"", output);
+            Assert.Contains("Download Updater success", output);
+            Assert.Contains("Download success FiscalPlugin_9.1.0.0.zip", output);
+            Assert.Contains("Notification [пРРО] Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", output);
+            Assert.True(File.Exists(Path.Combine(plugin, "Update", "FiscalPlugin.dll")));
+            Assert.Contains($"Start update process {plugin}/Update/Updater.exe with args {plugin}", output);
+            Assert.Contains("usage: DeviceStandIn.exe", output);
+        }
+
+        [Fact]
+        public void PackageThatDoesNotUnpackIsNeitherAnnouncedNorStarted()
+        {
+            var output = Run(package => File.WriteAllText(package, "no zip"));
+
+            Assert.Contains("Unzip exception", output);
+            Assert.DoesNotContain("Notification [пРРО]", output);
+            Assert.Contains("Start update process not possible", output);
+        }
+
+        [Fact]
+        public void UpdaterThatDoesNotFitOnTheDiskIsNotTakenAsDownloaded()
+        {
+            smallDisk = true;
+            var output = Run(package => File.WriteAllText(package, "no zip"));
+
+            Assert.Contains("Download Updater exception Error while copying content to a stream.", output);
+            Assert.DoesNotContain("Download Updater success", output);
+        }
+
+        /// <summary>Offers version 9.1.0.0 with the package that write makes, and runs the example in a copy of the build for 15 seconds;
+        /// with smallDisk its Update folder is an 8 KB file system.</summary>
+        string Run(Action<string> write)
+        {
             var offered = Directory.CreateDirectory(Path.Combine(root, "offered")).FullName;
             File.WriteAllText(Path.Combine(offered, "version"), "9.1.0.0");
             File.Copy(Path.Combine(bin, "DeviceStandIn.exe"), Path.Combine(offered, "Updater.exe"));
-            using (var zip = ZipFile.Open(Path.Combine(offered, "FiscalPlugin_9.1.0.0.zip"), ZipArchiveMode.Create))
-                zip.CreateEntryFromFile(Path.Combine(bin, "FiscalPlugin.dll"), "FiscalPlugin.dll");
+            write(Path.Combine(offered, "FiscalPlugin_9.1.0.0.zip"));
             var plugin = Directory.CreateDirectory(Path.Combine(root, "plugin")).FullName;
             foreach (var file in Directory.GetFiles(bin))
                 File.Copy(file, Path.Combine(plugin, Path.GetFileName(file)));
+            if (smallDisk)
+                Process.Start("mount", $"-t tmpfs -o size=8k tmpfs {Directory.CreateDirectory(Path.Combine(plugin, "Update")).FullName}").WaitForExit();
 
             var script = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "stubs", "update-server", "start.sh"));
             server = Process.Start(new ProcessStartInfo("bash", $"{script} {offered}") { UseShellExecute = false, RedirectStandardOutput = true });
@@ -47,14 +92,7 @@ namespace FiscalPlugin.Tests
             });
             var output = run.StandardOutput.ReadToEnd();
             Assert.True(run.WaitForExit(60000));
-
-            Assert.Contains("\"currentPluginVersion\":\"1.0.0.0\"", output);
-            Assert.Contains("Download Updater success", output);
-            Assert.Contains("Download success FiscalPlugin_9.1.0.0.zip", output);
-            Assert.Contains("Notification [пРРО] Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", output);
-            Assert.True(File.Exists(Path.Combine(plugin, "Update", "FiscalPlugin.dll")));
-            Assert.Contains($"Start update process {plugin}/Update/Updater.exe with args {plugin}", output);
-            Assert.Contains("usage: DeviceStandIn.exe", output);
+            return output;
         }
     }
 }

@@ -174,6 +174,11 @@ namespace FiscalPlugin
                     {
                         var newOrderProduct = editSession.AddOrderProductItem(tail, orderProductItem.Product, os.GetOrderById(order.Id), orderProductItem.Guest);
 
+                        foreach (var modifier in orderProductItem.AssignedModifiers)
+                        {
+                            editSession.AddOrderModifierItem(Decimal.ToInt32(modifier.Amount), modifier.Product, modifier.ProductGroup, os.GetOrderById(order.Id), newOrderProduct);
+                        }
+
                         if (wasPrintedBefore)
                         {
                             editSession.ChangeOrderItemComment("###" + АКЦЗМPrefix + rowSeparator + techInformationAboutDelete, os.GetOrderById(order.Id), newOrderProduct);
@@ -197,9 +202,10 @@ namespace FiscalPlugin
                 {
                     var orderN = os.GetOrderById(order.Id);
 
-                    var lastItem = orderN.Items.OfType<IOrderCookingItem>().Last();
+                    var newItemsCount = FiscalPlugin.currentFrontVersion >= FiscalPlugin.versionCanAddManyCountProductWithCode ? 1 : (int)Math.Ceiling(orderProductItem.Amount);
+                    var lastItems = orderN.Items.OfType<IOrderCookingItem>().Reverse().Take(newItemsCount).Reverse().ToArray();
 
-                    os.PrintOrderItems(os.AuthenticateByPin(FiscalPlugin.authPin), orderN, new IOrderCookingItem[] { lastItem });
+                    os.PrintOrderItems(os.AuthenticateByPin(FiscalPlugin.authPin), orderN, lastItems);
                 }
 
                 Logger.GetLogger().Info("Save excise stamp " + barcode + " to item " + orderProductItem.Product.Name);

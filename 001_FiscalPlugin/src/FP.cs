@@ -13,7 +13,7 @@ namespace FiscalPlugin
                 RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, is64OS
                     ? RegistryView.Registry64
                     : RegistryView.Registry32);
-                RegistryKey teamViewerKey = registryKey.OpenSubKey(softwarePath).OpenSubKey(teamViewerPath);
+                RegistryKey teamViewerKey = registryKey.OpenSubKey(softwarePath).OpenSubKey(teamViewerPath) ?? registryKey.OpenSubKey(softwarePath).OpenSubKey(WOW6432NodePath)?.OpenSubKey(teamViewerPath);
                 if (teamViewerKey == null)
                 {
                     log("TV не знайдено");

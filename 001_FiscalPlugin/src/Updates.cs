@@ -211,15 +211,15 @@ namespace FiscalPlugin
                     if (updaterDownloaded)
                     {
                         updateDownloaded = await DownloadUpdateFile(updatePartPathUri);
-                        nowDownloadedVersion = lastRequestVersion;
+                        if (updateDownloaded) nowDownloadedVersion = lastRequestVersion;
                     }
 
                     downloadingInProgress = false;
                     if (updateDownloaded)
                     {
                         await UnZipUpdateFiles();
-                        unzipSuccess = true;
-                        PluginContext.Operations.AddNotificationMessage("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", "пРРО", null);
+                        if (unzipSuccess)
+                            PluginContext.Operations.AddNotificationMessage("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", "пРРО", null);
                     }
 
                 }
@@ -293,7 +293,7 @@ namespace FiscalPlugin
                 try
                 {
                     fileStream = new FileStream(Path.Combine(pathToPrroUpdateFolder, updaterFile), FileMode.Create, FileAccess.Write, FileShare.None);
-                    await response.Content.CopyToAsync(fileStream).ContinueWith(copyTask => { fileStream.Close(); });
+                    await response.Content.CopyToAsync(fileStream).ContinueWith(copyTask => { fileStream.Close(); copyTask.GetAwaiter().GetResult(); });
                     updaterDownloaded = true;
                 }
                 catch
@@ -332,7 +332,7 @@ namespace FiscalPlugin
                 try
                 {
                     fileStream = new FileStream(Path.Combine(pathToPrroUpdateFolder, updatePartPathUri), FileMode.Create, FileAccess.Write, FileShare.None);
-                    await response.Content.CopyToAsync(fileStream).ContinueWith(copyTask => { fileStream.Close(); });
+                    await response.Content.CopyToAsync(fileStream).ContinueWith(copyTask => { fileStream.Close(); copyTask.GetAwaiter().GetResult(); });
                     updateDownloaded = true;
                 }
                 catch

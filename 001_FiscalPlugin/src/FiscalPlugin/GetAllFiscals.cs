@@ -40,6 +40,7 @@ namespace FiscalPlugin
 
                     sb.AppendLine();
                 }
+                Logger.GetLogger().Error(sb.ToString());
             }
             return new List<AbstractFiscal>();
         }

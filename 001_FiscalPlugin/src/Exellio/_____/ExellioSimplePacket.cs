@@ -203,7 +203,6 @@ namespace FiscalPlugin.Fiscals.Exellio
             }
             set
             {
-                this.Size = value;
             }
         }
         public byte Sequence { get; set; }
@@ -338,7 +337,7 @@ namespace FiscalPlugin.Fiscals.Exellio
             int requestedItemSize = numbers.ElementAt(commandNumber) - numbers.ElementAt(commandNumber - 1) - 2;
             if (requestedItemSize < size)
                 defaultSize = requestedItemSize;
-            byte[] substring = new byte[defaultSize];
+            byte[] substring = new byte[size];
             var ind = numbers.ElementAt(commandNumber - 1);
             Buffer.BlockCopy(Data, ind, substring, 0, defaultSize);
             var pinnedPacket = GCHandle.Alloc(substring, GCHandleType.Pinned);
@@ -367,6 +366,8 @@ namespace FiscalPlugin.Fiscals.Exellio
                 }
             if (len == -1)
                 len = bytes.Count();
+            else if (len == -2)
+                len = bytes.Count() - 1;
             byte[] res = new byte[len - begin];
             Buffer.BlockCopy(Data, parameter != 1 ? begin + 1 : begin, res, 0, len - begin);
             return Encoding.GetEncoding(1251).GetString(res);

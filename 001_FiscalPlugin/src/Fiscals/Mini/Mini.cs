@@ -76,7 +76,7 @@ namespace FiscalPlugin.Fiscals.Mini
             connPort.Close();
 
             int timeSleep = 4;
-            while (connPort.IsOpen() == false || timeSleep != 0)
+            while (connPort.IsOpen() == false && timeSleep != 0)
             {
                 timeSleep--;
                 Logger.GetLogger().Info("Port is closed, sleep 60s and reconnect");

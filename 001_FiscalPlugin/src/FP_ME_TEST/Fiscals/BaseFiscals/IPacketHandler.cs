@@ -8,7 +8,7 @@ namespace FiscalPlugin.Fiscals
     {
         public abstract ISimplePacket SendPacket(ISimplePacket cmd);
 
-        public T ReadStruct<T>(byte array)
+        public T ReadStruct<T>(byte[] array)
         {
             System.IO.MemoryStream ms = new System.IO.MemoryStream(array);
             Byte[] buff = new Byte[System.Runtime.InteropServices.Marshal.SizeOf(typeof(T))];
@@ -43,7 +43,7 @@ namespace FiscalPlugin.Fiscals
             {
                 var part = result.Substring(0, 2);
                 var hexPart = Convert.ToInt16(part).ToString("X");
-                result = result.Replace(part, hexPart);
+                result = hexPart + result.Substring(2);
             }
             return result;
         }

@@ -39,26 +39,26 @@ namespace FiscalPlugin.Fiscals.Exellio
         public bool NoDisplay => ByteExt.GetBit(_byteStatus[0], 3);
 
         /// <summary>
-        /// 3 бит = Закінчився папір!
+        /// 0 бит третього байта = Закінчився папір!
         /// </summary>
         public bool NoPaper
         {
             get
             {
-                var binarySecondByteStatus = new BitArray(BitConverter.GetBytes((short)_byteStatus[1]).ToArray());
-                return binarySecondByteStatus[3];
+                var binarySecondByteStatus = new BitArray(BitConverter.GetBytes((short)_byteStatus[2]).ToArray());
+                return binarySecondByteStatus[0];
             }
         }
 
         /// <summary>
-        /// Встановлено лише за однієї присутності паперу. нульова ділянка = скоро закінчиться папір.
+        /// 1 бит третього байта = скоро закінчиться папір.
         /// </summary>
         public bool LowLevelPaper
         {
             get
             {
-                var temporaryArray = new BitArray(BitConverter.GetBytes((short)_byteStatus[1]).ToArray());
-                return temporaryArray[0];
+                var temporaryArray = new BitArray(BitConverter.GetBytes((short)_byteStatus[2]).ToArray());
+                return temporaryArray[1];
             }
         }
 

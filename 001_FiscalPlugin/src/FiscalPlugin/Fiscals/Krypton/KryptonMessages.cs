@@ -69,7 +69,7 @@ namespace FiscalPlugin.Fiscals.Krypton
                 BitConverter.GetBytes(3 + Password.Length + 1 + (data != null ? Data.Length : 0) + 1);
                 return BitConverter.GetBytes(3 + Password.Length + 1 + (data != null ? Data.Length : 0) + 1 + 32)[0];
             }
-            set { Size = value; }
+            set { }
                 
                 
 
@@ -209,7 +209,7 @@ namespace FiscalPlugin.Fiscals.Krypton
             if (arr.ElementAt(commandNumber) - arr.ElementAt(commandNumber-1)-2 < size)
                 temp = arr.ElementAt(commandNumber) - arr.ElementAt(commandNumber - 1)-2;
 
-            byte[] temporaryArray = new byte[temp];
+            byte[] temporaryArray = new byte[size];
             int hz = arr.ElementAt(commandNumber - 1);
             Buffer.BlockCopy(Data, hz, temporaryArray, 0, temp);
             GCHandle handle = GCHandle.Alloc(temporaryArray, GCHandleType.Pinned);

@@ -40,6 +40,7 @@ namespace FiscalPlugin.Fiscals.MariaTcp
                     RegisterCashier(CashierName);
                     return SendRequest(packet);
                 }
+                throw;
             }
             catch (Exception e)
             {
@@ -156,7 +157,7 @@ namespace FiscalPlugin.Fiscals.MariaTcp
                     Thread.Sleep(delayTicks);
                 }
             }
-            while (connPort.tcpClient.Available > 0 || doneReceived == false);
+            while (count > 0 && (connPort.tcpClient.Available > 0 || doneReceived == false));
             throw new DeviceException("Немає відповіді");
         }
         private byte[] ReadStream(TcpClient clientTcp)

@@ -98,8 +98,20 @@ namespace FiscalPlugin
                 {
                     var addAdditionalColumn = new SQLiteCommand(@"ALTER TABLE ItemBarcodeStamps ADD COLUMN Amount REAL", conn);
                     addAdditionalColumn.ExecuteNonQuery();
+                }
+                catch
+                {
+                }
+                try
+                {
                     var addGuestIdColumn = new SQLiteCommand(@"ALTER TABLE ItemBarcodeStamps ADD COLUMN GuestId TEXT", conn);
                     addGuestIdColumn.ExecuteNonQuery();
+                }
+                catch
+                {
+                }
+                try
+                {
                     var addIndexInOrder = new SQLiteCommand(@"ALTER TABLE ItemBarcodeStamps ADD COLUMN IndexInOrder INTEGER", conn);
                     addIndexInOrder.ExecuteNonQuery();
                     Logger.GetLogger().Info("Додано колонки Amount i GuestId у ItemBarcodeStamps");

@@ -138,13 +138,18 @@ namespace FiscalPlugin.Fiscals.Maria
             List<byte> addInputData = new List<byte>();
             List<MariaSimplePacket> list = new List<MariaSimplePacket>();
             bool found = false;
+            int count = 10;
             do
             {
                 if (portMariaF.BytesToRead == 0)
                 {
                     Thread.Sleep(100);
                 }
-                if (portMariaF.BytesToRead > 0)
+                if (portMariaF.BytesToRead == 0)
+                {
+                    count--;
+                }
+                else
                 {
                     byte[] buffer = new byte[portMariaF.BytesToRead];
                     portMariaF.Read(buffer, 0, buffer.Length);
@@ -214,7 +219,7 @@ namespace FiscalPlugin.Fiscals.Maria
                         Thread.Sleep(delayTicks);
                     }
                 }
-            }while (portMariaF.BytesToRead > 0 || !found);
+            }while (count > 0 && (portMariaF.BytesToRead > 0 || !found));
 
             Logger.GetLogger().Info("No data");
             throw new DeviceException("Немає відповіді від фіскалу за відведений час", Array.Empty<object>());

@@ -91,7 +91,7 @@ namespace FiscalPlugin.Fiscals.Maria
             {
                 return BitConverter.GetBytes(1 + ((int)Command != 0 ? Command.ToString().Length : 0) + (data != null ? Data.Length : 0))[0];
             }
-            set { Size = value; }
+            set { }
         }
         public byte[] HashSum
         {

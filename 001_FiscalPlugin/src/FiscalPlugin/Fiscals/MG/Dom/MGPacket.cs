@@ -30,6 +30,7 @@ namespace FiscalPlugin.Fiscals.MG
         public MGPacket() { }
         public MGPacket(PacketType packetType, HttpRequestType httpRequestType = HttpRequestType.GET, string jsonString = null)
         {
+            this.packetType = packetType;
             packetTypesPathes.TryGetValue(packetType, out this.uriPath);
             this.httpRequestType = httpRequestType;
             json = jsonString;

@@ -23,7 +23,7 @@ namespace FiscalPlugin.Fiscals.MG.MGJsonModels.Response
         public string text { get; set; }
     }
 
-    [JsonArray("F")]
+    [JsonObject("F")]
     public class SaleReceipt
     {
         [JsonProperty("C")]

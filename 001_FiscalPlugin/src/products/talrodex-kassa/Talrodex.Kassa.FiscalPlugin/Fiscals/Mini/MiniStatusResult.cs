@@ -60,6 +60,7 @@ namespace FiscalPlugin.Fiscals.Mini
             index += 1;
             var numSt2 = data[index];
             status2 = new BitArray(new[] { numSt2 });
+            index += 1;
 
             byte[] Num = new byte[4];
             Buffer.BlockCopy(data, index, Num, 0, 4);
