@@ -49,6 +49,14 @@ namespace FiscalPlugin.Tests
             return fiscal;
         }
 
+        /// <summary>The message of the DeviceException that starting the model ends with; fails if the start still waits after 30 seconds.</summary>
+        public string StartFailure(CashRegisterSettings settings)
+        {
+            var start = System.Threading.Tasks.Task.Run(() => StartFiscal(settings));
+            Xunit.Assert.True(((IAsyncResult)start).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still waits for an answer");
+            return Xunit.Assert.IsType<Resto.Front.Api.Exceptions.DeviceException>(start.Exception.InnerException).Message;
+        }
+
         public string[] DeviceCommands(string prefix) =>
             DeviceLog.ToString().Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
 

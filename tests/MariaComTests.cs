@@ -1,7 +1,5 @@
 using System;
-using System.Threading.Tasks;
 using DeviceStandIn;
-using Resto.Front.Api.Exceptions;
 using Xunit;
 
 namespace FiscalPlugin.Tests
@@ -63,9 +61,7 @@ namespace FiscalPlugin.Tests
                 while (input.ReadByte() != -1) { }
             }))
             {
-                var start = Task.Run(() => harness.StartFiscal(harness.Settings("Maria", "COM", com: 45)));
-                Assert.True(((IAsyncResult)start).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still waits for an answer");
-                Assert.Equal("Немає відповіді від фіскалу за відведений час", Assert.IsType<DeviceException>(start.Exception.InnerException).Message);
+                Assert.Equal("Немає відповіді від фіскалу за відведений час", harness.StartFailure(harness.Settings("Maria", "COM", com: 45)));
             }
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using DeviceStandIn;
 using Resto.Front.Api.Exceptions;
 using Xunit;
@@ -85,9 +84,7 @@ namespace FiscalPlugin.Tests
             silent.Start();
             try
             {
-                var start = Task.Run(() => harness.StartFiscal(harness.Settings("MariaTcp", "IP", port: ((IPEndPoint)silent.LocalEndpoint).Port)));
-                Assert.True(((IAsyncResult)start).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still waits for an answer");
-                Assert.Equal("Немає відповіді", Assert.IsType<DeviceException>(start.Exception.InnerException).Message);
+                Assert.Equal("Немає відповіді", harness.StartFailure(harness.Settings("MariaTcp", "IP", port: ((IPEndPoint)silent.LocalEndpoint).Port)));
             }
             finally
             {
