@@ -505,18 +505,18 @@ namespace FiscalPlugin
         {
             using( Database_Fiscal context = new Database_Fiscal( pathToFiscalDb ) )
             {
-                var S = context.Cheques.Find( new object[] { chequeTask.Id.ToString() } );
-                var C = context.Cheques.Where( x => x.OrderId == chequeTask.OrderId.ToString() ).OrderByDescending( x => x.CreatedDate ).FirstOrDefault();
+                var sameOperation = context.Cheques.Find( new object[] { chequeTask.Id.ToString() } );
+                var lastOrderCheque = context.Cheques.Where( x => x.OrderId == chequeTask.OrderId.ToString() ).OrderByDescending( x => x.CreatedDate ).FirstOrDefault();
 
-                if( C == null && S == null )
+                if( lastOrderCheque == null && sameOperation == null )
                     return null;
 
                 PluginContext.Log.Info( "Cheque with id " + chequeTask.OrderId.ToString() + " exist in db, order won`t closed" );
 
-                bool prepaymentCheckout = string.Equals( GetPrepaymentFromCheque( chequeTask ), C.PrepaymentsId );
+                bool prepaymentCheckout = string.Equals( GetPrepaymentFromCheque( chequeTask ), lastOrderCheque.PrepaymentsId );
 
-                if( chequeTask.IsRefund == C.IsReturn && prepaymentCheckout )
-                    return C;
+                if( chequeTask.IsRefund == lastOrderCheque.IsReturn && prepaymentCheckout )
+                    return lastOrderCheque;
 
                 return null;
             }

@@ -79,8 +79,8 @@ namespace FiscalPlugin
                 }
                 var orderProductItem = (IOrderProductItem)order.Items[itemNumber];
 
-                var removalType = os.GetActiveRemovalTypes().First(revT =>
-                    revT.Name == "Сканування акцизної марки у замовлення" || revT.WriteoffType == WriteoffType.None
+                var removalType = os.GetActiveRemovalTypes().First(type =>
+                    type.Name == "Сканування акцизної марки у замовлення" || type.WriteoffType == WriteoffType.None
                 );
                 bool wasPrintedBefore = false;
 
@@ -105,16 +105,16 @@ namespace FiscalPlugin
 
                 PluginContext.Log.Info($"Add renew order item {orderProductItem.Id} x {orderProductItem.Amount} ");
 
-                var АКЦЗМPrefix = FiscalPlugin.exciseStampPrefix + barcode.FindExciseStamp();
+                var stampLabel = FiscalPlugin.exciseStampPrefix + barcode.FindExciseStamp();
 
-                var productNameN = orderProductItem.Product.Name;
+                var productName = orderProductItem.Product.Name;
 
-                if ((АКЦЗМPrefix + productNameN).Length > maximumDishLength)
+                if ((stampLabel + productName).Length > maximumDishLength)
                 {
-                    productNameN = productNameN.Substring(0, maximumDishLength - АКЦЗМPrefix.Length);
+                    productName = productName.Substring(0, maximumDishLength - stampLabel.Length);
                 }
 
-                var full_name_n = productNameN + АКЦЗМPrefix;
+                var nameWithStamp = productName + stampLabel;
 
                 if (FiscalPlugin.currentFrontVersion >= FiscalPlugin.versionCanAddManyCountProductWithCode)
                 {
@@ -130,16 +130,16 @@ namespace FiscalPlugin
 
                     if (wasPrintedBefore)
                     {
-                        editSession.ChangeOrderItemComment("###" + АКЦЗМPrefix + rowSeparator + techInformationAboutDelete, os.GetOrderById(order.Id), newOrderProduct);
+                        editSession.ChangeOrderItemComment("###" + stampLabel + rowSeparator + techInformationAboutDelete, os.GetOrderById(order.Id), newOrderProduct);
                     }
                     else
                     {
-                        editSession.ChangeOrderItemComment("##" + АКЦЗМPrefix, os.GetOrderById(order.Id), newOrderProduct);
+                        editSession.ChangeOrderItemComment("##" + stampLabel, os.GetOrderById(order.Id), newOrderProduct);
                     }
 
-                    PluginContext.Log.Info($"Set new order item name with excise stamp {full_name_n}");
+                    PluginContext.Log.Info($"Set new order item name with excise stamp {nameWithStamp}");
 
-                    editSession.SetProductItemCustomName(full_name_n, os.GetOrderById(order.Id), newOrderProduct);
+                    editSession.SetProductItemCustomName(nameWithStamp, os.GetOrderById(order.Id), newOrderProduct);
                 }
                 else
                 {
@@ -159,15 +159,15 @@ namespace FiscalPlugin
 
                         if (wasPrintedBefore)
                         {
-                            editSession.ChangeOrderItemComment("###" + АКЦЗМPrefix + rowSeparator + techInformationAboutDelete, os.GetOrderById(order.Id), newOrderProduct);
+                            editSession.ChangeOrderItemComment("###" + stampLabel + rowSeparator + techInformationAboutDelete, os.GetOrderById(order.Id), newOrderProduct);
                         }
                         else
                         {
-                            editSession.ChangeOrderItemComment("##" + АКЦЗМPrefix, os.GetOrderById(order.Id), newOrderProduct);
+                            editSession.ChangeOrderItemComment("##" + stampLabel, os.GetOrderById(order.Id), newOrderProduct);
                         }
 
-                        PluginContext.Log.Info($"Add new order item with excise stamp {full_name_n} in name");
-                        editSession.SetProductItemCustomName(full_name_n, os.GetOrderById(order.Id), newOrderProduct);
+                        PluginContext.Log.Info($"Add new order item with excise stamp {nameWithStamp} in name");
+                        editSession.SetProductItemCustomName(nameWithStamp, os.GetOrderById(order.Id), newOrderProduct);
                     }
 
                     if (tail != 0)
@@ -181,16 +181,16 @@ namespace FiscalPlugin
 
                         if (wasPrintedBefore)
                         {
-                            editSession.ChangeOrderItemComment("###" + АКЦЗМPrefix + rowSeparator + techInformationAboutDelete, os.GetOrderById(order.Id), newOrderProduct);
+                            editSession.ChangeOrderItemComment("###" + stampLabel + rowSeparator + techInformationAboutDelete, os.GetOrderById(order.Id), newOrderProduct);
                         }
                         else
                         {
-                            editSession.ChangeOrderItemComment("##" + АКЦЗМPrefix, os.GetOrderById(order.Id), newOrderProduct);
+                            editSession.ChangeOrderItemComment("##" + stampLabel, os.GetOrderById(order.Id), newOrderProduct);
                         }
 
-                        PluginContext.Log.Info($"Set new order item name with excise stamp {full_name_n}");
+                        PluginContext.Log.Info($"Set new order item name with excise stamp {nameWithStamp}");
 
-                        editSession.SetProductItemCustomName(full_name_n, os.GetOrderById(order.Id), newOrderProduct);
+                        editSession.SetProductItemCustomName(nameWithStamp, os.GetOrderById(order.Id), newOrderProduct);
                     }
                 }
                 editSession.CreateJournalEvent("Плагін РРО", Severity.Info,
@@ -200,12 +200,12 @@ namespace FiscalPlugin
 
                 if (wasPrintedBefore)
                 {
-                    var orderN = os.GetOrderById(order.Id);
+                    var changedOrder = os.GetOrderById(order.Id);
 
                     var newItemsCount = FiscalPlugin.currentFrontVersion >= FiscalPlugin.versionCanAddManyCountProductWithCode ? 1 : (int)Math.Ceiling(orderProductItem.Amount);
-                    var lastItems = orderN.Items.OfType<IOrderCookingItem>().Reverse().Take(newItemsCount).Reverse().ToArray();
+                    var lastItems = changedOrder.Items.OfType<IOrderCookingItem>().Reverse().Take(newItemsCount).Reverse().ToArray();
 
-                    os.PrintOrderItems(os.AuthenticateByPin(FiscalPlugin.authPin), orderN, lastItems);
+                    os.PrintOrderItems(os.AuthenticateByPin(FiscalPlugin.authPin), changedOrder, lastItems);
                 }
 
                 Logger.GetLogger().Info("Save excise stamp " + barcode + " to item " + orderProductItem.Product.Name);

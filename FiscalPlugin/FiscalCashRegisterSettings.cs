@@ -21,7 +21,7 @@ namespace FiscalPlugin
         #region Список типов используемых фискальников
         
         // Для добавления нового типа фискальника - необходимо просто добавить вариант в список, Имя класса фискала должно быть таким же как в списке
-        public static readonly DeviceCustomEnumSetting Fiscal_type_sett = new DeviceCustomEnumSetting
+        public static readonly DeviceCustomEnumSetting FiscalTypeSetting = new DeviceCustomEnumSetting
         {
             Name = "FiscalType",
             Label = "Модель",
@@ -45,7 +45,7 @@ namespace FiscalPlugin
             deviceSettings = settings;
         }
 
-        public static readonly DeviceNumberSetting Com_sett = new DeviceNumberSetting
+        public static readonly DeviceNumberSetting ComSetting = new DeviceNumberSetting
         {
             Name = "COM",
             Label = "Номер COM",
@@ -55,7 +55,7 @@ namespace FiscalPlugin
             SettingKind = DeviceNumberSettingKind.Integer,
         };
 
-        public static readonly DeviceCustomEnumSetting Baudrate_sett = new DeviceCustomEnumSetting
+        public static readonly DeviceCustomEnumSetting BaudRateSetting = new DeviceCustomEnumSetting
         {
             Name = "BaudRate",
             Label = "BaudRate",
@@ -70,7 +70,7 @@ namespace FiscalPlugin
             }
         };
 
-        public static readonly DeviceStringSetting Cashier_string = new DeviceStringSetting
+        public static readonly DeviceStringSetting CashierSetting = new DeviceStringSetting
         {
             Name = "Cashier",
             Label = "Касир",
@@ -79,14 +79,14 @@ namespace FiscalPlugin
 
         };
 
-        public static readonly DeviceBooleanSetting Print_Logo = new DeviceBooleanSetting
+        public static readonly DeviceBooleanSetting DefaultCashierNameSetting = new DeviceBooleanSetting
         {
             Name = "DefaultCashierName",
             Value = false,
             Label = "Фіксоване (вище) ім'я касира"
         };
 
-        public static readonly DeviceNumberSetting Default_Tax = new DeviceNumberSetting
+        public static readonly DeviceNumberSetting DefaultTaxSetting = new DeviceNumberSetting
         {
             Name = "DefaultTax",
             MaxValue = 20M,
@@ -100,7 +100,7 @@ namespace FiscalPlugin
         #endregion
 
         #region choose connection type
-        public static readonly DeviceCustomEnumSetting ConnectionType_ = new DeviceCustomEnumSetting
+        public static readonly DeviceCustomEnumSetting ConnectionTypeSetting = new DeviceCustomEnumSetting
         {
             Name = "ConnectionType",
             Label = "Тип підключення",
@@ -112,7 +112,7 @@ namespace FiscalPlugin
             }
         };
 
-        public static readonly DeviceStringSetting ipAddress_string = new DeviceStringSetting
+        public static readonly DeviceStringSetting IpAddressSetting = new DeviceStringSetting
         {
             Name = "ipAddress",
             Label = "IP",
@@ -120,7 +120,7 @@ namespace FiscalPlugin
             MaxLength = 15,
         };
 
-        public static readonly DeviceNumberSetting ipPort_num = new DeviceNumberSetting
+        public static readonly DeviceNumberSetting IpPortSetting = new DeviceNumberSetting
         {
             Name = "ipPort",
             MaxValue = IP_PORT_MAX,

@@ -44,7 +44,7 @@ namespace FiscalPlugin
 
 		public static string authPin = "PIN_PLACEHOLDER";
 		
-		private readonly List<IDisposable> CF_registrations = new List<IDisposable>();
+		private readonly List<IDisposable> registrations = new List<IDisposable>();
 		private Updater updater = new Updater();
 
 		public FiscalPlugin()
@@ -65,15 +65,15 @@ namespace FiscalPlugin
 			{
 				updater.SetTimer(3600000, 5000);
 				ConfigHandler.InitSettings(FiscalPlugin.newPathToPluginData);
-				CF_registrations.Add(PluginContext.Operations.RegisterCashRegisterFactory(cashRegisterFactory));
+				registrations.Add(PluginContext.Operations.RegisterCashRegisterFactory(cashRegisterFactory));
 				if (ConfigHandler.GetSettings().StampScanningIsEnable)
 				{
-					CF_registrations.Add(BarcodeScanHandler.HandleBarcodeScanNew());
+					registrations.Add(BarcodeScanHandler.HandleBarcodeScanNew());
 				}
 
 				if (ConfigHandler.GetSettings().StampsButtonInOrderIsEnable)
 				{
-					CF_registrations.Add(PluginContext.Operations.AddButtonToOrderEditScreen(
+					registrations.Add(PluginContext.Operations.AddButtonToOrderEditScreen(
 						"Ввести акцизну марку для РРО",
 						x =>
 						{
@@ -114,9 +114,9 @@ namespace FiscalPlugin
 		public void Dispose()
 		{
 			PluginContext.Log.Info("Dispose Plugin");
-			if (CF_registrations != null)
+			if (registrations != null)
 			{
-				foreach (var registration in CF_registrations)
+				foreach (var registration in registrations)
 				{
 					if (registration != null)
 					{

@@ -100,8 +100,8 @@ namespace FiscalPlugin.Fiscals.Emulator
                 PaymentDataStringExtension.BankId(cheque.TextAfterCheque);
 
             }
-            string in_chequejson = MG.MGJsonCreator.GetChequeJson(cheque);
-            Resto.Front.Api.PluginContext.Log.Info(in_chequejson);
+            string chequeJson = MG.MGJsonCreator.GetChequeJson(cheque);
+            Resto.Front.Api.PluginContext.Log.Info(chequeJson);
             var res = ((EmulatorCommandCreator)commandCreator).GroupPay(cheque);
             Logger.GetLogger().Info(Encoding.GetEncoding(1251).GetString(res.GetBytes()));
             return res;
