@@ -123,50 +123,45 @@ namespace FiscalPlugin.Fiscals.Maria
 
         public ISimplePacket GroupPay(ChequeTask cheque)
         {
-            decimal num = cheque.ResultSum;
-            decimal num2 = cheque.CashPayment;
-            decimal num3 = (cheque.CardPayments.Count == 0) ? 0.00m : cheque.CardPayments.Select(delegate (ChequePayment p)
-            {
-                return p.Sum;
-            }).Sum();
+            decimal chequeSum = cheque.ResultSum;
+            decimal cashSum = cheque.CashPayment;
+            decimal cardSum = (cheque.CardPayments.Count == 0) ? 0.00m : cheque.CardPayments.Select(p => p.Sum).Sum();
             if (cheque.RoundSum.HasValue)
             {
-                decimal? roundSum = cheque.RoundSum;
-                decimal num4 = 0m;
-                if (roundSum.GetValueOrDefault() != num4 && roundSum != null)
+                if (cheque.RoundSum != 0m)
                 {
-                    num = cheque.Sales.Select((ChequeSale x) => x.Sum.Value).Sum();
+                    chequeSum = cheque.Sales.Select(x => x.Sum.Value).Sum();
                 }
             }
             MariaSimplePacket mariaSimplePacket = new MariaSimplePacket(MariaCmdPacketIdentifier.COMP);
-            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes((cheque.IsRefund ? 0.00m : num).DecimalToFixedLengthStringWithoutPoint(10)));
-            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes((cheque.IsRefund ? num : 0.00m).DecimalToFixedLengthStringWithoutPoint(10)));
-            bool flag = !string.IsNullOrEmpty(cheque.CardPayments.FirstOrDefault()?.PaymentRegisterId);
-            int num5 = 3;
-            if (flag)
+            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes((cheque.IsRefund ? 0.00m : chequeSum).DecimalToFixedLengthStringWithoutPoint(10)));
+            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes((cheque.IsRefund ? chequeSum : 0.00m).DecimalToFixedLengthStringWithoutPoint(10)));
+            bool hasPaymentRegister = !string.IsNullOrEmpty(cheque.CardPayments.FirstOrDefault()?.PaymentRegisterId);
+            int paymentRegister = 3;
+            if (hasPaymentRegister)
             {
-                num5 = Convert.ToInt32(cheque.CardPayments.FirstOrDefault().PaymentRegisterId) + 1;
-                if (num5 > 3)
+                paymentRegister = Convert.ToInt32(cheque.CardPayments.FirstOrDefault().PaymentRegisterId) + 1;
+                if (paymentRegister > 3)
                 {
-                    num5 = 3;
+                    paymentRegister = 3;
                 }
             }
             for (int i = 4; i >= 1; i--)
             {
-                decimal num6 = 0.00m;
+                decimal paymentSum = 0.00m;
                 if (i == 1)
                 {
-                    num6 = num2;
+                    paymentSum = cashSum;
                 }
-                if (i == 4 && !flag)
+                if (i == 4 && !hasPaymentRegister)
                 {
-                    num6 = num3;
+                    paymentSum = cardSum;
                 }
-                if (flag && num5 + 1 == i)
+                if (hasPaymentRegister && paymentRegister + 1 == i)
                 {
-                    num6 = num3;
+                    paymentSum = cardSum;
                 }
-                mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(num6.DecimalToFixedLengthStringWithoutPoint(10)));
+                mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(paymentSum.DecimalToFixedLengthStringWithoutPoint(10)));
             }
             if (!string.IsNullOrEmpty(cheque.TextAfterCheque) && cheque.TextAfterCheque.ContainRRN())
             {
@@ -184,7 +179,7 @@ namespace FiscalPlugin.Fiscals.Maria
         {
             if (comment.Length >= 43)
             {
-                throw new DeviceException("Задовгий коментар: \"" + comment + "\" для фіскального чеку", new object[0]);
+                throw new DeviceException("Задовгий коментар: \"" + comment + "\" для фіскального чеку");
             }
             MariaSimplePacket mariaSimplePacket = new MariaSimplePacket(MariaCmdPacketIdentifier.TEXT);
             mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes("110"));
@@ -208,28 +203,19 @@ namespace FiscalPlugin.Fiscals.Maria
 
         public ISimplePacket SalePluSimple(ChequeSale sale, bool isRefund = false)
         {
-            int num = 1;
-            bool flag = sale.Name.Length > 12;
+            bool itemNameIsLongerThanMaximum = sale.Name.Length > 12;
             MariaSimplePacket mariaSimplePacket = isRefund ? new MariaSimplePacket(MariaCmdPacketIdentifier.BFIS) : new MariaSimplePacket(MariaCmdPacketIdentifier.FISC);
             mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(sale.Name.ToEncoding866ukr().TruncateStringToLength(12)));
             mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes((sale.Price.Value * sale.Amount.Value).DecimalToFixedLengthStringWithoutPoint(9)));
             mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(sale.Price.Value.DecimalToFixedLengthStringWithoutPoint(9)));
-            decimal? amount = sale.Amount;
-            decimal num2 = num;
-            decimal? num3 = (amount != null) ? new decimal?(amount.GetValueOrDefault() % num2) : null;
-            decimal num4 = 0m;
-            bool flag2 = !(num3.GetValueOrDefault() == num4 && num3 != null);
-            if (flag2)
+            bool fractionalAmount = sale.Amount % 1 != 0m;
+            if (fractionalAmount)
             {
-                decimal? amount2 = sale.Amount;
-                decimal num5 = 100m;
-                if (amount2.GetValueOrDefault() < num5 && amount2 != null)
+                if (sale.Amount < 100m)
                 {
                     mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(sale.Amount.Value.DecimalToFixedLengthStringWithoutPointForQuantity(5)));
                 }
-                amount2 = sale.Amount;
-                num5 = 100m;
-                if (amount2.GetValueOrDefault() >= num5 && amount2 != null)
+                if (sale.Amount >= 100m)
                 {
                     mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes("00000"));
                 }
@@ -238,7 +224,7 @@ namespace FiscalPlugin.Fiscals.Maria
             {
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(sale.Amount.Value.DecimalToFixedLengthStringWithoutFraction(5)));
             }
-            if (flag2)
+            if (fractionalAmount)
             {
                 mariaSimplePacket.AddDataArgument(Convert.ToByte('0'));
             }
@@ -247,20 +233,20 @@ namespace FiscalPlugin.Fiscals.Maria
                 mariaSimplePacket.AddDataArgument(Convert.ToByte('1'));
             }
             mariaSimplePacket.AddDataArgument(Convert.ToByte('0'));
-            byte b = 0;
-            byte b2 = 0;
+            byte taxIndex1 = 0;
+            byte taxIndex2 = 0;
             if (sale.TaxId.Length > 1)
             {
-                b = Convert.ToByte(sale.TaxId.Substring(1));
+                taxIndex1 = Convert.ToByte(sale.TaxId.Substring(1));
             }
-            b2 = Convert.ToByte(sale.TaxId.Substring(0, 1));
-            for (byte b3 = 1; b3 <= 8; b3 = (byte)(b3 + 1))
+            taxIndex2 = Convert.ToByte(sale.TaxId.Substring(0, 1));
+            for (byte i = 1; i <= 8; i++)
             {
-                if (b3 == b2 || b3 == b)
+                if (i == taxIndex2 || i == taxIndex1)
                 {
-                    mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(taxesLettersToIdList[(int)b3]));
+                    mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(taxesLettersToIdList[i]));
                     mariaSimplePacket.AddDataArgument(Convert.ToByte('0'));
-                    mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(mariaTaxes.taxRecords[b3 - 1].taxFeePercent.DecimalToFixedLengthStringWithoutPoint(4)));
+                    mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(mariaTaxes.taxRecords[i - 1].taxFeePercent.DecimalToFixedLengthStringWithoutPoint(4)));
                 }
                 else
                 {
@@ -268,25 +254,23 @@ namespace FiscalPlugin.Fiscals.Maria
                 }
             }
             mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(sale.Code.ConvertCodeToHalfHexFormat()));
-            decimal? discountSum = sale.DiscountSum;
-            decimal? increaseSum = sale.IncreaseSum;
-            if (discountSum != null && discountSum.GetValueOrDefault() != 0m)
+            if (sale.DiscountSum != null && sale.DiscountSum != 0m)
             {
                 mariaSimplePacket.AddDataArgument(45);
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes("             "));
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(sale.DiscountSum.Value.DecimalToFixedLengthStringWithoutPoint(9)));
             }
-            else if (increaseSum != null && increaseSum.GetValueOrDefault() != 0m)
+            else if (sale.IncreaseSum != null && sale.IncreaseSum != 0m)
             {
                 mariaSimplePacket.AddDataArgument(43);
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes("             "));
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(sale.IncreaseSum.Value.DecimalToFixedLengthStringWithoutPoint(9)));
             }
-            else if (flag)
+            else if (itemNameIsLongerThanMaximum)
             {
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes("00000000000000000000000"));
             }
-            if (flag)
+            if (itemNameIsLongerThanMaximum)
             {
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(sale.Name.ToEncoding866ukr().Substring(12)));
             }
@@ -354,11 +338,11 @@ namespace FiscalPlugin.Fiscals.Maria
         public ISimplePacket SetTaxSchemeBeforeSale(string taxId)
         {
             MariaSimplePacket mariaSimplePacket = new MariaSimplePacket(MariaCmdPacketIdentifier.NLPR);
-            int index = int.Parse(taxId[0].ToString());
-            int index2 = int.Parse(taxId[1].ToString());
-            string str = taxesLettersToIdList[index];
-            string str2 = taxesLettersToIdList[index2];
-            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(str + str2));
+            int firstTaxSchemeId = int.Parse(taxId[0].ToString());
+            int secondTaxSchemeId = int.Parse(taxId[1].ToString());
+            string firstTaxLetter = taxesLettersToIdList[firstTaxSchemeId];
+            string secondTaxLetter = taxesLettersToIdList[secondTaxSchemeId];
+            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(firstTaxLetter + secondTaxLetter));
             return mariaSimplePacket;
         }
 
@@ -397,17 +381,17 @@ namespace FiscalPlugin.Fiscals.Maria
         public ISimplePacket SetTranzactionData(ChequeTask chequeTask)
         {
             MariaSimplePacket mariaSimplePacket = new MariaSimplePacket(MariaCmdPacketIdentifier.PSDt);
-            int num = 3;
+            int paymentRegister = 3;
             if (!string.IsNullOrEmpty(chequeTask.CardPayments.FirstOrDefault()?.PaymentRegisterId))
             {
-                num = Convert.ToInt32(chequeTask.CardPayments.FirstOrDefault().PaymentRegisterId) + 1;
-                if (num > 3)
+                paymentRegister = Convert.ToInt32(chequeTask.CardPayments.FirstOrDefault().PaymentRegisterId) + 1;
+                if (paymentRegister > 3)
                 {
-                    num = 3;
+                    paymentRegister = 3;
                 }
             }
             mariaSimplePacket.AddDataArgument(49);
-            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(num.ToString().PadLeft(2, '0')));
+            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(paymentRegister.ToString().PadLeft(2, '0')));
             string row = chequeTask.TextAfterCheque.BankId();
             this.AddTransactionRow(ref mariaSimplePacket, row, 1);
             this.AddTransactionRow(ref mariaSimplePacket, chequeTask.TextAfterCheque.PaymentTerminalId(), 1);
@@ -424,17 +408,17 @@ namespace FiscalPlugin.Fiscals.Maria
 
         private void AddTransactionRow(ref MariaSimplePacket mariaSimplePacket, string row, int minimalLength = 1)
         {
-            int num = minimalLength;
+            int length = minimalLength;
             if (!string.IsNullOrEmpty(row))
             {
-                num = row.Length;
+                length = row.Length;
             }
             else
             {
                 row = " ";
             }
-            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(num.ToString().PadLeft(2, '0')));
-            if (num != 0)
+            mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(length.ToString().PadLeft(2, '0')));
+            if (length != 0)
             {
                 mariaSimplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(row));
             }

@@ -18,7 +18,7 @@ namespace FiscalPlugin.Fiscals.Maria
 {
     public class MariaCommandHandler : CommandHandler, INoSeparateDiscountRequests, ISpecificableCashRegisterResult
     {
-        private SerialPort portMariaF;
+        private SerialPort port;
 
         protected int delayTicks = 30;
 
@@ -39,23 +39,23 @@ namespace FiscalPlugin.Fiscals.Maria
 
         public override CashRegisterResult GetCashRegisterResult()
         {
-            var answer = SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).GetReport());
+            var answer = SendRequest(commandCreator.GetReport());
 
             var ccas = new CCAS(Encoding.GetEncoding(866).GetString(((MariaSimplePacket)answer).Data));
 
-            string text = GetSerialNumber();
+            string serialNumber = GetSerialNumber();
 
             var answer2 = (MariaSimplePacket)GetFiscalDocumentsNumbersAndArticleMode();
 
-            var gLCN = new GLCN(Encoding.GetEncoding(866).GetString(answer2.Data));
-            zReportPrinted = Convert.ToBoolean(gLCN.FiscalReportZeroing);
+            var glcn = new GLCN(Encoding.GetEncoding(866).GetString(answer2.Data));
+            zReportPrinted = Convert.ToBoolean(glcn.FiscalReportZeroing);
 
-            return new CashRegisterResult(ccas.EndSum, ccas.IncomeSum - ccas.OutcomeSum + ccas.NonCashPayments - ccas.NonCashRefounds, gLCN.FiscalReportNumber, text, gLCN.LastClosedDocumentNumber, gLCN.LastChequeNumber, null, GetDateTime().ToString());
+            return new CashRegisterResult(ccas.EndSum, ccas.IncomeSum - ccas.OutcomeSum + ccas.NonCashPayments - ccas.NonCashRefounds, glcn.FiscalReportNumber, serialNumber, glcn.LastClosedDocumentNumber, glcn.LastChequeNumber, null, GetDateTime().ToString());
         }
 
         public override CashRegisterStatus GetCashRegisterStatus()
         {
-            var answer = SendRequest((ISimplePacket)(((MariaCommandCreator)commandCreator).GetStatus()));
+            var answer = SendRequest(commandCreator.GetStatus());
 
             ZSTA statusInformation = new ZSTA(Encoding.GetEncoding(866).GetString(((MariaSimplePacket)answer).Data));
             return new CashRegisterStatus()
@@ -71,15 +71,15 @@ namespace FiscalPlugin.Fiscals.Maria
 
         public override string GetSerialNumber()
         {
-            var ISimplePacket = SendRequest(commandCreator.GetSerialNumber());
+            var answer = SendRequest(commandCreator.GetSerialNumber());
 
-            var conf = new CONF(Encoding.GetEncoding(866).GetString(((MariaSimplePacket)ISimplePacket).Data));
+            var conf = new CONF(Encoding.GetEncoding(866).GetString(((MariaSimplePacket)answer).Data));
             return conf.ZN;
         }
 
         public void GetTaxes()
         {
-            var answer = SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).GetTaxes());
+            var answer = SendRequest(((MariaCommandCreator)commandCreator).GetTaxes());
             ((MariaCommandCreator)commandCreator).mariaTaxes = new CNAL(Encoding.GetEncoding(866).GetString(((MariaSimplePacket)answer).Data));
             foreach (CNAL.TaxRecord taxRecord in ((MariaCommandCreator)commandCreator).mariaTaxes.taxRecords)
             {
@@ -115,12 +115,12 @@ namespace FiscalPlugin.Fiscals.Maria
             Logger.GetLogger().Info("WriteData: " + Encoding.GetEncoding(866).GetString(bytes));
             try
             {
-                portMariaF.DiscardOutBuffer();
-                if (portMariaF.BytesToRead != 0)
+                port.DiscardOutBuffer();
+                if (port.BytesToRead != 0)
                 {
-                    portMariaF.DiscardInBuffer();
+                    port.DiscardInBuffer();
                 }
-                portMariaF.Write(bytes, 0, bytes.Length);
+                port.Write(bytes, 0, bytes.Length);
                 Thread.Sleep(100);
             }
             catch (InvalidOperationException ex)
@@ -141,22 +141,22 @@ namespace FiscalPlugin.Fiscals.Maria
             int count = 10;
             do
             {
-                if (portMariaF.BytesToRead == 0)
+                if (port.BytesToRead == 0)
                 {
                     Thread.Sleep(100);
                 }
-                if (portMariaF.BytesToRead == 0)
+                if (port.BytesToRead == 0)
                 {
                     count--;
                 }
                 else
                 {
-                    byte[] buffer = new byte[portMariaF.BytesToRead];
-                    portMariaF.Read(buffer, 0, buffer.Length);
-                    string val2 = Encoding.GetEncoding(866).GetString(buffer);
+                    byte[] buffer = new byte[port.BytesToRead];
+                    port.Read(buffer, 0, buffer.Length);
+                    string readText = Encoding.GetEncoding(866).GetString(buffer);
                     inputData.AddRange(buffer);
                     addInputData.AddRange(buffer);
-                    Logger.GetLogger().Info("Read: " + val2);
+                    Logger.GetLogger().Info("Read: " + readText);
                     if (inputData[inputData.Count - 1] == 254 && Encoding.GetEncoding(866).GetString(inputData.ToArray())
                         .Contains(MariaCmdPacketIdentifier.READY.ToString()))
                     {
@@ -199,10 +199,10 @@ namespace FiscalPlugin.Fiscals.Maria
                                 if (typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString()) != null && typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString()).Length != 0 && ((PacketTypeAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.CriticalError)
                                 {
                                     string description = ((ErrorDescriptionAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaSimplePacket.Command.ToString())[0], typeof(ErrorDescriptionAttribute))).Description;
-                                    portMariaF.DiscardInBuffer();
+                                    port.DiscardInBuffer();
                                     Logger.GetLogger().Error("Помилка (Exception)");
                                     Logger.GetLogger().Error(description);
-                                    throw new DeviceException(description, Array.Empty<object>());
+                                    throw new DeviceException(description);
                                 }
                                 return mariaSimplePacket;
                             }
@@ -219,10 +219,10 @@ namespace FiscalPlugin.Fiscals.Maria
                         Thread.Sleep(delayTicks);
                     }
                 }
-            }while (count > 0 && (portMariaF.BytesToRead > 0 || !found));
+            }while (count > 0 && (port.BytesToRead > 0 || !found));
 
             Logger.GetLogger().Info("No data");
-            throw new DeviceException("Немає відповіді від фіскалу за відведений час", Array.Empty<object>());
+            throw new DeviceException("Немає відповіді від фіскалу за відведений час");
         }
 
         private void SerialDataReceivedEventHandler(object sender, SerialDataReceivedEventArgs e)
@@ -242,28 +242,28 @@ namespace FiscalPlugin.Fiscals.Maria
             byte b = 0;
             try
             {
-                if (portMariaF.BytesToRead != 0)
+                if (port.BytesToRead != 0)
                 {
-                    portMariaF.DiscardInBuffer();
+                    port.DiscardInBuffer();
                 }
-                portMariaF.Write(array, 1, 1);
+                port.Write(array, 1, 1);
                 Thread.Sleep(45);
-                portMariaF.Write(array, 1, 1);
+                port.Write(array, 1, 1);
 
                 try
                 {
-                    b = (byte)portMariaF.ReadByte();
+                    b = (byte)port.ReadByte();
                 }
                 catch (Exception)
                 {
-                    portMariaF.Write(array, 1, 1);
+                    port.Write(array, 1, 1);
                     Thread.Sleep(45);
-                    if (portMariaF.BytesToRead == 0)
+                    if (port.BytesToRead == 0)
                     {
-                        portMariaF.Write(array, 1, 1);
+                        port.Write(array, 1, 1);
                         Logger.GetLogger().Info("Resend U");
                     }
-                    b = (byte)portMariaF.ReadByte();
+                    b = (byte)port.ReadByte();
                     Logger.GetLogger().Info("Resend U");
                 }
             }
@@ -279,68 +279,68 @@ namespace FiscalPlugin.Fiscals.Maria
                     return SendInitialRequest();
                 }
             }
-            List<byte> closeDevice = new List<byte>();
-            closeDevice.Add(b);
+            List<byte> answerBytes = new List<byte>();
+            answerBytes.Add(b);
             Thread.Sleep(delayTicks);
 
 
             int iter = 0;
-            int iter_err = 25;
+            int emptyReadsLeft = 25;
             MariaSimplePacket mariaSimplePacket = null;
             do
             {
 
-                if (portMariaF.BytesToRead == 0)
+                if (port.BytesToRead == 0)
                 {
                     Thread.Sleep(delayTicks);
-                    iter_err--;
+                    emptyReadsLeft--;
                 }
                 else
                 {
-                    b = (byte)portMariaF.ReadByte();
-                    closeDevice.Add(b);
+                    b = (byte)port.ReadByte();
+                    answerBytes.Add(b);
                     iter++;
 
-                    if (closeDevice.Count() == 1 && b != 0xFD)
+                    if (answerBytes.Count() == 1 && b != 0xFD)
                     {
                         throw new Exception("Помилка пакету");
                     }
 
-                    if (closeDevice.Count() >= 5 && closeDevice[0] == 0xFD)
+                    if (answerBytes.Count() >= 5 && answerBytes[0] == 0xFD)
                     {
-                        int firstEndStx = closeDevice.IndexOf(254);
+                        int firstEndStx = answerBytes.IndexOf(254);
                         if (firstEndStx != -1)
                         {
-                            MariaSimplePacket mariaPacketVariable = new MariaSimplePacket(closeDevice.GetRange(0, firstEndStx + 1));
-                            if (mariaPacketVariable.Command == MariaCmdPacketIdentifier.WAIT ||
-                                mariaPacketVariable.Command == MariaCmdPacketIdentifier.DONE)
+                            MariaSimplePacket packet = new MariaSimplePacket(answerBytes.GetRange(0, firstEndStx + 1));
+                            if (packet.Command == MariaCmdPacketIdentifier.WAIT ||
+                                packet.Command == MariaCmdPacketIdentifier.DONE)
                             {
-                                closeDevice.Clear();
+                                answerBytes.Clear();
                                 iter = 0;
                             }
-                            else if (mariaPacketVariable.Command == MariaCmdPacketIdentifier.READY)
+                            else if (packet.Command == MariaCmdPacketIdentifier.READY)
                             {
                                 iter = 0;
-                                portMariaF.DiscardInBuffer();
-                                mariaSimplePacket = mariaPacketVariable;
+                                port.DiscardInBuffer();
+                                mariaSimplePacket = packet;
                                 return mariaSimplePacket;
                             }
-                            else if (mariaPacketVariable.Command == MariaCmdPacketIdentifier.PRN || mariaPacketVariable.Command == MariaCmdPacketIdentifier.WRK)
+                            else if (packet.Command == MariaCmdPacketIdentifier.PRN || packet.Command == MariaCmdPacketIdentifier.WRK)
                             {
-                                closeDevice.Clear();
+                                answerBytes.Clear();
                                 iter = 0;
                                 Thread.Sleep(2000);
                             }
                             else
                             {
-                                if (typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString()) != null && typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString()).Length != 0 && ((PacketTypeAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.CriticalError)
+                                if (typeof(MariaCmdPacketIdentifier).GetMember(packet.Command.ToString()) != null && typeof(MariaCmdPacketIdentifier).GetMember(packet.Command.ToString()).Length != 0 && ((PacketTypeAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(packet.Command.ToString())[0], typeof(PacketTypeAttribute))).PacketType == PacketType.CriticalError)
                                 {
-                                    string description = ((ErrorDescriptionAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(mariaPacketVariable.Command.ToString())[0], typeof(ErrorDescriptionAttribute))).Description;
-                                    portMariaF.DiscardInBuffer();
-                                    throw new DeviceException(description, Array.Empty<object>());
+                                    string description = ((ErrorDescriptionAttribute)Attribute.GetCustomAttribute(typeof(MariaCmdPacketIdentifier).GetMember(packet.Command.ToString())[0], typeof(ErrorDescriptionAttribute))).Description;
+                                    port.DiscardInBuffer();
+                                    throw new DeviceException(description);
                                 }
 
-                                mariaSimplePacket = mariaPacketVariable;
+                                mariaSimplePacket = packet;
                             }
 
                             Thread.Sleep(delayTicks);
@@ -348,9 +348,9 @@ namespace FiscalPlugin.Fiscals.Maria
                     }
                 }
             }
-            while (portMariaF.BytesToRead != 0 || iter_err > 0);
+            while (port.BytesToRead != 0 || emptyReadsLeft > 0);
             
-            byte[] res = closeDevice.ToArray();
+            byte[] res = answerBytes.ToArray();
             Logger.GetLogger().LogBytes(res, false);
             return mariaSimplePacket;
         }
@@ -360,7 +360,7 @@ namespace FiscalPlugin.Fiscals.Maria
             if (_port != null)
             {
                 connPort = _port;
-                portMariaF = connPort.comPort;
+                port = connPort.comPort;
                 connPort.comPort.Parity = Parity.Even;
                 connPort.comPort.StopBits = StopBits.Two;
                 connPort.comPort.Handshake = Handshake.None;
@@ -383,13 +383,13 @@ namespace FiscalPlugin.Fiscals.Maria
 
         public void RegisterServiceMan()
         {
-            SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).RegistrationServiceMan());
+            SendRequest(((MariaCommandCreator)commandCreator).RegistrationServiceMan());
             cashierRegistered = true;
         }
 
         public ISimplePacket ChequeSumsRoundSet(ChequeTask chequeTask)
         {
-            return SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).SetChequeSumsRounding(chequeTask));
+            return SendRequest(((MariaCommandCreator)commandCreator).SetChequeSumsRounding(chequeTask));
         }
 
         public ISimplePacket SetTaxSchemeBeforeSale(ChequeSale item)
@@ -398,12 +398,12 @@ namespace FiscalPlugin.Fiscals.Maria
             {
                 return null;
             }
-            return SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).SetTaxSchemeBeforeSale(item.TaxId));
+            return SendRequest(((MariaCommandCreator)commandCreator).SetTaxSchemeBeforeSale(item.TaxId));
         }
 
         public ISimplePacket ChequeSumsRoundActivate(ChequeTask chequeTask)
         {
-            return SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).ActivateRounding());
+            return SendRequest(((MariaCommandCreator)commandCreator).ActivateRounding());
         }
 
         public ISimplePacket SetExciseStamp(ChequeSale item)
@@ -417,18 +417,18 @@ namespace FiscalPlugin.Fiscals.Maria
 
         public ISimplePacket GetFiscalDocumentsNumbersAndArticleMode()
         {
-            return SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).GetArticleMode());
+            return SendRequest(((MariaCommandCreator)commandCreator).GetArticleMode());
         }
 
         public ISimplePacket SetArticleMode(MariaArticleMode articleMode)
         {
-            return SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).SetArticleMode(articleMode));
+            return SendRequest(((MariaCommandCreator)commandCreator).SetArticleMode(articleMode));
         }
 
         public CashRegisterResult GetCashRegisterResult(ChequeTask chequeTask)
         {
             Logger.GetLogger().Info("Get specific CashRegisterResult (Maria)");
-            var answer = SendRequest((ISimplePacket)((MariaCommandCreator)commandCreator).GetReport());
+            var answer = SendRequest(commandCreator.GetReport());
 
             var ccas = new CCAS(Encoding.GetEncoding(866).GetString(((MariaSimplePacket)answer).Data));
 
@@ -436,8 +436,8 @@ namespace FiscalPlugin.Fiscals.Maria
 
             var answer2 = (MariaSimplePacket)GetFiscalDocumentsNumbersAndArticleMode();
 
-            var gLCN = new GLCN(Encoding.GetEncoding(866).GetString(answer2.Data));
-            zReportPrinted = Convert.ToBoolean(gLCN.FiscalReportZeroing);
+            var glcn = new GLCN(Encoding.GetEncoding(866).GetString(answer2.Data));
+            zReportPrinted = Convert.ToBoolean(glcn.FiscalReportZeroing);
             decimal value = ccas.EndSum;
 
             decimal chequeSum = chequeTask.Sales.Select(x => x.Sum.Value).Sum();
@@ -459,7 +459,7 @@ namespace FiscalPlugin.Fiscals.Maria
                 }
                 Logger.GetLogger().Info(string.Format("Return CashRegisterResult with cash sum {0} and round -{1}", value, chequeTask.RoundSum.Value));
             }
-            return new CashRegisterResult(value, ccas.IncomeSum - ccas.OutcomeSum + ccas.NonCashPayments - ccas.NonCashRefounds, gLCN.FiscalReportNumber, serialNumber, gLCN.LastClosedDocumentNumber, gLCN.LastChequeNumber, null, GetDateTime().ToString());
+            return new CashRegisterResult(value, ccas.IncomeSum - ccas.OutcomeSum + ccas.NonCashPayments - ccas.NonCashRefounds, glcn.FiscalReportNumber, serialNumber, glcn.LastClosedDocumentNumber, glcn.LastChequeNumber, null, GetDateTime().ToString());
         }
 
         public override bool ParseError(byte[] data)
