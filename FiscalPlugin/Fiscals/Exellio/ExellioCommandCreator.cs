@@ -29,7 +29,7 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public override ISimplePacket AddPluSimple(ChequeSale sale)
         {
-            if (((string) sale.CommodityMark).IsExciseStamp() && (sale.Amount.Value % decimal.One != decimal.Zero || sale.Amount.Value > 6M))
+            if (sale.CommodityMark.IsExciseStamp() && (sale.Amount.Value % decimal.One != decimal.Zero || sale.Amount.Value > 6M))
                 throw new DeviceException("Дана модель РРО має такі обмеження для позицій з доданою акцизною маркою:\r\n- дозволено тільки цілу кількість одиниць\r\n- в одному рядку не більше 6 одиниць");
             ExellioSimplePacket sendData = new ExellioSimplePacket(ExellioCmdPacketIdentifier.programArticle, sequencer.Sequence);
             sendData.AddDataArgument(80);
@@ -38,13 +38,13 @@ namespace FiscalPlugin.Fiscals.Exellio
             sendData.AddDataArgument(44);
             sendData.AddDataArgument(49);
             sendData.AddDataArgument(44);
-            if (((string) sale.TaricCode).IsCodeInName())
+            if (sale.TaricCode.IsCodeInName())
             {
                 sendData.AddDataArgument(94);
-                sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(((string) sale.TaricCode).FindCodeInString()));
+                sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sale.TaricCode.FindCodeInString()));
                 sendData.AddDataArgument(44);
             }
-            sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(Math.Round(sale.Price.Value + 0.00M, 2).ToString((IFormatProvider) CultureInfo.GetCultureInfo("en-US"))));
+            sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(Math.Round(sale.Price.Value + 0.00M, 2).ToString(CultureInfo.GetCultureInfo("en-US"))));
             sendData.AddDataArgument(44);
             sendData.AddDataArguments(new byte[4] {48, 48, 48, 48});
             sendData.AddDataArgument(44);
@@ -54,11 +54,11 @@ namespace FiscalPlugin.Fiscals.Exellio
                 bytes.Insert(24, 9);
                 if (sale.Name.Length > 48)
                     bytes.Insert(48, 9);
-                sendData.AddDataArguments(bytes.Take<byte>(70).ToArray<byte>());
+                sendData.AddDataArguments(bytes.Take(70).ToArray());
             }
             else
                 sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sale.Name));
-            return (ISimplePacket) sendData;
+            return sendData;
         }
 
         public override ISimplePacket ChangeCashierName(string cashierName)
@@ -69,11 +69,11 @@ namespace FiscalPlugin.Fiscals.Exellio
             exellioSimplePacket.AddDataArguments(new byte[4] { 48, 48, 48, 48 });
             exellioSimplePacket.AddDataArgument(44);
             exellioSimplePacket.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(cashierName));
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public override ISimplePacket CutPaper() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.cutPaper, sequencer.Sequence);
+            new ExellioSimplePacket(ExellioCmdPacketIdentifier.cutPaper, sequencer.Sequence);
 
         public override ISimplePacket GetPeriodReport(DateTime from, DateTime to, bool simple = false)
         {
@@ -83,24 +83,24 @@ namespace FiscalPlugin.Fiscals.Exellio
             sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(from.ToString("ddMMyy")));
             sendData.AddDataArgument(44);
             sendData.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(to.ToString("ddMMyy")));
-            return (ISimplePacket) sendData;
+            return sendData;
         }
 
         public override ISimplePacket GetRTC() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.getTime, sequencer.Sequence);
+            new ExellioSimplePacket(ExellioCmdPacketIdentifier.getTime, sequencer.Sequence);
 
         public override ISimplePacket GetSerialNumber()
         {
             ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.getSerial, sequencer.Sequence);
             exellioSimplePacket.AddDataArgument(48);
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public override ISimplePacket GetStatus() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.getStatus, sequencer.Sequence);
+            new ExellioSimplePacket(ExellioCmdPacketIdentifier.getStatus, sequencer.Sequence);
 
         public ISimplePacket GetVersion() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.getVersion, sequencer.Sequence);
+            new ExellioSimplePacket(ExellioCmdPacketIdentifier.getVersion, sequencer.Sequence);
 
         public override ISimplePacket OpenReceipt(bool refund = false)
         {
@@ -126,7 +126,7 @@ namespace FiscalPlugin.Fiscals.Exellio
         44,
         73
             });
-            return (ISimplePacket) sendData;
+            return sendData;
         }
 
         public override ISimplePacket PayIO(Decimal sum)
@@ -134,10 +134,10 @@ namespace FiscalPlugin.Fiscals.Exellio
             ExellioSimplePacket data = new ExellioSimplePacket(ExellioCmdPacketIdentifier.payInOut, sequencer.Sequence);
             if (sum != Decimal.Zero)
             {
-                string str = Math.Round(sum + 0.00M, 2).ToString((IFormatProvider)CultureInfo.GetCultureInfo("en-US"));
-                data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(str));
+                string sumText = Math.Round(sum + 0.00M, 2).ToString(CultureInfo.GetCultureInfo("en-US"));
+                data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sumText));
             }
-            return (ISimplePacket)data;
+            return data;
         }
 
         public override ISimplePacket PaySimple(ChequePayment payment, bool isCash)
@@ -147,13 +147,13 @@ namespace FiscalPlugin.Fiscals.Exellio
             data.AddDataArgument(isCash ? (byte)80 : (byte)68);
             if (isCash && payment.Sum % 0.1M > Decimal.Zero)
                 payment.Sum += 0.1M - payment.Sum % 0.1M;
-            string str = Math.Round(payment.Sum + 0.00M, 2).ToString((IFormatProvider)CultureInfo.GetCultureInfo("en-US"));
-            data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(str));
-            return (ISimplePacket)data;
+            string sumText = Math.Round(payment.Sum + 0.00M, 2).ToString(CultureInfo.GetCultureInfo("en-US"));
+            data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sumText));
+            return data;
         }
 
         public ISimplePacket CloseCheque(bool nonFiscal = false) => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.closeFiscalReceipt, sequencer.Sequence);
+            new ExellioSimplePacket(ExellioCmdPacketIdentifier.closeFiscalReceipt, sequencer.Sequence);
 
         public override ISimplePacket PrintArticulReport(bool likeZreport = false)
         {
@@ -172,7 +172,7 @@ namespace FiscalPlugin.Fiscals.Exellio
         57,
         57
             });
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public override ISimplePacket PrintComment(string comment)
@@ -181,7 +181,7 @@ namespace FiscalPlugin.Fiscals.Exellio
             if (comment.Length >= 42)
                 throw new DeviceException("Задовгий коментар: \"" + comment + "\" для фіскального чеку");
             exellioSimplePacket.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(comment));
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public override ISimplePacket SalePluSimple(ChequeSale sale)
@@ -190,42 +190,36 @@ namespace FiscalPlugin.Fiscals.Exellio
             data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(sale.Code));
             var value = Math.Round(Convert.ToDecimal(sale.Amount.GetValueOrDefault(Decimal.One) + 0.000M), 3);
             if(value != decimal.One)
-                data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes("*" + value.ToString((IFormatProvider)CultureInfo.GetCultureInfo("en-US"))));
+                data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes("*" + value.ToString(CultureInfo.GetCultureInfo("en-US"))));
             if (sale.DiscountSum.HasValue && sale.DiscountSum.Value != Decimal.Zero)
             {
-                string str = ";-";
-                Decimal num = Math.Round(sale.DiscountSum.Value + 0.00M, 2);
-                string s = str + num.ToString((IFormatProvider)CultureInfo.GetCultureInfo("en-US"));
-                data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(s));
+                Decimal discount = Math.Round(sale.DiscountSum.Value + 0.00M, 2);
+                data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(";-" + discount.ToString(CultureInfo.GetCultureInfo("en-US"))));
             }
             else if (sale.IncreaseSum.HasValue && sale.IncreaseSum.Value != Decimal.Zero)
             {
-                string str = ";+";
-                Decimal num = Math.Round(sale.IncreaseSum.Value + 0.00M, 2);
-                string s = str + num.ToString((IFormatProvider)CultureInfo.GetCultureInfo("en-US"));
-                data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(s));
+                Decimal increase = Math.Round(sale.IncreaseSum.Value + 0.00M, 2);
+                data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes(";+" + increase.ToString(CultureInfo.GetCultureInfo("en-US"))));
             }
-            if (((string)sale.CommodityMark).IsExciseStamp())
+            if (sale.CommodityMark.IsExciseStamp())
             {
-                Decimal? discountSum1 = sale.Amount;
-                if (discountSum1.Value % Decimal.One == Decimal.Zero)
+                if (sale.Amount.Value % Decimal.One == Decimal.Zero)
                 {
-                    discountSum1 = sale.Amount;
-                    if (discountSum1.Value <= 6M)
-                        data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes("!" + ((string)sale.CommodityMark).FindExciseStamp()));
+                    if (sale.Amount.Value <= 6M)
+                        data.AddDataArguments(Encoding.GetEncoding(1251).GetBytes("!" + sale.CommodityMark.FindExciseStamp()));
                 }
             }
-            return (ISimplePacket)data;
+            return data;
         }
 
         public override ISimplePacket TryCancelOpenedCheque() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.cancellationOpenedReceipt, sequencer.Sequence);
+            new ExellioSimplePacket(ExellioCmdPacketIdentifier.cancellationOpenedReceipt, sequencer.Sequence);
 
         public override ISimplePacket TrySendDataAndPersonalize(bool personalize = false)
         {
             ExellioSimplePacket exellioSimplePacket = new ExellioSimplePacket(ExellioCmdPacketIdentifier.taxExchange, sequencer.Sequence);
             exellioSimplePacket.AddDataArguments(new byte[2] {78, 44 });
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public override ISimplePacket Xreport(string cashier)
@@ -234,7 +228,7 @@ namespace FiscalPlugin.Fiscals.Exellio
             exellioSimplePacket.AddDataArguments(new byte[4] { 48, 48, 48, 48 });
             exellioSimplePacket.AddDataArgument(44);
             exellioSimplePacket.AddDataArgument(50);
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public override ISimplePacket ZReport()
@@ -243,14 +237,14 @@ namespace FiscalPlugin.Fiscals.Exellio
             exellioSimplePacket.AddDataArguments(new byte[4] { 48, 48, 48, 48 });
             exellioSimplePacket.AddDataArgument(44);
             exellioSimplePacket.AddDataArgument(48);
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public ISimplePacket GetSumInMemory() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.getCurrentSums, sequencer.Sequence);
+            new ExellioSimplePacket(ExellioCmdPacketIdentifier.getCurrentSums, sequencer.Sequence);
 
         public ISimplePacket OpenTextDocument() => 
-            (ISimplePacket) new ExellioSimplePacket(ExellioCmdPacketIdentifier.openTextDocument, sequencer.Sequence);
+            new ExellioSimplePacket(ExellioCmdPacketIdentifier.openTextDocument, sequencer.Sequence);
 
         public ISimplePacket PlayMelody(int freq = 2000, int period = 300)
         {
@@ -258,7 +252,7 @@ namespace FiscalPlugin.Fiscals.Exellio
             exellioSimplePacket.AddDataArguments(BitConverter.GetBytes(freq));
             exellioSimplePacket.AddDataArgument(44);
             exellioSimplePacket.AddDataArguments(BitConverter.GetBytes(period));
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public ISimplePacket ClearAllArticle()
@@ -274,7 +268,7 @@ namespace FiscalPlugin.Fiscals.Exellio
         48,
         48
             });
-            return (ISimplePacket) exellioSimplePacket;
+            return exellioSimplePacket;
         }
 
         public override ISimplePacket DiscountSimple(decimal sum)

@@ -37,28 +37,27 @@ namespace FiscalPlugin.Fiscals.Exellio
         {
             ExellioSimplePacket requestPacket = (ExellioSimplePacket) SendRequest(commandCreator.GetSumInMemory());
             ExellioSimplePacket exellioSimplePacket = (ExellioSimplePacket) SendRequest(commandCreator.PayIO(Decimal.Zero));
-            int num = Convert.ToInt32(requestPacket.ReadString(9));
-            Decimal num1 = Convert.ToDecimal(exellioSimplePacket.ReadString(2)) / 100M;
-            Decimal num2 = Convert.ToDecimal(requestPacket.ReadString(3)) / 100M;
-            string str = GetSerialNumber();
+            int session = Convert.ToInt32(requestPacket.ReadString(9));
+            Decimal cashSum = Convert.ToDecimal(exellioSimplePacket.ReadString(2)) / 100M;
+            Decimal incomeSum = Convert.ToDecimal(requestPacket.ReadString(3)) / 100M;
+            string serialNumber = GetSerialNumber();
             chequeIsOpen = ((ExellioStatus)requestPacket.GetStatus()).ChequeIsOpen;
-            return new CashRegisterResult(new Decimal?(num1), new Decimal?(Convert.ToDecimal(num1 + num2)), new int?(num), str, new int?(), new int?(), new int?(), AbstractFiscal.GetCurrentDateTime());
+            return new CashRegisterResult(cashSum, cashSum + incomeSum, session, serialNumber, null, null, null, AbstractFiscal.GetCurrentDateTime());
         }
 
         public override CashRegisterStatus GetCashRegisterStatus()
         {
             ExellioSimplePacket exellioSimplePacket = (ExellioSimplePacket) SendRequest(commandCreator.GetStatus());
-            int? nullable1 = 0;
+            int? sessionStatus = 0;
             if (exellioSimplePacket.Data[0] == 90)
-                nullable1 = 0;
+                sessionStatus = 0;
             else if (exellioSimplePacket.Data[0] == 80)
-                nullable1 = 1;
+                sessionStatus = 1;
             else if (exellioSimplePacket.Data[0] == 70)
-                nullable1 = 2;
-            int? nullable2 = nullable1;
+                sessionStatus = 2;
             return new CashRegisterStatus()
             {
-                SessionStatus = nullable2
+                SessionStatus = sessionStatus
             };
         }
 
@@ -83,12 +82,12 @@ namespace FiscalPlugin.Fiscals.Exellio
 
         public bool ParseError(global::FiscalPlugin.PacketInfo.ISimplePacket packet)
         {
-            BitArray bitArray = new BitArray(((IEnumerable<Byte>)BitConverter.GetBytes((Int16)((ExellioSimplePacket)packet).Status[0])).ToArray<byte>());
+            BitArray bitArray = new BitArray(BitConverter.GetBytes((Int16)((ExellioSimplePacket)packet).Status[0]));
             if (bitArray[5])
                 return false;
-            if (((ExellioSimplePacket) packet).Command == 0x46 && ((ExellioSimplePacket)packet).Data[0] == 0x46)  // 'F'
+            if (((ExellioSimplePacket) packet).Command == (byte)ExellioCmdPacketIdentifier.payInOut && ((ExellioSimplePacket)packet).Data[0] == 0x46)  // 'F'
                 return false;
-            if (((ExellioSimplePacket) packet).Command == 0x6B && ((ExellioSimplePacket)packet).Data[0] == 0x46)   // 'F'
+            if (((ExellioSimplePacket) packet).Command == (byte)ExellioCmdPacketIdentifier.programArticle && ((ExellioSimplePacket)packet).Data[0] == 0x46)   // 'F'
                 return false;
             if (((ExellioStatus) ((ExellioSimplePacket) packet).GetStatus()).ChequeIsOpen)
                 SendRequest(commandCreator.TryCancelOpenedCheque());
@@ -144,7 +143,7 @@ namespace FiscalPlugin.Fiscals.Exellio
                     packetSequence.Increment();
                     throw new Exception("Помилка пакету");
                 }
-                if (arg == 22 && bList.Count((b => true)) == 0)
+                if (arg == 22 && bList.Count == 0)
                 {
                     Logger.GetLogger().Info("Skip 0x16");
                     System.Threading.Thread.Sleep(delayTicks);
@@ -193,7 +192,7 @@ namespace FiscalPlugin.Fiscals.Exellio
                 if (packet.IsErrorPacket())
                 {
                     Logger.GetLogger().Error(packet.GetErrorDescription((ExellioSimplePacket) dataSend));
-                    if (!ParseError((global::FiscalPlugin.PacketInfo.ISimplePacket) packet))
+                    if (!ParseError(packet))
                         throw new Exception(packet.GetErrorDescription((ExellioSimplePacket) dataSend));
                     return SendRequest(dataSend);
                 }

@@ -178,7 +178,6 @@ namespace FiscalPlugin.Fiscals.Exellio
                 throw new System.Exception("Wrong hashSum");
 
 
-            var statusLengts = answerArray[1];
             byte[] statusArray = new byte[6];
             System.Buffer.BlockCopy(answerArray, (answerArray.Length - 12), statusArray, 0, 6);
             status.AddRange(statusArray);
@@ -269,10 +268,10 @@ namespace FiscalPlugin.Fiscals.Exellio
             if (this.data != null)
                 buffer.AddRange(this.Data);
             buffer.Add(this.Enq);
-            byte[] bufferWithoutIdentificator = buffer.ToArray();
-            byte[] bufferWithoutIdentificator2 = new byte[buffer.Count() - 1];
-            Buffer.BlockCopy(bufferWithoutIdentificator, 1, bufferWithoutIdentificator2, 0, bufferWithoutIdentificator2.Length);
-            buffer.AddRange(GetHashSum(bufferWithoutIdentificator2));
+            byte[] fullBuffer = buffer.ToArray();
+            byte[] bufferWithoutIdentificator = new byte[buffer.Count() - 1];
+            Buffer.BlockCopy(fullBuffer, 1, bufferWithoutIdentificator, 0, bufferWithoutIdentificator.Length);
+            buffer.AddRange(GetHashSum(bufferWithoutIdentificator));
             buffer.Add(this.Etx);
             return buffer.ToArray();
         }
@@ -310,19 +309,19 @@ namespace FiscalPlugin.Fiscals.Exellio
         {
             var firstStatusBits = new BitArray(BitConverter.GetBytes((short)status[0]).ToArray());
             bool generalError = firstStatusBits[5];
-            if (Command == 48 && generalError)
+            if (Command == (byte)ExellioCmdPacketIdentifier.openFiscalReceipt && generalError)
                 return true;
-            if (Command == 53 && generalError)
+            if (Command == (byte)ExellioCmdPacketIdentifier.subTotal && generalError)
                 return true;
-            if (Command == 70 && data[0] == 70)
+            if (Command == (byte)ExellioCmdPacketIdentifier.payInOut && data[0] == 70)
                 return true;
-            if (Command == 58 && generalError)
+            if (Command == (byte)ExellioCmdPacketIdentifier.saleProduct && generalError)
                 return true;
-            if (Command == 56 && generalError)
+            if (Command == (byte)ExellioCmdPacketIdentifier.closeFiscalReceipt && generalError)
                 return true;
-            if (Command == 85 && generalError)
+            if (Command == (byte)ExellioCmdPacketIdentifier.openReturnReceipt && generalError)
                 return true;
-            if (Command == 107 && Data[0] == 70)
+            if (Command == (byte)ExellioCmdPacketIdentifier.programArticle && Data[0] == 70)
                 return true;
             if (generalError)
                 return true;
@@ -341,9 +340,9 @@ namespace FiscalPlugin.Fiscals.Exellio
             var ind = numbers.ElementAt(commandNumber - 1);
             Buffer.BlockCopy(Data, ind, substring, 0, defaultSize);
             var pinnedPacket = GCHandle.Alloc(substring, GCHandleType.Pinned);
-            var o = (T)Marshal.PtrToStructure(pinnedPacket.AddrOfPinnedObject(), typeof(T));
+            var result = (T)Marshal.PtrToStructure(pinnedPacket.AddrOfPinnedObject(), typeof(T));
             pinnedPacket.Free();
-            return o;
+            return result;
 
         }
 
@@ -424,8 +423,8 @@ namespace FiscalPlugin.Fiscals.Exellio
                     sb.AppendLine(string.Format("Недостатньо коштів у фіскальній касі, наявно {0}", _currentSum));
             }
             ExellioStatus status = (ExellioStatus)GetStatus();
-            var packetIt = (ExellioCmdPacketIdentifier)((ExellioSimplePacket)writePacket).Command;
-            switch (packetIt)
+            var writtenCommand = (ExellioCmdPacketIdentifier)((ExellioSimplePacket)writePacket).Command;
+            switch (writtenCommand)
             {
                 case ExellioCmdPacketIdentifier.dayReports:
                 case ExellioCmdPacketIdentifier.openFiscalReceipt:
