@@ -26,7 +26,7 @@ namespace FiscalPlugin.Fiscals.Mini
 
         private Crc16 crcCalculator = new Crc16(Crc16Mode.CcittKermit);
         private int parseErrorStep = 0;
-        private int NAC0_try = 0;
+        private int nac0Tries = 0;
 
         private int currentChequeNumber = 0;
         public SerialPort port = null;
@@ -140,7 +140,7 @@ namespace FiscalPlugin.Fiscals.Mini
                 Thread.Sleep(T0);
                 if (port.BytesToRead < 3)
                 {
-                    DeviceException ex = new DeviceException("Фіскал не відповідає", new object[0]);
+                    DeviceException ex = new DeviceException("Фіскал не відповідає");
                     Logger.GetLogger().Error(ex.Message);
                     Logger.GetLogger().Error(ex.StackTrace);
                     throw ex;
@@ -159,18 +159,18 @@ namespace FiscalPlugin.Fiscals.Mini
 
             switch (answerByte0)
             {
-                case 6:
+                case (byte)PacketIdentifier.ACK0:
                     break;
-                case 0x16: //22
+                case (byte)PacketIdentifier.ACK1: //22
                     break;
-                case 0x1D: //29
+                case (byte)PacketIdentifier.ACK2: //29
                     break;
                 default: // исключение, некорректный пакет
-                    if (answerByte0 == 24 ||
-                        answerByte0 == 21 ||
-                        answerByte0 == 4 ||
-                        answerByte0 == 12 ||
-                        answerByte0 == 5)
+                    if (answerByte0 == (byte)PacketIdentifier.CAN ||
+                        answerByte0 == (byte)PacketIdentifier.NAC0 ||
+                        answerByte0 == (byte)PacketIdentifier.NAC1 ||
+                        answerByte0 == (byte)PacketIdentifier.NEXT ||
+                        answerByte0 == (byte)PacketIdentifier.REP)
                     {
 
                         break;
@@ -183,7 +183,7 @@ namespace FiscalPlugin.Fiscals.Mini
 
             }
             int tryCountGetData = 100;
-            while (answerByte0 == 0x16)
+            while (answerByte0 == (byte)PacketIdentifier.ACK1)
             {
                 answer = ReadFullPacketFromPort();
                 answerByte0 = answer[0];
@@ -194,44 +194,42 @@ namespace FiscalPlugin.Fiscals.Mini
 
             switch (answerByte0)
             {
-                case 0x06://6
+                case (byte)PacketIdentifier.ACK0://6
                     Logger.GetLogger().Info("Success request");
-                    NAC0_try = 0;
+                    nac0Tries = 0;
                     break;
                 case 0x00: //0
                     Thread.Sleep(T0);
                     Logger.GetLogger().Error("First answer byte 0x00");
                     throw new Exception("Помилка читання відповіді фр, перший байт нульовий");
-                case 0x1D: //29 повторный запрос
+                case (byte)PacketIdentifier.ACK2: //29 повторный запрос
                     Logger.GetLogger().Error("A second request is required to read the data");
                     
                     break;
-                case 0x15: //21 - NAC0: Немає цілісного пакета
-                    byte[] bytrerrrr = Enumerable.Range(5, 2).Select(i => answer.ToArray()[i]).ToArray();//для информации
-                    ushort errorrr = BitConverter.ToUInt16(bytrerrrr, 0); //
-                    string descriptionMsg = MiniErrors.GetNAC0Description(bytrerrrr);
+                case (byte)PacketIdentifier.NAC0: //21 - NAC0: Немає цілісного пакета
+                    byte[] nac0ErrorBytes = Enumerable.Range(5, 2).Select(i => answer.ToArray()[i]).ToArray();//для информации
+                    string descriptionMsg = MiniErrors.GetNAC0Description(nac0ErrorBytes);
                     Logger.GetLogger().Error("NAC0, " + descriptionMsg);
-                    NAC0_try += 1;
-                    if (NAC0_try > 3)
+                    nac0Tries += 1;
+                    if (nac0Tries > 3)
                     {
-                        DeviceException exx = new DeviceException("Помилка відповіді фіскалу: " + descriptionMsg, new object[0]);
-                        Logger.GetLogger().Error(exx.Message);
-                        Logger.GetLogger().Error(exx.StackTrace);
-                        throw exx;
+                        DeviceException nac0Error = new DeviceException("Помилка відповіді фіскалу: " + descriptionMsg);
+                        Logger.GetLogger().Error(nac0Error.Message);
+                        Logger.GetLogger().Error(nac0Error.StackTrace);
+                        throw nac0Error;
                     }
                     Thread.Sleep(5000);
                     connPort.Reconnect();
                     return SendRequest(dataSend);
-                case 0x04: // 4
-                    byte[] bytrerr = Enumerable.Range(5, 2).Select(i => answer.ToArray()[i]).ToArray();
-                    ushort error = BitConverter.ToUInt16(bytrerr, 0);
-                    string errorMsg = MiniErrors.GetErrorDescription(bytrerr);
+                case (byte)PacketIdentifier.NAC1: // 4
+                    byte[] errorBytes = Enumerable.Range(5, 2).Select(i => answer.ToArray()[i]).ToArray();
+                    string errorMsg = MiniErrors.GetErrorDescription(errorBytes);
 
                     PluginContext.Log.Info("NAC1 Error code: " + errorMsg);
 
                     if (parseErrorStep > 25)
                     {
-                        DeviceException ex = new DeviceException("Помилка фіскалу: " + errorMsg + ", можливо фіскал завис.", new object[0]);
+                        DeviceException ex = new DeviceException("Помилка фіскалу: " + errorMsg + ", можливо фіскал завис.");
                         Logger.GetLogger().Error(ex.Message);
                         Logger.GetLogger().Error(ex.StackTrace);
                         throw ex;
@@ -247,7 +245,7 @@ namespace FiscalPlugin.Fiscals.Mini
                         }
                     }
                     
-                    DeviceException e = new DeviceException("Фіскал надав некоректну відповідь", new object[0]);
+                    DeviceException e = new DeviceException("Фіскал надав некоректну відповідь");
                     Logger.GetLogger().Error(e.Message);
                     Logger.GetLogger().Error(e.StackTrace);
                     throw e;
@@ -399,7 +397,7 @@ namespace FiscalPlugin.Fiscals.Mini
             fiscalIsLocked72H = StatusBitMask[0];
 
 
-            string temp = string.Join(" ", FiscalStatus.Select(x => Convert.ToString(x, 2).PadLeft(8, '0')));
+            string statusBits = string.Join(" ", FiscalStatus.Select(x => Convert.ToString(x, 2).PadLeft(8, '0')));
 
 
             byte[] bytCountSessionsTillPersonalize = new byte[4]; //4 - длина количества смен
@@ -446,7 +444,7 @@ namespace FiscalPlugin.Fiscals.Mini
 
 
 
-            PluginContext.Log.Info(temp);
+            PluginContext.Log.Info(statusBits);
             PluginContext.Log.Info("Last cheque " + currentChequeNumber.ToString());
             PluginContext.Log.Info(BitConverter.ToString(cntrLastFPCheck));
             PluginContext.Log.Info(BitConverter.ToString(cntrLastFPCheck2));
@@ -517,9 +515,9 @@ namespace FiscalPlugin.Fiscals.Mini
                 return false;
             }
 
-            Byte[] byterrr = Enumerable.Range(5, 2).Select(i => data[i]).ToArray();
-            UInt16 error = BitConverter.ToUInt16(byterrr, 0);
-            String errorMsg = MiniErrors.GetErrorDescription(byterrr);
+            Byte[] errorBytes = Enumerable.Range(5, 2).Select(i => data[i]).ToArray();
+            UInt16 error = BitConverter.ToUInt16(errorBytes, 0);
+            String errorMsg = MiniErrors.GetErrorDescription(errorBytes);
 
             PluginContext.Log.Info("Error code: " + errorMsg);
             switch (error)
@@ -532,11 +530,11 @@ namespace FiscalPlugin.Fiscals.Mini
                     System.Threading.Thread.Sleep(1000 / 4);
                     return true;
                 case 56://не активированная( регионом, чекеномером) версия программы
-                    throw new DeviceException(errorMsg, new object[0]);
+                    throw new DeviceException(errorMsg);
                 case 0x12: // 18 
-                    throw new DeviceException(errorMsg, new object[0]);
+                    throw new DeviceException(errorMsg);
                 default:
-                    throw new DeviceException(errorMsg, new object[0]);
+                    throw new DeviceException(errorMsg);
 
             }
         }
