@@ -50,12 +50,12 @@ namespace FiscalPlugin.Fiscals
 
         public static string DecimalToFixedLengthStringWithoutPoint(this decimal inputSum, int length = 10)
         {
-            return Math.Round(inputSum + new decimal(0, 0, 0, false, 2), 2).ToString().Replace(".", "").Replace(",", "").PadLeft(length, '0');
+            return Math.Round(inputSum + 0.00m, 2).ToString().Replace(".", "").Replace(",", "").PadLeft(length, '0');
         }
 
         public static string DecimalToFixedLengthStringWithoutPointForQuantity(this decimal inputSum, int length = 10)
         {
-            return Math.Round(inputSum + new decimal(0, 0, 0, false, 3), 3).ToString().Replace(".", "").Replace(",", "").PadLeft(length, '0');
+            return Math.Round(inputSum + 0.000m, 3).ToString().Replace(".", "").Replace(",", "").PadLeft(length, '0');
         }
 
         public static string DecimalToFixedLengthStringWithoutFraction(this decimal inputSum, int length = 10)
@@ -65,7 +65,7 @@ namespace FiscalPlugin.Fiscals
 
         public static decimal StringWithoutPointToDecimal(this string inputSum)
         {
-            return Convert.ToDecimal(inputSum) / new decimal(10000, 0, 0, false, 2);
+            return Convert.ToDecimal(inputSum) / 100.00m;
         }
 
         public static string ToEncoding866ukr(this string inputString)

@@ -66,7 +66,6 @@ namespace FiscalPlugin.Fiscals.Krypton
         {
             get
             {
-                BitConverter.GetBytes(3 + Password.Length + 1 + (data != null ? Data.Length : 0) + 1);
                 return BitConverter.GetBytes(3 + Password.Length + 1 + (data != null ? Data.Length : 0) + 1 + 32)[0];
             }
             set { }
@@ -145,7 +144,7 @@ namespace FiscalPlugin.Fiscals.Krypton
             short shortSum = BitConverter.ToInt16(BitConverter.GetBytes(sum), 0);
 
             byte[] hashes = new byte[4];
-            ushort mask = 15; ;
+            ushort mask = 15;
             int ind = 0;
             while (mask != 0)
             {
@@ -187,9 +186,9 @@ namespace FiscalPlugin.Fiscals.Krypton
             pack.Add(Enq);
             
             byte[] b = pack.ToArray();
-            byte[] lilArray = new byte[pack.Count() - 1];
-            Buffer.BlockCopy(b, 1, lilArray, 0, lilArray.Length);
-            pack.AddRange(GetHashSum(lilArray));
+            byte[] hashedBytes = new byte[pack.Count() - 1];
+            Buffer.BlockCopy(b, 1, hashedBytes, 0, hashedBytes.Length);
+            pack.AddRange(GetHashSum(hashedBytes));
             
             pack.Add(Etx);
             return pack.ToArray();
@@ -210,8 +209,8 @@ namespace FiscalPlugin.Fiscals.Krypton
                 temp = arr.ElementAt(commandNumber) - arr.ElementAt(commandNumber - 1)-2;
 
             byte[] temporaryArray = new byte[size];
-            int hz = arr.ElementAt(commandNumber - 1);
-            Buffer.BlockCopy(Data, hz, temporaryArray, 0, temp);
+            int fieldStart = arr.ElementAt(commandNumber - 1);
+            Buffer.BlockCopy(Data, fieldStart, temporaryArray, 0, temp);
             GCHandle handle = GCHandle.Alloc(temporaryArray, GCHandleType.Pinned);
             T temporary = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
             handle.Free();
@@ -234,8 +233,8 @@ namespace FiscalPlugin.Fiscals.Krypton
                 temp = arr.ElementAt(commandNumber) - arr.ElementAt(commandNumber - 1)-1;
 
             byte[] temporaryArray = new byte[temp];
-            int hz = arr.ElementAt(commandNumber - 1);
-            Buffer.BlockCopy(Data, hz, temporaryArray, 0, temp);
+            int fieldStart = arr.ElementAt(commandNumber - 1);
+            Buffer.BlockCopy(Data, fieldStart, temporaryArray, 0, temp);
             return Encoding.GetEncoding(1251).GetString(temporaryArray);
         }
 

@@ -71,7 +71,7 @@ namespace FiscalPlugin.Fiscals.MG
 
         public bool ParseError(string json)
         {
-            MGErrors.GetErrorDescriptions((ErrorRoot)JsonConvert.DeserializeObject(json, typeof(ErrorRoot)));
+            MGErrors.GetErrorDescriptions(JsonConvert.DeserializeObject<ErrorRoot>(json));
             return true;
         }
 
@@ -130,7 +130,7 @@ namespace FiscalPlugin.Fiscals.MG
 
                 if (IsErrorAnswer(responseString))
                     throw new DeviceException(MGErrors.GetErrorDescriptions(
-                        (ErrorRoot)JsonConvert.DeserializeObject(responseString, typeof(ErrorRoot))));
+                        JsonConvert.DeserializeObject<ErrorRoot>(responseString)));
 
                 return new MGPacket(httpResponse.Content, mgPacket);
             }
@@ -146,7 +146,6 @@ namespace FiscalPlugin.Fiscals.MG
                     if (e.InnerException.InnerException != null)
                     {
                         Logger.GetLogger().Error(e.InnerException.InnerException.Message);
-                        e.InnerException.InnerException.GetType();
                         if (e.InnerException.InnerException.InnerException != null)
                             if (e.InnerException.InnerException.InnerException.GetType() == typeof(SocketException))
                             {
@@ -169,9 +168,8 @@ namespace FiscalPlugin.Fiscals.MG
 
         public MGJsonModels.Response.State GetState()
         {
-            return (MGJsonModels.Response.State)JsonConvert.DeserializeObject(
-                                ((MGPacket)SendRequest(((MGCommandCreator)commandCreator).GetStatus())).json,
-                                typeof(MGJsonModels.Response.State));
+            return JsonConvert.DeserializeObject<MGJsonModels.Response.State>(
+                                ((MGPacket)SendRequest(commandCreator.GetStatus())).json);
         }
 
         public bool IsErrorAnswer(string jsonForCheck)

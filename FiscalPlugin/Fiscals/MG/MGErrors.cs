@@ -115,7 +115,7 @@ namespace FiscalPlugin.Fiscals.MG
 
         static string GetErrorDescriptionByCode(string error)
         {
-            string description = null; ;
+            string description = null;
             string code = error;
             if (code == null || !errorPairs.TryGetValue(code, out description))
                 return null;
