@@ -1,3 +1,7 @@
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Device.Results;
+using Resto.Front.Api.Data.Device.Tasks;
+using Resto.Front.Api.UI;
 using StringExtensions.PaymentTransaction;
 using System;
 using System.Collections.Generic;
@@ -15,9 +19,9 @@ namespace FiscalPlugin.Fiscals.Emulator
             serialNumber = serialNum;
             pathToFiscalDb = Path.Combine(FiscalPlugin.newPathToPluginData, serialNumber + ".db");
         }
-        public Resto.Front.Api.Data.Device.Results.CashRegisterResult GenerateCashRegisterResult()
+        public CashRegisterResult GenerateCashRegisterResult()
         {
-            var res = new Resto.Front.Api.Data.Device.Results.CashRegisterResult(null, null, null, serialNum, null, null, null, DateTime.Now.ToString());
+            var res = new CashRegisterResult(null, null, null, serialNum, null, null, null, DateTime.Now.ToString());
             res.Message = "Всьо добре";
             return res;
         }
@@ -29,17 +33,17 @@ namespace FiscalPlugin.Fiscals.Emulator
 
         public bool NeedArticleProgramming { get => false; set { } }
 
-        public override Resto.Front.Api.Data.Device.Results.CashRegisterResult DoOpenShift(string cashierName, Resto.Front.Api.UI.IViewManager viewManager)
+        public override CashRegisterResult DoOpenShift(string cashierName, IViewManager viewManager)
         {
             return GenerateCashRegisterResult();
         }
 
-        public override Resto.Front.Api.Data.Device.Results.CashRegisterResult DoXReport(string cashier, Resto.Front.Api.UI.IViewManager viewManager)
+        public override CashRegisterResult DoXReport(string cashier, IViewManager viewManager)
         {
             return GenerateCashRegisterResult();
         }
 
-        public override Resto.Front.Api.Data.Device.Results.CashRegisterResult DoZReport(string cashierName, Resto.Front.Api.UI.IViewManager viewManager)
+        public override CashRegisterResult DoZReport(string cashierName, IViewManager viewManager)
         {
             programArticleHandler.ClearProgramArticles();
             return GenerateCashRegisterResult();
@@ -51,7 +55,7 @@ namespace FiscalPlugin.Fiscals.Emulator
             sqlConnector.Initilize(serialNumber);
             this.BeforeSaleItemOperations += ((EmulatorCommandHandler)commandHandler).SetTaxSchemeBeforeSale;
             this.BeforeSaleItemOperations += ((EmulatorCommandHandler)commandHandler).SetExciseStamp;
-            this.BeforeOpenChequeOperations += delegate (Resto.Front.Api.Data.Device.Tasks.ChequeTask x)
+            this.BeforeOpenChequeOperations += delegate (ChequeTask x)
             {
                 ((EmulatorCommandHandler)commandHandler).TryCancelOpenedCheque();
                 return null;
@@ -60,12 +64,12 @@ namespace FiscalPlugin.Fiscals.Emulator
             this.BeforeCloseCheque += ((EmulatorCommandHandler)commandHandler).ChequeSumsRoundActivate;
         }
 
-        public override Resto.Front.Api.Data.Device.Results.CashRegisterStatus GetCashRegisterStatus(IReadOnlyCollection<Resto.Front.Api.Data.Device.Tasks.CashRegisterStatusField> statusFields)
+        public override CashRegisterStatus GetCashRegisterStatus(IReadOnlyCollection<CashRegisterStatusField> statusFields)
         {
-            return new Resto.Front.Api.Data.Device.Results.CashRegisterStatus();
+            return new CashRegisterStatus();
         }
 
-        public override Resto.Front.Api.Data.Device.Results.CashRegisterResult GetCashRegisterResult()
+        public override CashRegisterResult GetCashRegisterResult()
         {
             return GenerateCashRegisterResult();
         }
@@ -78,7 +82,7 @@ namespace FiscalPlugin.Fiscals.Emulator
             return serialNum;
         }
 
-        public PacketInfo.ISimplePacket PayCheque(Resto.Front.Api.Data.Device.Tasks.ChequeTask cheque)
+        public PacketInfo.ISimplePacket PayCheque(ChequeTask cheque)
         {
             // Если внесенная оплата - значит нужно добавлять данные транзакции
             if(!(string.IsNullOrEmpty(cheque.TextAfterCheque)))
@@ -101,7 +105,7 @@ namespace FiscalPlugin.Fiscals.Emulator
 
             }
             string chequeJson = MG.MGJsonCreator.GetChequeJson(cheque);
-            Resto.Front.Api.PluginContext.Log.Info(chequeJson);
+            PluginContext.Log.Info(chequeJson);
             var res = ((EmulatorCommandCreator)commandCreator).GroupPay(cheque);
             Logger.GetLogger().Info(Encoding.GetEncoding(1251).GetString(res.GetBytes()));
             return res;

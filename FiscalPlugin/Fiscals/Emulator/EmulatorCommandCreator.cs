@@ -25,13 +25,13 @@ namespace FiscalPlugin.Fiscals.Emulator
 
 
             simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(
-            ((BillTask)cheque).IsRefund ?
+            cheque.IsRefund ?
             0.00m.DecimalToFixedLengthStringWithoutPoint(10) :
-            ((BillTask)cheque).ResultSum.DecimalToFixedLengthStringWithoutPoint(10)));
+            cheque.ResultSum.DecimalToFixedLengthStringWithoutPoint(10)));
 
             simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(
-            ((BillTask)cheque).IsRefund ?
-            ((BillTask)cheque).ResultSum.DecimalToFixedLengthStringWithoutPoint(10) :
+            cheque.IsRefund ?
+            cheque.ResultSum.DecimalToFixedLengthStringWithoutPoint(10) :
             0.00m.DecimalToFixedLengthStringWithoutPoint(10)));
 
             simplePacket.AddDataArguments(Encoding.GetEncoding(866).GetBytes(

@@ -48,7 +48,6 @@ namespace FiscalPlugin.Fiscals.Krypton
             _singleByte = false;
             if (!HasSumIsOk(answerArray))
                 throw new Exception("Wrong hashSum");
-            var length = answerArray[1];
             error.Add(answerArray[4]);
             error.Add(answerArray[5]);
             error.Add(answerArray[6]);
