@@ -89,7 +89,7 @@ namespace FiscalPlugin.Fiscals.Krypton
                 data.Clear();
                 data.AddRange(value);
 
-                data.Add(0x3b);
+                data.Add(Separator);
             }
         }
 
@@ -98,7 +98,7 @@ namespace FiscalPlugin.Fiscals.Krypton
             if (data == null)
                 data = new List<byte>();
             data.AddRange(args);
-            data.Add(0x3b);
+            data.Add(Separator);
         }
 
         public void AddDataArgument(byte arg)
@@ -106,14 +106,14 @@ namespace FiscalPlugin.Fiscals.Krypton
             if (data == null)
                 data = new List<byte>();
             data.Add(arg);
-            data.Add(0x3b);
+            data.Add(Separator);
         }
 
         public void AddEmptyDataArgument()
         {
             if (data == null)
                 data = new List<byte>();
-            data.Add(0x3b);
+            data.Add(Separator);
         }
 
         public byte? Eot { get; set; }
