@@ -296,7 +296,7 @@ namespace FiscalPlugin
 
 		public CashRegisterDriverParameters GetCashRegisterDriverParameters()
 		{
-			PluginContext.Log.Info("GetCashRegisterDriverParameters " + fiscalDevice.serialNumber);
+			PluginContext.Log.Info("GetCashRegisterDriverParameters " + fiscalDevice?.serialNumber);
 			return new CashRegisterDriverParameters
 			{
 				CanPrintText = true,
@@ -331,7 +331,7 @@ namespace FiscalPlugin
 
 		public QueryInfoResult GetQueryInfo()
 		{
-			PluginContext.Log.Info("GetQueryInfo  " + fiscalDevice.serialNumber);
+			PluginContext.Log.Info("GetQueryInfo  " + fiscalDevice?.serialNumber);
 
 			var result = new List<SupportedCommand>
 			{
@@ -373,7 +373,7 @@ namespace FiscalPlugin
 
 		public void OpenDrawer(IUser cashier, IViewManager viewManager)
 		{
-			PluginContext.Log.Info("Open Drawer  " + fiscalDevice.serialNumber);
+			PluginContext.Log.Info("Open Drawer  " + fiscalDevice?.serialNumber);
 		}
 
 		public void OpenDrawer(string cashierName, string cashierTaxpayerId, IViewManager viewManager)
@@ -401,6 +401,7 @@ namespace FiscalPlugin
 			{
 				PluginContext.Log.Info("Setup device");
 				allSettings = new FiscalCashRegisterSettings((CashRegisterSettings) settings);
+				this.settings = (CashRegisterSettings) settings;
 				SetState(State.Connecting, "Запуск");
 				if (fiscalDevice != null)
 				{
@@ -452,7 +453,7 @@ namespace FiscalPlugin
 		public void Stop()
 		{
 			SetState(State.Disconnecting, "Зупиняємо");
-			fiscalDevice.Disconnect();
+			fiscalDevice?.Disconnect();
 			PluginContext.Log.Info("Stop device");
 			SetState(State.Error, "Зупинено");
 		}

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using DeviceStandIn;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Device.Settings;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.Exceptions;
@@ -99,6 +100,30 @@ namespace FiscalPlugin.Tests
             Assert.Equal(harness.Serial, data.SerialNumber);
             Assert.Null(data.TotalIncomeSum);
             Assert.Equal(starts + 1, harness.DeviceCommands("MARIA <- CSIN").Length);
+        }
+
+        [Fact]
+        public void DeviceSetUpAgainReportsItsNewSettings()
+        {
+            var device = StartDevice();
+            var changed = new CashRegisterSettings { Code = "changed", Settings = harness.Settings("MariaTcp", "IP", port: port).Settings };
+
+            device.Setup(changed);
+
+            Assert.Same(changed, device.GetDeviceInfo().Settings);
+        }
+
+        [Fact]
+        public void DeviceWithNoModelChosenFailsToStartYetListsItsCommandsAndStops()
+        {
+            var noModel = new CashRegisterSettings { Settings = { new DeviceCustomEnumSetting { Name = "FiscalType", Values = { new DeviceCustomEnumSettingValue { Name = "Maria" } } } } };
+            var device = DeviceHarness.Factory.Create(Guid.NewGuid(), noModel);
+            device.Start();
+            Assert.Equal(State.Error, device.GetDeviceInfo().State);
+
+            Assert.Equal(3, device.GetQueryInfo().SupportedCommands.Count);
+            device.Stop();
+            Assert.Equal("Зупинено", device.GetDeviceInfo().Comment);
         }
 
         ICashRegister StartDevice()
