@@ -99,6 +99,21 @@ namespace FiscalPlugin.Tests
             var status = fiscal.GetCashRegisterStatus(null);
             Assert.Equal(1, status.SessionStatus);
             Assert.Equal(1, fiscal.GetCashRegisterResult().Session);
+            Assert.Equal(30000300m, fiscal.DoPayIn(30000000m, null, cashier).CashSum);
+        }
+
+        [Fact]
+        public void AnswersOutOfStepAreRetriedAFewTimesThenRefusedAndTheNextRequestIsRetriedAgain()
+        {
+            mini.AnswerNextWith(0x30, int.MaxValue);
+            var status = System.Threading.Tasks.Task.Run(() => fiscal.GetCashRegisterStatus(null));
+            Assert.True(((IAsyncResult)status).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still asks again");
+            Assert.Equal("Фіскал надав некоректну відповідь", Assert.IsType<DeviceException>(status.Exception.InnerException).Message);
+
+            mini.AnswerNextWith(21, 4);
+            Assert.StartsWith("Помилка відповіді фіскалу: ", Assert.Throws<DeviceException>(() => fiscal.GetCashRegisterStatus(null)).Message);
+            mini.AnswerNextWith(21, 1);
+            Assert.Equal(0, fiscal.GetCashRegisterStatus(null).SessionStatus);
         }
 
         [Fact]

@@ -29,11 +29,24 @@ namespace DeviceStandIn
         /// <summary>Leaves a receipt open, as a device does when the till stopped in the middle of one.</summary>
         public void LeaveReceiptOpen() => receiptOpen = cashierRegistered = true;
 
+        /// <summary>Answers the next count requests with this first byte in place of ACK0, as a device out of step does (21 is NAC0).</summary>
+        public void AnswerNextWith(byte first, int count) => (outOfStepFirst, outOfStepLeft) = (first, count);
+        byte outOfStepFirst;
+        int outOfStepLeft;
+
         public void Serve(Stream input, Stream output) => Program.ServeFrames(input, output, 27,
             frame => frame.Count >= 3 && frame.Count >= BitConverter.ToUInt16(frame.ToArray(), 1) + 5,
-            request => Crc(request.Take(request.Length - 2).ToArray()).SequenceEqual(request.Skip(request.Length - 2))
+            request => outOfStepLeft-- > 0
+                ? OutOfStep(Encoding.ASCII.GetString(request, 3, 2))
+                : Crc(request.Take(request.Length - 2).ToArray()).SequenceEqual(request.Skip(request.Length - 2))
                 ? Answer(Encoding.ASCII.GetString(request, 3, 2), request.Skip(5).Take(request.Length - 7).ToArray())
                 : Frame(21, "00", new byte[] { 1, 0 }));
+
+        byte[] OutOfStep(string command)
+        {
+            Log.WriteLine($"MINI <- {command}, answered with first byte {outOfStepFirst}");
+            return Frame(outOfStepFirst, command, new byte[] { 1, 0 });
+        }
 
         byte[] Answer(string command, byte[] data)
         {

@@ -27,6 +27,7 @@ namespace FiscalPlugin.Fiscals.Mini
         private Crc16 crcCalculator = new Crc16(Crc16Mode.CcittKermit);
         private int parseErrorStep = 0;
         private int nac0Tries = 0;
+        private int badFirstByteTries = 0;
 
         private int currentChequeNumber = 0;
         public SerialPort port = null;
@@ -113,6 +114,7 @@ namespace FiscalPlugin.Fiscals.Mini
                 {
                     return SendRequest(dataSend);
                 }
+                throw;
             }
             catch (Exception ex)
             {
@@ -179,9 +181,16 @@ namespace FiscalPlugin.Fiscals.Mini
                     port.DiscardOutBuffer();
 
                     Logger.GetLogger().Info(String.Format("Bad first byte in answer {0}", answerByte0));
+                    badFirstByteTries += 1;
+                    if (badFirstByteTries > 3)
+                    {
+                        badFirstByteTries = 0;
+                        throw new DeviceException("Фіскал надав некоректну відповідь");
+                    }
                     return SendRequest(dataSend);
 
             }
+            badFirstByteTries = 0;
             int tryCountGetData = 100;
             while (answerByte0 == (byte)PacketIdentifier.ACK1)
             {
@@ -216,6 +225,7 @@ namespace FiscalPlugin.Fiscals.Mini
                         DeviceException nac0Error = new DeviceException("Помилка відповіді фіскалу: " + descriptionMsg);
                         Logger.GetLogger().Error(nac0Error.Message);
                         Logger.GetLogger().Error(nac0Error.StackTrace);
+                        nac0Tries = 0;
                         throw nac0Error;
                     }
                     Thread.Sleep(5000);
@@ -362,12 +372,12 @@ namespace FiscalPlugin.Fiscals.Mini
             decimal allTaxesValue = 0;
 
             int offset = 0;
-            T0Value = Convert.ToDecimal(BitConverter.ToInt32(Enumerable.Range(offset, 8).Select(i => result.data[i]).ToArray(), 0) / 100m);//Фиксированная точка.Делим на 100!!!Сумма T0
+            T0Value = Convert.ToDecimal(BitConverter.ToInt64(Enumerable.Range(offset, 8).Select(i => result.data[i]).ToArray(), 0) / 100m);//Фиксированная точка.Делим на 100!!!Сумма T0
 
             offset += 8;
-            Convert.ToDecimal(BitConverter.ToInt32(Enumerable.Range(offset, 8).Select(i => result.data[i]).ToArray(), 0) / 100m);//Фиксированная точка.Делим на 100!!!Сумма T1
+            Convert.ToDecimal(BitConverter.ToInt64(Enumerable.Range(offset, 8).Select(i => result.data[i]).ToArray(), 0) / 100m);//Фиксированная точка.Делим на 100!!!Сумма T1
             offset += 8;
-            allTaxesValue = Convert.ToDecimal(BitConverter.ToInt32(Enumerable.Range(offset, 8).Select(i => result.data[i]).ToArray(), 0) / 100m);//Сумма всех остальных налогов
+            allTaxesValue = Convert.ToDecimal(BitConverter.ToInt64(Enumerable.Range(offset, 8).Select(i => result.data[i]).ToArray(), 0) / 100m);//Сумма всех остальных налогов
             offset += 8;
 
             string serialNumber = GetSerialNumber();
