@@ -63,6 +63,34 @@ namespace FiscalPlugin.Tests
         }
 
         [Fact]
+        public void ArticleNameLongerThanTwoLinesIsSentInLinesOf24Characters()
+        {
+            var cheque = DeviceHarness.TwoDishCheque();
+            cheque.Sales[0].Name = "Борщ український з пампушками та часником і сметаною";
+            var hostLog = Resto.Front.Api.PluginContext.Log;
+            var log = new RecordingLog();
+            Resto.Front.Api.PluginContext.Log = log;
+            try
+            {
+                fiscal.DoCheque(cheque, cashier);
+            }
+            finally
+            {
+                Resto.Front.Api.PluginContext.Log = hostLog;
+            }
+
+            var article = log.Lines.First(l => l.StartsWith("WriteData: P") && l.Contains("Борщ"));
+            Assert.Equal(new[] { "Борщ український з пампу", "шками та часником і смет", "аною" }, article.Substring(article.IndexOf(",0000,") + 6).Split('\t'));
+        }
+
+        [Fact]
+        public void DeviceThatOnlySignalsItIsBusyIsReportedAsNoAnswer()
+        {
+            using (new PseudoTerminal(45, (input, output) => Program.ServeFrames(input, output, 0x01, frame => frame[frame.Count - 1] == 0x03, request => new byte[] { 0x16 })))
+                Assert.Equal("Немає відповіді від фіскалу", harness.StartFailure(harness.Settings("Exellio", "COM", com: 45)));
+        }
+
+        [Fact]
         public void RefundTakesTheCashBack()
         {
             fiscal.DoCheque(DeviceHarness.TwoDishCheque(), cashier);

@@ -53,7 +53,7 @@ namespace FiscalPlugin.Fiscals.Exellio
                 List<byte> bytes = new List<byte>(Encoding.GetEncoding(1251).GetBytes(sale.Name));
                 bytes.Insert(24, 9);
                 if (sale.Name.Length > 48)
-                    bytes.Insert(48, 9);
+                    bytes.Insert(49, 9);
                 sendData.AddDataArguments(bytes.Take(70).ToArray());
             }
             else

@@ -2,6 +2,7 @@ using FiscalPlugin.HandlersProperties;
 using FiscalPlugin.PacketInfo;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;
+using Resto.Front.Api.Exceptions;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -127,6 +128,7 @@ namespace FiscalPlugin.Fiscals.Exellio
             {
                 if (TryReOpenPort(ex))
                     return SendRequest(dataSend);
+                throw;
             }
             List<byte> bList = new List<byte>();
             System.Threading.Thread.Sleep(delayTicks);
@@ -197,6 +199,8 @@ namespace FiscalPlugin.Fiscals.Exellio
                     return SendRequest(dataSend);
                 }
             }
+            else if (array.Length == 0)
+                throw new DeviceException("Немає відповіді від фіскалу");
             else
                 packet = new ExellioSimplePacket(array[0]);
             return packet;
