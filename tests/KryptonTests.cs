@@ -48,7 +48,7 @@ namespace FiscalPlugin.Tests
                 "KRYPTON <- card payment 2;105.50;123456789012",
                 "KRYPTON <- close receipt 1",
             }, harness.DeviceCommands("KRYPTON <- ").SkipWhile(l => !l.Contains("open receipt")).Where(l => !l.Contains("comment") && !l.Contains("subtotal")).Take(9));
-            Assert.Single(harness.DeviceCommands("KRYPTON <- subtotal"));
+            Assert.Equal(new[] { "KRYPTON <- subtotal 3" }, harness.DeviceCommands("KRYPTON <- subtotal"));
             Assert.Contains("KRYPTON <- comment КОД ТРАНЗ. 123456789012", harness.DeviceCommands("KRYPTON <- comment"));
             Assert.Single(harness.DeviceCommands("KRYPTON    receipt closed: sale 205.50, cash 100.00, card 105.50"));
             Assert.Equal(100m, result.CashSum);

@@ -31,7 +31,7 @@ namespace FiscalPlugin.Fiscals.Krypton
         public override void GetArticulReport(bool isZreport)
         {
             commandHandler.SendRequest((commandCreator as KryptonCommandCreator).OpenTextDocument());
-            commandHandler.SendRequest(commandCreator.PrintArticulReport(false));
+            commandHandler.SendRequest(commandCreator.PrintArticulReport(isZreport));
             commandHandler.SendRequest((commandCreator as KryptonCommandCreator).CloseCheque(true));
         }
 

@@ -111,13 +111,13 @@ namespace FiscalPlugin.Fiscals.Krypton
         public PacketInfo.ISimplePacket Subtotal(ChequePayment payment, bool isCash)
         {
             var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.subTotal, sequencer.Sequence);
-            packet.AddDataArgument(isCash && Convert.ToDouble(payment.Sum) % 0.1 != 0 ? (byte)'1' : (byte)'3'); // отображать на дисплее сумму к оплате
+            packet.AddDataArgument(isCash && payment.Sum % 0.1m != 0 ? (byte)'1' : (byte)'3'); // отображать на дисплее сумму к оплате
             return packet;
         }
         public PacketInfo.ISimplePacket Subtotal(decimal payment, bool isCash)
         {
             var packet = new KryptonSimplePacket(KryptonCmdPacketIdentifier.subTotal, sequencer.Sequence);
-            packet.AddDataArgument(isCash && Convert.ToDouble(payment) % 0.1 != 0 ? (byte)'1' : (byte)'3'); // отображать на дисплее сумму к оплате
+            packet.AddDataArgument(isCash && payment % 0.1m != 0 ? (byte)'1' : (byte)'3'); // отображать на дисплее сумму к оплате
             return packet;
         }
 

@@ -133,6 +133,7 @@ namespace FiscalPlugin.Fiscals.Krypton
                 {
                     return SendRequest(dataSend);
                 }
+                throw;
             }
 
             List<byte> list = new List<byte>();

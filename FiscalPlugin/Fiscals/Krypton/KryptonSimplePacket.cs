@@ -258,9 +258,9 @@ namespace FiscalPlugin.Fiscals.Krypton
     {
         public static T ReadStruct<T>(this byte[] array,int offset)
         {
-            var ms = new System.IO.MemoryStream(array);
+            var ms = new System.IO.MemoryStream(array) { Position = offset };
             byte[] arr = new byte[Marshal.SizeOf(typeof(T))];
-            ms.Read(arr, offset, Marshal.SizeOf(typeof(T)));
+            ms.Read(arr, 0, Marshal.SizeOf(typeof(T)));
             GCHandle a = GCHandle.Alloc(arr, GCHandleType.Pinned);
             T temporary = (T)Marshal.PtrToStructure(a.AddrOfPinnedObject(), typeof(T));
             a.Free();
