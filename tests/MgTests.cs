@@ -54,6 +54,20 @@ namespace FiscalPlugin.Tests
         }
 
         [Fact]
+        public void SlipOfAChequePaidWithTwoCardsIsPrintedOnce()
+        {
+            var cheque = DeviceHarness.TwoDishCheque();
+            cheque.CardPayments[0].Sum = 55.50m;
+            cheque.CardPayments.Add(new Resto.Front.Api.Data.Device.Tasks.ChequePayment { Sum = 50m });
+
+            fiscal.DoCheque(cheque, cashier);
+
+            var sale = Assert.Single(Documents());
+            Assert.Single(sale.Split(new[] { "{\"C\":{\"cm\":\"RRN: 123456789012\"}}" }, StringSplitOptions.None).Skip(1));
+            Assert.Contains("{\"P\":{\"sum\":55.50,\"no\":4}},{\"P\":{\"sum\":50.0,\"no\":4}}", sale);
+        }
+
+        [Fact]
         public void RefundIsAReturnDocumentAndTakesTheSumsBack()
         {
             fiscal.DoCheque(DeviceHarness.TwoDishCheque(), cashier);

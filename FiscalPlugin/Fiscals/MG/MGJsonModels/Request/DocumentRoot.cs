@@ -37,7 +37,7 @@ namespace FiscalPlugin.Fiscals.MG.MGJsonModels.Request
             }
             foreach (ChequePayment payment in chequeTask.CardPayments)
             {
-                if (chequeTask.TextAfterCheque.ContainRRN())
+                if (payment == chequeTask.CardPayments[0] && chequeTask.TextAfterCheque.ContainRRN())
                     foreach(string line in chequeTask.TextAfterCheque.Split(new[] { System.Environment.NewLine }, System.StringSplitOptions.RemoveEmptyEntries))
                     {
                         Cheque.Add(new ChequeLine() { Coment = new Comment() { text = line } });
