@@ -63,6 +63,7 @@ namespace FiscalPlugin
             }
             else if (connectionType != ConnectionType.HTTP)
             {
+                tcpClient?.Close();
                 tcpClient = new TcpClient();
                 tcpClient.Connect(this.ip, this.tcpPort);
                 Logger.GetLogger().Info(string.Format("Success open port {0}, {1}", this.ip, this.tcpPort));
@@ -95,9 +96,10 @@ namespace FiscalPlugin
                         {
                             clientStream.Close();
                         }
-
-                        tcpClient.Close();
                     }
+
+                    tcpClient.Close();
+                    tcpClient = null;
                 }
                 Logger.GetLogger().Info(string.Format("Success close port {0}, {1}", this.ip, this.tcpPort));
             }

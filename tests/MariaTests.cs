@@ -93,6 +93,23 @@ namespace FiscalPlugin.Tests
         }
 
         [Fact]
+        public void ConnectionToADeviceThatIsOffIsClosedBeforeEachNewTry()
+        {
+            var off = new TcpListener(IPAddress.Loopback, 0);
+            off.Start();
+            var port = ((IPEndPoint)off.LocalEndpoint).Port;
+            off.Stop();
+            var connection = new ConnectionPort(new FiscalConfig(new FiscalCashRegisterSettings(harness.Settings("MariaTcp", "IP", port: port))));
+            var unused = connection.tcpClient.Client;
+            Assert.ThrowsAny<SocketException>(() => connection.Open());
+            var failed = connection.tcpClient.Client;
+            Assert.ThrowsAny<SocketException>(() => connection.Reconnect());
+
+            Assert.Throws<ObjectDisposedException>(() => unused.Available);
+            Assert.Throws<ObjectDisposedException>(() => failed.Available);
+        }
+
+        [Fact]
         public void TheSameChequeIsNotPrintedTwice()
         {
             var cheque = DeviceHarness.TwoDishCheque();

@@ -132,6 +132,7 @@ namespace FiscalPlugin.Fiscals.Maria
                     RegisterCashier(CashierName);
                     return SendRequest(packet);
                 }
+                throw;
             }
 
             List<byte> inputData = new List<byte>();
@@ -238,6 +239,7 @@ namespace FiscalPlugin.Fiscals.Maria
             connPort.comPort.Handshake = Handshake.None;
             connPort.comPort.RtsEnable = true;
             connPort.comPort.DtrEnable = true;
+            connPort.comPort.DataReceived -= SerialDataReceivedEventHandler;
             connPort.comPort.DataReceived += SerialDataReceivedEventHandler;
             byte b = 0;
             try
@@ -278,6 +280,7 @@ namespace FiscalPlugin.Fiscals.Maria
                     connPort.comPort.DtrEnable = true;
                     return SendInitialRequest();
                 }
+                throw;
             }
             List<byte> answerBytes = new List<byte>();
             answerBytes.Add(b);
