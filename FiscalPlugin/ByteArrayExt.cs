@@ -22,6 +22,7 @@ namespace FiscalPlugin
         public static byte[] SetBits(this byte[] self, int start_index, int value)
         {
             var bytes_value = BitConverter.GetBytes(value);
+            var value_index = 0;
 
             while(start_index < bytes_value.Length*8)
             {
@@ -31,7 +32,7 @@ namespace FiscalPlugin
                 var mask = (byte)(1<<bip);
                 Console.WriteLine("Mask: "+Convert.ToString(mask,2));
 
-                self[bi] = (byte)(bytes_value.GetBit(start_index)
+                self[bi] = (byte)(bytes_value.GetBit(value_index++)
                              ? self[bi] | mask
                              : self[bi] & ~mask);
 

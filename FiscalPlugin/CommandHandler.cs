@@ -55,7 +55,8 @@ namespace FiscalPlugin
 
             PluginContext.Log.Info("Before ReadAllFromPort");
 
-            port.Read(buffer, 1, buffer.Length - 1);
+            int read = port.Read(buffer, 1, buffer.Length - 1);
+            Array.Resize(ref buffer, read + 1);
 
             return buffer;
         }

@@ -32,7 +32,7 @@ namespace FiscalPlugin
                 inp = inp >> 8;
             }
 
-            if ((byte)inp != 0x00)
+            if (inp != 0x00)
             {
                 throw new ArgumentOutOfRangeException("Усічення значення");
             }
@@ -57,7 +57,7 @@ namespace FiscalPlugin
                 inp = inp >> 8;
             }
 
-            if ((byte)inp != 0x00)
+            if (inp != 0x00)
             {
                 throw new ArgumentOutOfRangeException("Усічення значення");
             }
@@ -82,7 +82,7 @@ namespace FiscalPlugin
                 inp = inp >> 8;
             }
 
-            if ((byte)inp != 0x00)
+            if (inp != 0x00)
             {
                 throw new ArgumentOutOfRangeException("Усічення значення");
             }

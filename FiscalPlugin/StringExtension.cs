@@ -134,7 +134,7 @@ namespace FiscalPlugin
             }
             if (inputString.Length < maxChars)
             {
-                return inputString.PadRight(12, ' ');
+                return inputString.PadRight(maxChars, ' ');
             }
 
             return inputString.Substring(0, maxChars);

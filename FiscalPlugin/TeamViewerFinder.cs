@@ -10,22 +10,24 @@ namespace FiscalPlugin
             try
             {
                 var is64OS = Environment.Is64BitOperatingSystem;
-                RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, is64OS
+                using RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, is64OS
                     ? RegistryView.Registry64
                     : RegistryView.Registry32);
-                RegistryKey teamViewerKey = registryKey.OpenSubKey(softwarePath).OpenSubKey(teamViewerPath) ?? registryKey.OpenSubKey(softwarePath).OpenSubKey(WOW6432NodePath)?.OpenSubKey(teamViewerPath);
+                using RegistryKey softwareKey = registryKey.OpenSubKey(softwarePath);
+                using RegistryKey wow6432NodeKey = softwareKey.OpenSubKey(WOW6432NodePath);
+                using RegistryKey teamViewerKey = softwareKey.OpenSubKey(teamViewerPath) ?? wow6432NodeKey?.OpenSubKey(teamViewerPath);
                 if (teamViewerKey == null)
                 {
-                    log("TV не знайдено");
+                    log?.Invoke("TV не знайдено");
                     return null;
                 }
                 object clientId = teamViewerKey.GetValue(clientIdPath);
                 if (clientId == null)
                 {
-                    log("TV client не знайдено");
+                    log?.Invoke("TV client не знайдено");
                     return null;
                 }
-                log("TeamviewerId - " + clientId);
+                log?.Invoke("TeamviewerId - " + clientId);
                 return clientId.ToString();
             }
             catch (Exception e)

@@ -269,6 +269,7 @@ namespace FiscalPlugin
             }
             else
             {
+                pluginVersionOnServer = result;
                 return result;
             }
         }
