@@ -50,11 +50,14 @@ namespace FiscalPlugin.Tests
         }
 
         /// <summary>The message of the DeviceException that starting the model ends with; fails if the start still waits after 30 seconds.</summary>
-        public string StartFailure(CashRegisterSettings settings)
+        public string StartFailure(CashRegisterSettings settings) => Failure(() => StartFiscal(settings));
+
+        /// <summary>The message of the DeviceException that the call ends with; fails if it still waits after 30 seconds.</summary>
+        public string Failure(Action call)
         {
-            var start = System.Threading.Tasks.Task.Run(() => StartFiscal(settings));
-            Xunit.Assert.True(((IAsyncResult)start).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still waits for an answer");
-            return Xunit.Assert.IsType<Resto.Front.Api.Exceptions.DeviceException>(start.Exception.InnerException).Message;
+            var run = System.Threading.Tasks.Task.Run(call);
+            Xunit.Assert.True(((IAsyncResult)run).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still waits for an answer");
+            return Xunit.Assert.IsType<Resto.Front.Api.Exceptions.DeviceException>(run.Exception.InnerException).Message;
         }
 
         public string[] DeviceCommands(string prefix) =>
@@ -113,6 +116,23 @@ namespace FiscalPlugin.Tests
         public void Warn(string message) => Lines.Add(message);
         public void WarnFormat(string format, params object[] args) => Lines.Add(string.Format(format, args));
         public void Error(string message) => Lines.Add(message);
+
+        /// <summary>What the plug-in logs during the call.</summary>
+        public static RecordingLog During(Action call)
+        {
+            var hostLog = Resto.Front.Api.PluginContext.Log;
+            var log = new RecordingLog();
+            Resto.Front.Api.PluginContext.Log = log;
+            try
+            {
+                call();
+            }
+            finally
+            {
+                Resto.Front.Api.PluginContext.Log = hostLog;
+            }
+            return log;
+        }
     }
 }
 

@@ -67,17 +67,7 @@ namespace FiscalPlugin.Tests
         {
             var cheque = DeviceHarness.TwoDishCheque();
             cheque.Sales[0].Name = "Борщ український з пампушками та часником і сметаною";
-            var hostLog = Resto.Front.Api.PluginContext.Log;
-            var log = new RecordingLog();
-            Resto.Front.Api.PluginContext.Log = log;
-            try
-            {
-                fiscal.DoCheque(cheque, cashier);
-            }
-            finally
-            {
-                Resto.Front.Api.PluginContext.Log = hostLog;
-            }
+            var log = RecordingLog.During(() => fiscal.DoCheque(cheque, cashier));
 
             var article = log.Lines.First(l => l.StartsWith("WriteData: P") && l.Contains("Борщ"));
             Assert.Equal(new[] { "Борщ український з пампу", "шками та часником і смет", "аною" }, article.Substring(article.IndexOf(",0000,") + 6).Split('\t'));

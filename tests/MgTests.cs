@@ -63,7 +63,7 @@ namespace FiscalPlugin.Tests
             fiscal.DoCheque(cheque, cashier);
 
             var sale = Assert.Single(Documents());
-            Assert.Single(sale.Split(new[] { "{\"C\":{\"cm\":\"RRN: 123456789012\"}}" }, StringSplitOptions.None).Skip(1));
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(sale, System.Text.RegularExpressions.Regex.Escape("{\"C\":{\"cm\":\"RRN: 123456789012\"}}")));
             Assert.Contains("{\"P\":{\"sum\":55.50,\"no\":4}},{\"P\":{\"sum\":50.0,\"no\":4}}", sale);
         }
 

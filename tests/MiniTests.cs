@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using DeviceStandIn;
-using Resto.Front.Api;
 using Resto.Front.Api.Exceptions;
 using Xunit;
 
@@ -106,9 +105,7 @@ namespace FiscalPlugin.Tests
         public void AnswersOutOfStepAreRetriedAFewTimesThenRefusedAndTheNextRequestIsRetriedAgain()
         {
             mini.AnswerNextWith(0x30, int.MaxValue);
-            var status = System.Threading.Tasks.Task.Run(() => fiscal.GetCashRegisterStatus(null));
-            Assert.True(((IAsyncResult)status).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "the plug-in still asks again");
-            Assert.Equal("Фіскал надав некоректну відповідь", Assert.IsType<DeviceException>(status.Exception.InnerException).Message);
+            Assert.Equal("Фіскал надав некоректну відповідь", harness.Failure(() => fiscal.GetCashRegisterStatus(null)));
 
             mini.AnswerNextWith(21, 4);
             Assert.StartsWith("Помилка відповіді фіскалу: ", Assert.Throws<DeviceException>(() => fiscal.GetCashRegisterStatus(null)).Message);
@@ -119,17 +116,7 @@ namespace FiscalPlugin.Tests
         [Fact]
         public void ZReportWaitsOnlyUntilThePortIsOpenAgain()
         {
-            var hostLog = PluginContext.Log;
-            var log = new RecordingLog();
-            PluginContext.Log = log;
-            try
-            {
-                fiscal.DoZReport("Касир", cashier);
-            }
-            finally
-            {
-                PluginContext.Log = hostLog;
-            }
+            var log = RecordingLog.During(() => fiscal.DoZReport("Касир", cashier));
 
             Assert.Single(harness.DeviceCommands("MINI <- OC report Z"));
             Assert.Single(log.Lines, "Port is closed, sleep 60s and reconnect");
