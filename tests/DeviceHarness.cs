@@ -69,6 +69,16 @@ namespace FiscalPlugin.Tests
                 File.Delete(db);
         }
 
+        /// <summary>A loopback port that no one listens on.</summary>
+        public static int FreePort()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
         /// <summary>Two dishes of different taxes, one discounted, paid part cash and part card with slip data.</summary>
         public static ChequeTask TwoDishCheque(bool refund = false) => new ChequeTask
         {

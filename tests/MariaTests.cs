@@ -95,11 +95,7 @@ namespace FiscalPlugin.Tests
         [Fact]
         public void ConnectionToADeviceThatIsOffIsClosedBeforeEachNewTry()
         {
-            var off = new TcpListener(IPAddress.Loopback, 0);
-            off.Start();
-            var port = ((IPEndPoint)off.LocalEndpoint).Port;
-            off.Stop();
-            var connection = new ConnectionPort(new FiscalConfig(new FiscalCashRegisterSettings(harness.Settings("MariaTcp", "IP", port: port))));
+            var connection = new ConnectionPort(new FiscalConfig(new FiscalCashRegisterSettings(harness.Settings("MariaTcp", "IP", port: DeviceHarness.FreePort()))));
             var unused = connection.tcpClient.Client;
             Assert.ThrowsAny<SocketException>(() => connection.Open());
             var failed = connection.tcpClient.Client;

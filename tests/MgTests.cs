@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using DeviceStandIn;
 using Resto.Front.Api.Exceptions;
 using Xunit;
@@ -18,10 +17,7 @@ namespace FiscalPlugin.Tests
 
         public MgTests()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            var port = DeviceHarness.FreePort();
             device = new MgDevice { Log = harness.DeviceLog, SerialNumber = harness.Serial }.Listen(port);
             fiscal = harness.StartFiscal(harness.Settings("MG", "IP", address: "127.0.0.1:" + port));
         }
